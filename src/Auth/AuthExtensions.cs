@@ -3,8 +3,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Configuration;
 using SyleZo.Core.Configuration.Extensions;
+using SyleZo.Core.Auth.Token;
 using SyleZo.Core.Security.Encryption;
-using SyleZo.Core.Validation;
 using SyleZo.Core.Logging;
 using Microsoft.Extensions.Logging;
 

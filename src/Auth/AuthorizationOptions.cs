@@ -1,4 +1,3 @@
-using SyleZo.Core.Authorization;
 using SyleZo.Core.Configuration;
 
 namespace SyleZo.Core.Auth;

@@ -16,7 +16,7 @@ public class LoginLockoutOptions : IConfigurableOptions, IConfigurableOptions<Lo
     /// Links these options to their validator, so bad values are reported when the options are
     /// validated.
     /// </summary>
-    static Type IConfigurableOptions<LoginLockoutOptions>.ValidatorType => typeof(LoginLockoutOptionsValidator);
+    Type IConfigurableOptions<LoginLockoutOptions>.ValidatorType => typeof(LoginLockoutOptionsValidator);
 
     public bool Enabled { get; set; } = true;
 

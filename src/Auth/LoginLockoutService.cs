@@ -108,7 +108,7 @@ internal sealed class LoginLockoutService : ILoginLockoutService
     }
 
     /// <inheritdoc />
-    public async Task<(bool IsLocked, TimeSpan? RemainingLockout)> IsLockedAsync(string identifier, CancellationToken cancellationToken = default)
+    public async Task<(bool IsLocked, TimeSpan? Remaining)> IsLockedAsync(string identifier, CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(identifier);
 

@@ -12,7 +12,7 @@ public class TokenAutoRefreshOptions : IConfigurableOptions, IConfigurableOption
     /// </summary>
     public const string SectionName = "TokenAutoRefresh";
 
-    static Type IConfigurableOptions<TokenAutoRefreshOptions>.ValidatorType => typeof(TokenAutoRefreshOptionsValidator);
+    Type IConfigurableOptions<TokenAutoRefreshOptions>.ValidatorType => typeof(TokenAutoRefreshOptionsValidator);
 
     /// <summary>
     /// 是否启用自动续期

@@ -12,7 +12,7 @@ public class TokenBlacklistOptions : IConfigurableOptions, IConfigurableOptions<
     /// </summary>
     public const string SectionName = "TokenBlacklist";
 
-    static Type IConfigurableOptions<TokenBlacklistOptions>.ValidatorType => typeof(TokenBlacklistOptionsValidator);
+    Type IConfigurableOptions<TokenBlacklistOptions>.ValidatorType => typeof(TokenBlacklistOptionsValidator);
 
     /// <summary>
     /// 是否启用黑名单检查

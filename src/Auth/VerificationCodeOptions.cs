@@ -16,7 +16,7 @@ public class VerificationCodeOptions : IConfigurableOptions, IConfigurableOption
     /// Links these options to their validator, so bad values are reported when the options are
     /// validated.
     /// </summary>
-    static Type IConfigurableOptions<VerificationCodeOptions>.ValidatorType => typeof(VerificationCodeOptionsValidator);
+    Type IConfigurableOptions<VerificationCodeOptions>.ValidatorType => typeof(VerificationCodeOptionsValidator);
 
     /// <summary>
     /// 是否启用验证码功能

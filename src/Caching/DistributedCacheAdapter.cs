@@ -104,7 +104,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
     }
 
     /// <inheritdoc />
-    public async Task<(bool Found, T? Value)> TryGetAsync<T>(string key, CancellationToken cancellationToken = default)
+    public async Task<(bool Success, T? Value)> TryGetAsync<T>(string key, CancellationToken cancellationToken = default)
     {
         CacheKeyValidator.Validate(key);
 

@@ -27,7 +27,7 @@ namespace SyleZo.Core.Caching;
 internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposable, IAsyncDisposable
 {
     private readonly ICache _distributedCache;
-    private readonly MemoryCache _localCache;
+    private readonly Microsoft.Extensions.Caching.Memory.MemoryCache _localCache;
     private readonly HybridCacheOptions _options;
     private readonly ICacheEventPublisher? _eventPublisher;
     private CancellationTokenSource? _cts = new();
@@ -55,7 +55,7 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
         // Eight hex characters from a new Guid tag this instance's own invalidations, so the
         // handler can skip events that this instance published itself.
         _instanceId = Guid.NewGuid().ToString("N")[..8]; // 唯一实例标识
-        _localCache = new MemoryCache(new MemoryCacheOptions
+        _localCache = new Microsoft.Extensions.Caching.Memory.MemoryCache(new MemoryCacheOptions
         {
             SizeLimit = _options.LocalMaxItems,
             CompactionPercentage = _options.CompactionPercentage
@@ -323,7 +323,7 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
     /// <summary>
     /// 尝试从缓存获取值 (L1 → L2 → 回填 L1)
     /// </summary>
-    public async Task<(bool Found, T? Value)> TryGetAsync<T>(string key, CancellationToken cancellationToken = default)
+    public async Task<(bool Success, T? Value)> TryGetAsync<T>(string key, CancellationToken cancellationToken = default)
     {
         CacheKeyValidator.Validate(key);
 

@@ -225,7 +225,7 @@ internal sealed class MemoryCache : ICache
     }
 
     /// <inheritdoc />
-    public Task<(bool success, T? value)> TryGetAsync<T>(
+    public Task<(bool Success, T? Value)> TryGetAsync<T>(
         string key,
         CancellationToken cancellationToken = default)
     {

@@ -227,7 +227,7 @@ namespace SyleZo.Core.Caching
                     {
                         timer?.MarkHit();
                         Log.Debug("[RedisCache] 命中: {Key}", key);
-                        return JsonSerializer.Deserialize<T>(value!, JsonDefaults.Cache);
+                        return JsonSerializer.Deserialize<T>((string)value!, JsonDefaults.Cache);
                     }
                 }
                 else if (format == KeyFormat.Hash)
@@ -250,7 +250,7 @@ namespace SyleZo.Core.Caching
                             Log.Debug("[RedisCache] 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         timer?.MarkHit();
-                        return JsonSerializer.Deserialize<T>(valueEntry!, JsonDefaults.Cache);
+                        return JsonSerializer.Deserialize<T>((string)valueEntry!, JsonDefaults.Cache);
                     }
                 }
                 else
@@ -266,7 +266,7 @@ namespace SyleZo.Core.Caching
                         SetKeyFormatCache(key, KeyFormat.String);
                         timer?.MarkHit();
                         Log.Debug("[RedisCache] 命中: {Key}", key);
-                        return JsonSerializer.Deserialize<T>(stringValue!, JsonDefaults.Cache);
+                        return JsonSerializer.Deserialize<T>((string)stringValue!, JsonDefaults.Cache);
                     }
 
                     // 尝试 Hash 格式
@@ -282,7 +282,7 @@ namespace SyleZo.Core.Caching
                             Log.Debug("[RedisCache] 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         timer?.MarkHit();
-                        return JsonSerializer.Deserialize<T>(hashEntry!, JsonDefaults.Cache);
+                        return JsonSerializer.Deserialize<T>((string)hashEntry!, JsonDefaults.Cache);
                     }
                 }
 
@@ -348,7 +348,7 @@ namespace SyleZo.Core.Caching
                         Log.Debug("[RedisCache] TryGet 命中: {Key}", key);
                         // Success is true even when the stored JSON is "null". This lets callers
                         // tell a cached null apart from a missing key.
-                        return (true, JsonSerializer.Deserialize<T>(value!, JsonDefaults.Cache));
+                        return (true, JsonSerializer.Deserialize<T>((string)value!, JsonDefaults.Cache));
                     }
                 }
                 else if (format == KeyFormat.Hash)
@@ -369,7 +369,7 @@ namespace SyleZo.Core.Caching
                             Log.Debug("[RedisCache] TryGet 命中: {Key}", key);
                         }
                         timer?.MarkHit();
-                        return (true, JsonSerializer.Deserialize<T>(valueEntry!, JsonDefaults.Cache));
+                        return (true, JsonSerializer.Deserialize<T>((string)valueEntry!, JsonDefaults.Cache));
                     }
                 }
                 else
@@ -382,7 +382,7 @@ namespace SyleZo.Core.Caching
                         SetKeyFormatCache(key, KeyFormat.String);
                         timer?.MarkHit();
                         Log.Debug("[RedisCache] TryGet 命中: {Key}", key);
-                        return (true, JsonSerializer.Deserialize<T>(stringValue!, JsonDefaults.Cache));
+                        return (true, JsonSerializer.Deserialize<T>((string)stringValue!, JsonDefaults.Cache));
                     }
 
                     // 尝试 Hash 格式
@@ -402,7 +402,7 @@ namespace SyleZo.Core.Caching
                             Log.Debug("[RedisCache] TryGet 命中: {Key}", key);
                         }
                         timer?.MarkHit();
-                        return (true, JsonSerializer.Deserialize<T>(hashEntry!, JsonDefaults.Cache));
+                        return (true, JsonSerializer.Deserialize<T>((string)hashEntry!, JsonDefaults.Cache));
                     }
                 }
 
@@ -1148,7 +1148,7 @@ namespace SyleZo.Core.Caching
                         hit++;
                         try
                         {
-                            results[keyList[i]] = JsonSerializer.Deserialize<T>(values[i]!, JsonDefaults.Cache);
+                            results[keyList[i]] = JsonSerializer.Deserialize<T>((string)values[i]!, JsonDefaults.Cache);
                         }
                         catch (JsonException ex)
                         {
@@ -1591,7 +1591,7 @@ namespace SyleZo.Core.Caching
                 }
 
                 timer?.MarkHit();
-                return JsonSerializer.Deserialize<T>(value!, JsonDefaults.Cache);
+                return JsonSerializer.Deserialize<T>((string)value!, JsonDefaults.Cache);
             }
             catch (RedisConnectionException ex)
             {
@@ -1665,7 +1665,7 @@ namespace SyleZo.Core.Caching
                 {
                     try
                     {
-                        T? value = JsonSerializer.Deserialize<T>(entry.Value!, JsonDefaults.Cache);
+                        T? value = JsonSerializer.Deserialize<T>((string)entry.Value!, JsonDefaults.Cache);
                         // Fields that deserialize to null are left out of the result.
                         // HashGetManyAsync keeps them as default.
                         if (value != null)
@@ -1841,7 +1841,7 @@ namespace SyleZo.Core.Caching
                         hasHit = true;
                         try
                         {
-                            result[fieldList[i]] = JsonSerializer.Deserialize<T>(values[i]!, JsonDefaults.Cache);
+                            result[fieldList[i]] = JsonSerializer.Deserialize<T>((string)values[i]!, JsonDefaults.Cache);
                         }
                         catch (JsonException ex)
                         {

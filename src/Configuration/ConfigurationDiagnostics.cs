@@ -127,8 +127,7 @@ public static class ConfigurationDiagnostics
         if (value == null)
             return null;
 
-        // Here the whole key path is tested for sensitivity, while the flatten helpers test only
-        // the last segment.
+        // Here, as in the flatten helpers, the whole key path is tested for sensitivity.
         if (maskSensitive && SensitiveValueMasker.IsSensitiveField(key))
             return SensitiveValueMasker.MaskValue(value, 4);
 
@@ -277,7 +276,7 @@ public static class ConfigurationDiagnostics
             if (child.Value != null)
             {
                 // 这是一个值节点
-                var value = SensitiveValueMasker.IsSensitiveField(child.Key) ?
+                var value = SensitiveValueMasker.IsSensitiveField(childPath) ?
                     SensitiveValueMasker.MaskValue(child.Value, 4) : child.Value;
                 sb.AppendLine($"  {childPath}: {value}");
             }
@@ -320,8 +319,8 @@ public static class ConfigurationDiagnostics
             // flattened.
             if (child.Value != null)
             {
-                // Sensitivity is decided by the last key segment, not the full path.
-                var value = maskSensitive && SensitiveValueMasker.IsSensitiveField(child.Key) ?
+                // Sensitivity is decided by the full path, as in GetValue.
+                var value = maskSensitive && SensitiveValueMasker.IsSensitiveField(childPath) ?
                     SensitiveValueMasker.MaskValue(child.Value, 4) : child.Value;
                 result[childPath] = value;
             }

@@ -37,7 +37,7 @@ public static class ConfigurationEncryptionExtensions
             // Without a configuration, or with the cache turned off, the key is read fresh each
             // call and nothing is written to the cache. A missing or empty key falls back to
             // "ENC:".
-            var runtimePrefix = configuration?["Configuration__EncryptedPrefix"];
+            var runtimePrefix = configuration?["Configuration:EncryptedPrefix"];
             return !string.IsNullOrEmpty(runtimePrefix) ? runtimePrefix : DefaultEncryptedPrefix;
         }
 
@@ -60,10 +60,10 @@ public static class ConfigurationEncryptionExtensions
                 return cached;
             }
 
-            // The key is looked up literally, with the double underscore in it. The first
+            // The first
             // configuration to reach this point decides the prefix for every later cached caller
             // until the cache is cleared.
-            var runtimePrefix = configuration["Configuration__EncryptedPrefix"];
+            var runtimePrefix = configuration["Configuration:EncryptedPrefix"];
             var result = !string.IsNullOrEmpty(runtimePrefix) ? runtimePrefix : DefaultEncryptedPrefix;
             _cachedEncryptedPrefix = result;
             return _cachedEncryptedPrefix;
@@ -109,9 +109,8 @@ public static class ConfigurationEncryptionExtensions
             return value;
         }
 
-        // This uses the constant default and not GetEncryptedPrefix. A runtime-configured prefix
-        // is therefore not applied here unless the caller passes it.
-        var encryptedPrefix = prefix ?? DefaultEncryptedPrefix;
+        // Without an explicit prefix the runtime-configured one applies, as in DecryptSection.
+        var encryptedPrefix = prefix ?? GetEncryptedPrefix(configuration);
 
         // The prefix match ignores case, so "enc:abc" is decrypted as well.
         if (!value.StartsWith(encryptedPrefix, StringComparison.OrdinalIgnoreCase))

@@ -41,6 +41,13 @@ public static class ConfigurationHelper
             }
         }
 
+        // The usual form is a const SectionName, which is a static field rather than a property
+        var nameField = optionsType.GetField("SectionName", BindingFlags.Static | BindingFlags.Public);
+        if (nameField?.GetValue(null)?.ToString() is { Length: > 0 } sectionNameField)
+        {
+            return sectionNameField;
+        }
+
         // 如果没有自定义，默认使用类型名称
         return optionsType.Name;
     }

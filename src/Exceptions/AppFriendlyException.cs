@@ -11,22 +11,22 @@ public class AppFriendlyException : Exception
     /// <summary>
     /// HTTP 状态码（默认 500）
     /// </summary>
-    public int StatusCode { get; init; } = 500;
+    public int StatusCode { get; set; } = 500;
 
     /// <summary>
     /// 业务错误码
     /// </summary>
-    public object? ErrorCode { get; init; }
+    public object? ErrorCode { get; set; }
 
     /// <summary>
     /// 错误消息
     /// </summary>
-    public string? ErrorMessage { get; init; }
+    public string? ErrorMessage { get; set; }
 
     /// <summary>
     /// 格式化参数
     /// </summary>
-    public object[]? Args { get; init; }
+    public object[]? Args { get; set; }
 
     /// <summary>
     /// 时间戳（UTC）

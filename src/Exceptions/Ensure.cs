@@ -20,7 +20,7 @@ public static class Ensure
     /// <param name="value">要验证的值</param>
     /// <returns>验证通过后返回原值</returns>
     /// <exception cref="ArgumentNullException">当 value 为 null 时抛出</exception>
-    public static T NotNull<T>(T value, [CallerArgumentExpression(nameof(value))] string? paramName = null)
+    public static T NotNull<T>(this T value, [CallerArgumentExpression(nameof(value))] string? paramName = null)
         where T : class
     {
         // paramName comes from CallerArgumentExpression, so the exception reports the caller's

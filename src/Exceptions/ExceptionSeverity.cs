@@ -15,5 +15,8 @@ public enum ExceptionSeverity
     High = 2,
 
     /// <summary>严重 - 系统级异常</summary>
-    Critical = 3
+    Critical = 3,
+
+    /// <summary>错误 - 未分级的一般异常（默认）</summary>
+    Error = 4
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace SyleZo.Core.Exceptions;
 
@@ -166,10 +167,12 @@ public static class Throw
     /// <summary>
     /// 条件判断是否为空，为空则抛出异常
     /// </summary>
-    public static void IfNull([NotNull] object? obj, string message)
+    public static void IfNull([NotNull] object? obj, string? message = null, [CallerArgumentExpression(nameof(obj))] string? paramName = null)
     {
         if (obj is null)
         {
+            // Without a message the argument's expression names what is missing
+            message ??= $"{paramName} 不能为空";
             LogDebug("IfNull", null, message);
             throw new BusinessException(message);
         }
@@ -178,10 +181,11 @@ public static class Throw
     /// <summary>
     /// 条件判断是否为空，为空则抛出异常
     /// </summary>
-    public static void IfNullOrWhiteSpace(string? value, string message)
+    public static void IfNullOrWhiteSpace([NotNull] string? value, string? message = null, [CallerArgumentExpression(nameof(value))] string? paramName = null)
     {
         if (string.IsNullOrWhiteSpace(value))
         {
+            message ??= $"{paramName} 不能为空";
             LogDebug("IfNullOrWhiteSpace", null, message);
             throw new BusinessException(message);
         }

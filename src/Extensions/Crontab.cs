@@ -70,9 +70,9 @@ public class Crontab
     /// </summary>
     public DateTime GetNextOccurrence(DateTime? from = null)
     {
-        var next = from ?? DateTime.Now;
-        next = next.AddMinutes(1);
-        next = new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, 0);
+        var start = from ?? DateTime.Now;
+        var next = start.AddMinutes(1);
+        next = new DateTime(next.Year, next.Month, next.Day, next.Hour, next.Minute, 0, next.Kind);
 
         while (true)
         {
@@ -88,7 +88,7 @@ public class Crontab
             next = next.AddMinutes(1);
 
             // 防止无限循环
-            if (next.Year > DateTime.Now.Year + 10)
+            if (next.Year > start.Year + 10)
                 throw new InvalidOperationException("No occurrence found within 10 years");
         }
     }

@@ -1,5 +1,4 @@
 using SyleZo.Core.Constants;
-using SyleZo.Core.Http.Logging;
 using Microsoft.AspNetCore.Http;
 
 namespace SyleZo.Core.Http;

@@ -1,6 +1,6 @@
 namespace SyleZo.Core.IdGenerator;
 
-using IdGen;
+using global::IdGen;
 
 /// <summary>
 /// 基于 IdGen 库的雪花算法 ID 生成器（线程安全的单例模式）

@@ -21,7 +21,7 @@ public static partial class LockKeys
     public static string Idempotent<TId>(TId requestId)
     {
         ArgumentNullException.ThrowIfNull(requestId);
-        // FormatId is not shown here; the key is only as stable as the text it returns for this
+        // The key is only as stable as the text FormatId returns for this
         // ID, so two IDs that format the same share one lock.
         return $"idempotent:{FormatId(requestId)}";
     }

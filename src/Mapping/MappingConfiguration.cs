@@ -158,32 +158,6 @@ public class MappingConfiguration<TSource, TDestination>
 }
 
 /// <summary>
-/// 映射配置变更事件类型
-/// </summary>
-public enum MappingConfigChangeType
-{
-    /// <summary>
-    /// 配置已添加
-    /// </summary>
-    Added,
-
-    /// <summary>
-    /// 配置已更新
-    /// </summary>
-    Updated,
-
-    /// <summary>
-    /// 配置已移除
-    /// </summary>
-    Removed,
-
-    /// <summary>
-    /// 所有配置已清除
-    /// </summary>
-    Cleared
-}
-
-/// <summary>
 /// 映射配置变更记录
 /// </summary>
 public class MappingConfigChange

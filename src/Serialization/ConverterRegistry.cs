@@ -221,7 +221,7 @@ public class ConverterRegistry : IConverterRegistry
   /// <summary>
   /// 获取所有类型转换器映射
   /// </summary>
-  public IReadOnlyList<(Type TargetType, Type ConverterType)> GetConverterTypes() =>
+  public IReadOnlyList<(Type Type, Type ConverterType)> GetConverterTypes() =>
   _converters.Select(kv => (kv.Key, kv.Value.GetType())).ToList().AsReadOnly();
 
   /// <summary>

@@ -64,7 +64,7 @@ internal sealed class TokenRefreshService : ITokenRefreshService
             {
                 var lockKey = LockKeys.Resource("refresh-token", userId);
                 await using var handle = await _distributedLock.AcquireAsync(
-                    lockKey, RefreshLockTtl, ct: cancellationToken);
+                    lockKey, RefreshLockTtl, cancellationToken: cancellationToken);
 
                 // 在锁内再次验证（双重检查：防止并发请求同时通过首次验证后使用同一个 RefreshToken）
                 var (stillValid, checkUserId) = await ValidateAsync(refreshToken, cancellationToken);

@@ -3,30 +3,103 @@ using StackExchange.Redis;
 namespace SyleZo.Core.Caching.Events;
 
 /// <summary>
-/// 缓存事件发布器
-/// 分布式缓存失效事件发布/订阅
+/// 缓存事件发布器接口（用于分布式缓存同步）
 /// </summary>
+/// <remarks>
+/// 典型使用场景：
+/// <code>
+/// // 服务 A：用户服务
+/// public class UserService
+/// {
+///     private readonly ICache _cache;
+///     private readonly ICacheEventPublisher _eventPublisher;
+///     
+///     public async Task UpdateUserAsync(User user)
+///     {
+///         // 更新数据库
+///         await _repository.UpdateAsync(user);
+///         
+///         // 失效缓存
+///         await _cache.RemoveAsync($"user:{user.Id}");
+///         
+///         // 发布事件通知其他服务
+///         await _eventPublisher.PublishInvalidationAsync($"user:{user.Id}");
+///     }
+/// }
+/// 
+/// // 服务 B：权限服务（订阅事件）
+/// public class PermissionCacheHandler : IHostedService
+/// {
+///     private readonly ICache _cache;
+///     private readonly ICacheEventPublisher _eventPublisher;
+///     
+///     public async Task StartAsync(CancellationToken ct)
+///     {
+///         await _eventPublisher.SubscribeInvalidationAsync(async args =>
+///         {
+///             // 失效本地缓存
+///             await _cache.RemoveAsync(args.Key);
+///         });
+///     }
+/// }
+/// </code>
+/// </remarks>
 public interface ICacheEventPublisher
 {
     /// <summary>
-    /// 发布失效事件
+    /// 发布缓存失效事件
     /// </summary>
+    /// <param name="key">失效的缓存键</param>
+    /// <param name="cancellationToken">取消令牌</param>
     Task PublishInvalidationAsync(string key, CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 发布批量失效事件
+    /// 发布批量缓存失效事件
     /// </summary>
-    Task PublishInvalidationManyAsync(IEnumerable<string> keys, CancellationToken cancellationToken = default);
+    /// <param name="keys">失效的缓存键列表</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    Task PublishInvalidationManyAsync(
+        IEnumerable<string> keys,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 订阅失效事件
+    /// 订阅缓存失效事件
     /// </summary>
-    Task SubscribeInvalidationAsync(Action<CacheEventArgs> handler, CancellationToken cancellationToken = default);
+    /// <param name="handler">事件处理器（同步）</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    Task SubscribeInvalidationAsync(
+        Action<CacheEventArgs> handler,
+        CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// 订阅失效事件（异步处理器）
+    /// 订阅缓存失效事件（异步）
     /// </summary>
-    Task SubscribeInvalidationAsync(Func<CacheEventArgs, Task> handler, CancellationToken cancellationToken = default);
+    /// <param name="handler">事件处理器（异步）</param>
+    /// <param name="cancellationToken">取消令牌</param>
+    Task SubscribeInvalidationAsync(
+        Func<CacheEventArgs, Task> handler,
+        CancellationToken cancellationToken = default);
+}
+
+/// <summary>
+/// 缓存事件类型
+/// </summary>
+public enum CacheEventType
+{
+    /// <summary>
+    /// 缓存失效
+    /// </summary>
+    Invalidation = 0,
+
+    /// <summary>
+    /// 缓存更新
+    /// </summary>
+    Update = 1,
+
+    /// <summary>
+    /// 缓存删除
+    /// </summary>
+    Delete = 2
 }
 
 /// <summary>

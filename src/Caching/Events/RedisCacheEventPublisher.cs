@@ -108,7 +108,7 @@ internal sealed class RedisCacheEventPublisher : ICacheEventPublisher, ISingleto
         {
             try
             {
-                var eventArgs = JsonSerializer.Deserialize<CacheEventArgs>(message!, JsonDefaults.Cache);
+                var eventArgs = JsonSerializer.Deserialize<CacheEventArgs>((string)message!, JsonDefaults.Cache);
                 // Events carrying this instance's id are ignored; a null deserialization result is
                 // also dropped silently.
                 if (eventArgs != null && eventArgs.SourceInstanceId != _instanceId)
@@ -141,7 +141,7 @@ internal sealed class RedisCacheEventPublisher : ICacheEventPublisher, ISingleto
         {
             try
             {
-                var eventArgs = JsonSerializer.Deserialize<CacheEventArgs>(message!, JsonDefaults.Cache);
+                var eventArgs = JsonSerializer.Deserialize<CacheEventArgs>((string)message!, JsonDefaults.Cache);
                 if (eventArgs != null && eventArgs.SourceInstanceId != _instanceId)
                 {
                     await handler(eventArgs);

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using SyleZo.Core.Configuration;
 using SyleZo.Core.Configuration.Attributes;
-using SyleZo.Core.Configuration.Encryption;
 using SyleZo.Core.Exceptions;
 using SyleZo.Core.Logging;
 using System.Reflection;
@@ -56,17 +55,17 @@ public static class ConfigurableOptionsExtensions
             if (_isInitialized)
                 return;
 
-            // The keys are looked up exactly as written, including the double underscore. Values
-            // that are missing or not valid booleans leave the defaults in place.
-            var enableLoggingSection = configuration["Configuration__EnableLogging"];
+            // Environment variables arrive here with "__" turned into ":". Values that are missing
+            // or not valid booleans leave the defaults in place.
+            var enableLoggingSection = configuration["Configuration:EnableLogging"];
             if (!string.IsNullOrEmpty(enableLoggingSection) && bool.TryParse(enableLoggingSection, out var enableLogging))
                 _enableLogging = enableLogging;
 
-            var validateOnStart = configuration["Configuration__ValidateOnStart"];
+            var validateOnStart = configuration["Configuration:ValidateOnStart"];
             if (!string.IsNullOrEmpty(validateOnStart) && bool.TryParse(validateOnStart, out var validate))
                 _validateOnStart = validate;
 
-            var throwOnError = configuration["Configuration__ThrowOnConversionError"];
+            var throwOnError = configuration["Configuration:ThrowOnConversionError"];
             if (!string.IsNullOrEmpty(throwOnError) && bool.TryParse(throwOnError, out var throwOnErr))
                 _throwOnConfigurationConversionError = throwOnErr;
 
@@ -121,13 +120,13 @@ public static class ConfigurableOptionsExtensions
 
         LogDebug($"开始扫描配置选项，程序集数量: {assemblies.Length}");
 
-        // Only public concrete classes that expose a public SectionName getter are registered. The
-        // getter is found by its accessor name.
+        // Only public concrete classes that expose a public SectionName (a const field or a static
+        // property) are registered.
         var optionTypes = assemblies
             .SelectMany(a => SafeGetTypes(a))
             .Where(t => typeof(IConfigurableOptions).IsAssignableFrom(t)
                      && t is { IsClass: true, IsAbstract: false }
-                     && t.GetMethod("get_SectionName") != null)
+                     && (t.GetMethod("get_SectionName") != null || t.GetField("SectionName", BindingFlags.Static | BindingFlags.Public) != null))
             .ToList();
 
         LogDebug($"发现 {optionTypes.Count} 个配置选项类");
@@ -309,7 +308,9 @@ public static class ConfigurableOptionsExtensions
         BindConfigurationSection(optionsBuilder, configSection, configuration, bindAction, sectionName, optionsType.Name, logPrefix);
         AddPostConfiguration(optionsBuilder, optionsType, logPrefix);
         AddValidation(services, optionsBuilder, optionsType, logPrefix);
-        AddChangeListener(services, optionsBuilder, optionsType, sectionName, logPrefix);
+        // Bind already adds a change-token source for the section it binds
+        var boundWithChangeToken = bindAction == null && configSection?.Exists() == true;
+        AddChangeListener(services, optionsBuilder, optionsType, sectionName, logPrefix, configuration, boundWithChangeToken);
         AddRequiredValidation(optionsBuilder, optionsType, configuration, sectionName, logPrefix);
 
         LogDebug(logPrefix + "配置选项注册完成: " + optionsType.Name);
@@ -326,7 +327,20 @@ public static class ConfigurableOptionsExtensions
         string logPrefix)
         where TOptions : class, IConfigurableOptions
     {
-        if (bindAction != null)
+        if (configuration == null)
+        {
+            // No configuration passed: bind the section from the container's IConfiguration
+            optionsBuilder.Configure<IServiceProvider>((options, sp) =>
+            {
+                var config = sp.GetService<IConfiguration>();
+                var section = config?.GetSection(sectionName);
+                if (section?.Exists() != true) return;
+                if (bindAction != null) bindAction(options, section, config, sp);
+                else section.Bind(options);
+            });
+            LogDebug($"{logPrefix}配置节 '{sectionName}' 将从容器中的配置绑定到 {optionsTypeName}");
+        }
+        else if (bindAction != null)
         {
             // Whether the section exists is decided once, at registration. A section that appears
             // later through reload gets no bind action, and the type keeps its defaults.
@@ -423,19 +437,23 @@ public static class ConfigurableOptionsExtensions
         OptionsBuilder<TOptions> optionsBuilder,
         Type optionsType,
         string sectionName,
-        string logPrefix)
+        string logPrefix,
+        IConfiguration? configuration,
+        bool boundWithChangeToken)
         where TOptions : class, IConfigurableOptions
     {
-        services.AddSingleton<IOptionsChangeTokenSource<TOptions>>(sp =>
+        if (!boundWithChangeToken)
         {
-            var configuration = sp.GetRequiredService<IConfiguration>();
-            // Change tokens are only wired for the default (unnamed) options instance. The section
-            // is looked up on the provider's IConfiguration, so IConfiguration must be registered
-            // or resolution throws.
-            return new ConfigurationChangeTokenSource<TOptions>(
-                Microsoft.Extensions.Options.Options.DefaultName,
-                configuration.GetSection(sectionName));
-        });
+            services.AddSingleton<IOptionsChangeTokenSource<TOptions>>(sp =>
+            {
+                // Change tokens are only wired for the default (unnamed) options instance. The
+                // section is looked up on the passed configuration, else the provider's.
+                var config = configuration ?? sp.GetService<IConfiguration>() ?? new ConfigurationBuilder().Build();
+                return new ConfigurationChangeTokenSource<TOptions>(
+                    Microsoft.Extensions.Options.Options.DefaultName,
+                    config.GetSection(sectionName));
+            });
+        }
         // AddHostedService uses TryAddEnumerable, so a type registered more than once still gets
         // one listener.
         services.AddHostedService<OptionsChangeListenerStarter<TOptions>>();
@@ -460,11 +478,10 @@ public static class ConfigurableOptionsExtensions
         if (attribute?.IsRequired != true)
             return;
 
-        optionsBuilder.Validate(options =>
+        optionsBuilder.Validate<IServiceProvider>((options, sp) =>
         {
-            var config = configuration;
-            // The configuration captured at registration is checked, not the one in the provider.
-            // With no configuration passed in, a required section always fails validation.
+            // The configuration passed at registration is checked, else the one in the provider.
+            var config = configuration ?? sp.GetService<IConfiguration>();
             if (config == null) return false;
             var configSection = config.GetSection(sectionName);
             return configSection.Exists();
@@ -540,7 +557,13 @@ public static class ConfigurableOptionsExtensions
             {
                 var propType = prop.PropertyType;
 
-                if (propType.IsArray || (propType.IsGenericType && propType.GetGenericTypeDefinition() == typeof(List<>)))
+                var genericDefinition = propType.IsGenericType ? propType.GetGenericTypeDefinition() : null;
+                if (genericDefinition == typeof(Dictionary<,>))
+                {
+                    BindDictionaryWithDecryption(target, prop, propSection, encryptor, encryptedPrefix,
+                        configuration, serviceProvider, propPath, depth);
+                }
+                else if (propType.IsArray || genericDefinition == typeof(List<>) || genericDefinition == typeof(HashSet<>))
                 {
                     BindCollectionWithDecryption(target, prop, propSection, encryptor, encryptedPrefix,
                         configuration, serviceProvider, propPath, depth);
@@ -696,13 +719,54 @@ public static class ConfigurableOptionsExtensions
         }
         else
         {
-            var typedList = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType))!;
+            // List<T> or HashSet<T>, filled through their Add method
+            var collection = Activator.CreateInstance(propType)!;
+            var add = propType.GetMethod("Add", [elementType])!;
             foreach (var item in list)
             {
-                typedList.Add(item);
+                add.Invoke(collection, [item]);
             }
-            prop.SetValue(target, typedList);
+            prop.SetValue(target, collection);
         }
+    }
+
+    /// <summary>
+    /// 绑定字典属性（支持解密），键取子配置节名
+    /// </summary>
+    private static void BindDictionaryWithDecryption(
+        object target,
+        PropertyInfo prop,
+        IConfigurationSection section,
+        IConfigurationEncryptor? encryptor,
+        string encryptedPrefix,
+        IConfiguration? configuration,
+        IServiceProvider? serviceProvider,
+        string propPath,
+        int depth)
+    {
+        var arguments = prop.PropertyType.GetGenericArguments();
+        var valueType = arguments[1];
+        var dictionary = (System.Collections.IDictionary)Activator.CreateInstance(prop.PropertyType)!;
+
+        foreach (var childSection in section.GetChildren())
+        {
+            var entryPath = $"{propPath}[{childSection.Key}]";
+            var key = ConfigurationValueConverter.ConvertValue(childSection.Key, arguments[0])!;
+            if (valueType.IsClass && valueType != typeof(string))
+            {
+                var element = Activator.CreateInstance(valueType)!;
+                BindObjectWithDecryption(element, childSection, encryptor, encryptedPrefix,
+                    configuration, serviceProvider, entryPath, depth + 1);
+                dictionary[key] = element;
+            }
+            else if (childSection.Value != null)
+            {
+                var value = ProcessEncryptedValue(childSection.Value, encryptor, encryptedPrefix, entryPath);
+                dictionary[key] = ConfigurationValueConverter.ConvertValue(value, valueType);
+            }
+        }
+
+        prop.SetValue(target, dictionary);
     }
 
     private static IEnumerable<Type> SafeGetTypes(Assembly assembly)
@@ -744,7 +808,7 @@ public static class ConfigurableOptionsExtensions
     {
         if (exception != null)
         {
-            Log.Error("[Configuration] {Message}", message, exception);
+            Log.Error(exception, "[Configuration] {Message}", message);
         }
         else
         {
@@ -795,6 +859,7 @@ internal class OptionsChangeListenerStarter<TOptions> : IHostedService
                 if (newOptions is IConfigurableOptions<TOptions> configurableNewOptions)
                 {
                     configurableNewOptions.OnChange(newOptions);
+                    (newOptions as IConfigurableOptionsListener<TOptions>)?.OnListener(newOptions);
                     // Only a success resets the counter. Once three failures in a row are reached,
                     // every further failure also logs the warning.
                     _consecutiveFailures = 0; // 成功执行后重置计数

@@ -49,8 +49,8 @@ public class UrlConfigValidator : IConfigValidator
                 warnings.Add($"配置项 '{key}' 使用非HTTP(S)协议: {uri.Scheme}");
             }
             
-            // 非开发阶段检查HTTPS
-            if (uri.Scheme != Uri.UriSchemeHttps && context.Phase != ValidationPhase.Development)
+            // 非开发环境检查HTTPS
+            if (uri.Scheme != Uri.UriSchemeHttps && !string.Equals(context.EnvironmentName, "Development", StringComparison.OrdinalIgnoreCase))
             {
                 warnings.Add($"配置项 '{key}' 未使用HTTPS协议");
             }

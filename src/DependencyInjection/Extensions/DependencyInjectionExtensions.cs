@@ -3,7 +3,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using SyleZo.Core.Configuration.Extensions;
-using SyleZo.Core.DependencyInjection.Abstractions;
 using SyleZo.Core.DependencyInjection.Diagnostics;
 using SyleZo.Core.DependencyInjection.Validation;
 using SyleZo.Core.Logging;
@@ -300,12 +299,12 @@ public static class DependencyInjectionExtensions
         }
 
         using var validationActivity = DependencyInjectionDiagnostics.StartValidationActivity("RequiredServices");
-        // With throwOnFailure set, a failure is expected to throw here, so the success log below
+        // With throwOnError set, a failure is expected to throw here, so the success log below
         // is the normal path and the activity may never be ended on failure.
         var result = DependencyInjectionValidator.ValidateRequiredServices(
             services,
             options.RequiredServices,
-            throwOnFailure: true);
+            throwOnError: true);
 
         DependencyInjectionDiagnostics.EndValidationActivity(
             validationActivity,
@@ -366,7 +365,7 @@ public static class DependencyInjectionExtensions
         using var lifetimeActivity = DependencyInjectionDiagnostics.StartValidationActivity("LifetimeCompatibility");
         // Lifetime errors are also expected to throw inside the validator, so IsValid is mainly
         // true when execution reaches the logging below.
-        var lifetimeResult = DependencyInjectionValidator.ValidateLifetimeCompatibility(services, throwOnFailure: true);
+        var lifetimeResult = DependencyInjectionValidator.ValidateLifetimeCompatibility(services, throwOnError: true);
         DependencyInjectionDiagnostics.EndValidationActivity(
             lifetimeActivity,
             lifetimeResult.IsValid,

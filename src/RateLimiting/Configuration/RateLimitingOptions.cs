@@ -1,5 +1,4 @@
 using SyleZo.Core.Configuration;
-using SyleZo.Core.RateLimiting.Distributed;
 
 namespace SyleZo.Core.RateLimiting.Configuration;
 
