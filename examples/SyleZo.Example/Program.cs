@@ -2,8 +2,13 @@
 using SyleZo.Core.Caching;
 using SyleZo.Core.Caching.Extensions;
 using SyleZo.Core.Logging;
+using SyleZo.Core.Serialization;
 
 var builder = WebApplication.CreateBuilder(args);
+
+// JSON（配置节 "JsonSerialization"）：JSON 静态类与最小 API 的序列化选项
+builder.Services.AddJsonSerialization(builder.Configuration);
+builder.Services.AddSyleZoJson();
 
 // 缓存（配置节 "Cache"）
 builder.Services.AddSyleZoCache();
