@@ -12,6 +12,7 @@ builder.Services.AddSyleZoJson();
 
 // 缓存（配置节 "Cache"）
 builder.Services.AddSyleZoCache();
+builder.Services.AddHealthChecks().AddCacheHealthCheck();
 
 var app = builder.Build();
 Log.LoggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
@@ -19,5 +20,7 @@ Log.LoggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
 // 通过 ICache.GetOrSetAsync 读取一个值（首次调用时由工厂生成并缓存）
 app.MapGet("/", async (ICache cache) =>
     new { startedAt = await cache.GetOrSetAsync("example:started-at", () => Task.FromResult(DateTimeOffset.UtcNow), TimeSpan.FromMinutes(10)) });
+
+app.MapHealthChecks("/health");
 
 app.Run();

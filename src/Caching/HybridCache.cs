@@ -143,6 +143,12 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
     }
 
     /// <summary>
+    /// 仅删除 L1 本地条目（用于处理收到的失效事件）
+    /// </summary>
+    /// <param name="key">原始缓存键</param>
+    internal void RemoveLocal(string key) => _localCache.Remove(GetLocalKey(key));
+
+    /// <summary>
     /// 获取本地缓存键（带前缀）
     /// </summary>
     /// <param name="key">原始缓存键</param>

@@ -308,9 +308,10 @@ internal sealed class MemoryCache : ICache
         // 添加过期回调，确保缓存移除时清理 _trackedKeys，防止字典无限增长
         options.PostEvictionCallbacks.Add(new PostEvictionCallbackRegistration
         {
-            EvictionCallback = (key, _, _, _) =>
+            EvictionCallback = (key, _, reason, _) =>
             {
-                _trackedKeys.TryRemove(fullKey, out _);
+                // A replaced entry's callback runs after the new write has tracked the key again
+                if (reason != EvictionReason.Replaced) _trackedKeys.TryRemove(fullKey, out _);
             }
         });
 
@@ -361,7 +362,7 @@ internal sealed class MemoryCache : ICache
         {
             EvictionCallback = (key, value, reason, state) =>
             {
-                _trackedKeys.TryRemove(fullKey, out _);
+                if (reason != EvictionReason.Replaced) _trackedKeys.TryRemove(fullKey, out _);
             }
         });
 
@@ -457,7 +458,7 @@ internal sealed class MemoryCache : ICache
             {
                 EvictionCallback = (key, value, reason, state) =>
                 {
-                    _trackedKeys.TryRemove(fullKey, out _);
+                    if (reason != EvictionReason.Replaced) _trackedKeys.TryRemove(fullKey, out _);
                 }
             });
 
@@ -688,7 +689,7 @@ internal sealed class MemoryCache : ICache
             {
                 EvictionCallback = (key, value, reason, state) =>
                 {
-                    _trackedKeys.TryRemove(fullKey, out _);
+                    if (reason != EvictionReason.Replaced) _trackedKeys.TryRemove(fullKey, out _);
                 }
             });
 
@@ -706,9 +707,9 @@ internal sealed class MemoryCache : ICache
         try
         {
             // 将通配符模式转换为正则表达式
-            var regexPattern = WildcardToRegex(pattern);
-            // The pattern runs against tracked full keys, which include the prefix, so callers
-            // must include the prefix or start with *. Matching ignores case.
+            // Tracked keys carry the prefix, so the pattern gets it too, as in RedisCache. Matching
+            // ignores case.
+            var regexPattern = WildcardToRegex(GetKey(pattern));
             var regex = new Regex(regexPattern, RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             // 获取所有匹配的键
@@ -862,7 +863,7 @@ internal sealed class MemoryCache : ICache
                 {
                     EvictionCallback = (key, value, reason, state) =>
                     {
-                        _trackedKeys.TryRemove(fullKey, out _);
+                        if (reason != EvictionReason.Replaced) _trackedKeys.TryRemove(fullKey, out _);
                     }
                 });
 
@@ -1030,7 +1031,7 @@ internal sealed class MemoryCache : ICache
                     {
                         EvictionCallback = (key, value, reason, state) =>
                         {
-                            _trackedKeys.TryRemove(fullKey, out _);
+                            if (reason != EvictionReason.Replaced) _trackedKeys.TryRemove(fullKey, out _);
                         }
                     });
 

@@ -1158,7 +1158,11 @@ namespace SyleZo.Core.Caching
                     }
                     else
                     {
-                        results[keyList[i]] = default;
+                        // Not in the String form: a sliding entry lives in the :h hash form,
+                        // which the single-key read handles (and refreshes)
+                        (bool found, T? value) = await TryGetAsync<T>(keyList[i], cancellationToken);
+                        if (found) hit++;
+                        results[keyList[i]] = value;
                     }
                 }
 
@@ -1265,10 +1269,13 @@ namespace SyleZo.Core.Caching
 
             try
             {
-                // Only the String form is deleted. Hash forms and recorded formats stay, so a key
-                // recorded as Hash is still read from its :h entry.
-                RedisKey[] redisKeys = keyList.Select(k => GetKey(k)).ToArray();
+                // Both forms are deleted, String and the sliding :h hash, as RemoveAsync does.
+                RedisKey[] redisKeys = keyList.SelectMany(k => new[] { GetKey(k), GetHashKey(k) }).ToArray();
                 await _database.KeyDeleteAsync(redisKeys);
+                foreach (string key in keyList)
+                {
+                    _keyFormatCache.TryRemove(key, out _);
+                }
 
                 Log.Debug("[RedisCache] 批量删除: {Count} 个键", redisKeys.Length);
             }
@@ -1304,22 +1311,21 @@ namespace SyleZo.Core.Caching
             try
             {
                 IBatch batch = _database.CreateBatch();
-                Dictionary<string, Task<bool>> tasks = [];
+                Dictionary<string, Task<long>> tasks = [];
 
                 foreach (string key in keyList)
                 {
-                    // Existence is checked against the String form only. A key that exists only as
-                    // a sliding Hash reports false.
-                    tasks[key] = batch.KeyExistsAsync(GetKey(key));
+                    // Either form counts: String, or the sliding :h hash.
+                    tasks[key] = batch.KeyExistsAsync([GetKey(key), GetHashKey(key)]);
                 }
 
                 batch.Execute();
                 await Task.WhenAll(tasks.Values);
 
                 Dictionary<string, bool> results = [];
-                foreach (KeyValuePair<string, Task<bool>> kvp in tasks)
+                foreach (KeyValuePair<string, Task<long>> kvp in tasks)
                 {
-                    results[kvp.Key] = await kvp.Value;
+                    results[kvp.Key] = await kvp.Value > 0;
                 }
 
                 Log.Debug("[RedisCache] 批量检查存在: {Count} 个键", keyList.Count);

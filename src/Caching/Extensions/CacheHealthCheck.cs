@@ -1,6 +1,7 @@
 namespace SyleZo.Core.Caching.Extensions;
 
 using Microsoft.Extensions.Diagnostics.HealthChecks;
+using Microsoft.Extensions.Options;
 using StackExchange.Redis;
 using SyleZo.Core.Caching.Configuration;
 using SyleZo.Core.Caching.Metrics;
@@ -22,12 +23,12 @@ public class CacheHealthCheck : IHealthCheck
     /// </summary>
     public CacheHealthCheck(
         ICache cache,
-        CacheOptions options,
+        IOptions<CacheOptions> options,
         IConnectionMultiplexer? redisConnection = null,
         ICacheMetrics? metrics = null)
     {
         _cache = Ensure.NotNull(cache, nameof(cache));
-        _options = Ensure.NotNull(options, nameof(options));
+        _options = Ensure.NotNull(options, nameof(options)).Value;
         _redisConnection = redisConnection;
         _metrics = metrics;
     }

@@ -18,7 +18,7 @@ public static class CacheHealthCheckExtensions
         HealthStatus? failureStatus = null,
         IEnumerable<string>? tags = null)
     {
-        // The check resolves CacheHealthCheck from DI, so ICache and CacheOptions must be
+        // The check resolves CacheHealthCheck from DI, so ICache and IOptions<CacheOptions> must be
         // registered. Failures count as Unhealthy unless changed, and the default tags put the
         // check in "ready" probes.
         return builder.AddCheck<CacheHealthCheck>(

@@ -43,7 +43,13 @@ public static class CacheServiceExtensions
 
             try
             {
-                return BuildRedisConnection(options);
+                // With AbortOnConnectFail off, Connect returns a disconnected multiplexer
+                // instead of throwing, so an unreachable server is detected here.
+                var connection = BuildRedisConnection(options);
+                if (connection.IsConnected)
+                    return connection;
+                connection.Dispose();
+                throw new RedisConnectionException(ConnectionFailureType.UnableToConnect, "Redis 无法连接: " + options.ConnectionString);
             }
             catch (Exception ex)
             {
@@ -359,12 +365,12 @@ internal class LocalCacheInvalidationService : Microsoft.Extensions.Hosting.IHos
 
     public LocalCacheInvalidationService(
         Events.ICacheEventPublisher eventPublisher,
-        HybridCache? hybridCache = null,
-        MemoryCache? memoryCache = null)
+        ICache? cache = null)
     {
+        // The local caches are found behind the registered ICache; a Redis cache has none
         _eventPublisher = eventPublisher;
-        _hybridCache = hybridCache;
-        _memoryCache = memoryCache;
+        _hybridCache = cache as HybridCache;
+        _memoryCache = cache as MemoryCache;
     }
 
     public async Task StartAsync(CancellationToken cancellationToken)
@@ -373,11 +379,8 @@ internal class LocalCacheInvalidationService : Microsoft.Extensions.Hosting.IHos
         // null, events are received and ignored.
         await _eventPublisher.SubscribeInvalidationAsync(async args =>
         {
-            // 清除 HybridCache 的 L1
-            if (_hybridCache != null)
-            {
-                await _hybridCache.RemoveAsync(args.Key);
-            }
+            // 清除 HybridCache 的 L1（只删本地，不再删 L2 或重新发布）
+            _hybridCache?.RemoveLocal(args.Key);
             if (_memoryCache != null)
             {
                 await _memoryCache.RemoveAsync(args.Key);
