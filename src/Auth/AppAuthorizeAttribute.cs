@@ -6,7 +6,7 @@ namespace SyleZo.Core.Auth;
 /// 应用 Token 认证 - 授权特性
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
-public class AppAuthorizeAttribute : Attribute, IAuthorizeData
+public class AppAuthorizeAttribute : Attribute, IAuthorizeData, IAuthorizationRequirementData
 {
     /// <summary>
     /// 授权策略名称
@@ -37,6 +37,23 @@ public class AppAuthorizeAttribute : Attribute, IAuthorizeData
     /// 安全定义
     /// </summary>
     public string? SecurityDefine { get; set; }
+
+    /// <summary>
+    /// Permissions 与 SecurityDefine 由授权中间件转为对应的需求（Policy/Roles 由 IAuthorizeData 处理）
+    /// </summary>
+    public IEnumerable<IAuthorizationRequirement> GetRequirements()
+    {
+        if (!string.IsNullOrWhiteSpace(Permissions))
+        {
+            yield return new PermissionRequirement(
+                Permissions.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), PermissionLogic);
+        }
+
+        if (!string.IsNullOrWhiteSpace(SecurityDefine))
+        {
+            yield return new SecurityDefineRequirement(SecurityDefine);
+        }
+    }
 
     /// <summary>
     /// 无参构造函数

@@ -10,10 +10,9 @@ namespace SyleZo.Core.Auth;
 public static class AppTokenHelper
 {
     /// <summary>
-    /// This must be assigned before either GenerateToken overload is called. Otherwise the call
-    /// fails with a NullReferenceException.
+    /// One generator instance is shared by all callers of this static facade, as in JwtHelper.
     /// </summary>
-    internal static IAppTokenGenerator Generator { get; set; } = null!;
+    internal static IAppTokenGenerator Generator { get; set; } = new AppTokenGenerator();
 
     public static string GenerateToken(string appId, AppTokenOptions options, IDictionary<string, string>? additionalClaims = null)
         => Generator.GenerateToken(appId, options, additionalClaims);

@@ -98,8 +98,8 @@ public class AppTokenMiddleware(
         // configured paths may use any case.
         var path = context.Request.Path.Value?.ToLower() ?? string.Empty;
 
-        // 跳过指定路径
-        if (ShouldSkipValidation(path))
+        // 跳过指定路径，以及标注了 [AppAllowAnonymous] 的端点
+        if (ShouldSkipValidation(path) || context.GetEndpoint()?.Metadata.GetMetadata<AppAllowAnonymousAttribute>() != null)
         {
             await _next(context);
 

@@ -56,6 +56,8 @@ public static class AuthExtensions
             // TryAdd keeps any registration the host made earlier, so hosts can replace these by
             // registering first.
             services.TryAddScoped<ITokenBlacklistService, TokenBlacklistService>();
+            // ICurrentUser reads the request's user through IHttpContextAccessor
+            services.AddHttpContextAccessor();
             services.TryAddScoped<ICurrentUser>(provider =>
             {
                 var httpContext = provider.GetService<Microsoft.AspNetCore.Http.IHttpContextAccessor>()?.HttpContext;
@@ -169,6 +171,8 @@ public static class AuthExtensions
     public static IApplicationBuilder UseAppToken(this IApplicationBuilder app)
     {
         Logger.Information("App Token 中间件已启用");
+        // The static AppContext reads the app the middleware sets on the registered accessor
+        AppContext.SetAccessor(app.ApplicationServices.GetRequiredService<IAppContextAccessor>());
         return app.UseMiddleware<AppTokenMiddleware>();
     }
 

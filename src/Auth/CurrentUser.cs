@@ -135,7 +135,7 @@ internal sealed class CurrentUser : ICurrentUser
     /// <summary>
     /// 是否拥有指定角色
     /// </summary>
-    public bool IsInRole(string role) => _principal?.IsInRole(role) ?? false;
+    public bool IsInRole(string role) => (_principal?.IsInRole(role) ?? false) || Roles.Contains(role);
 
     /// <summary>
     /// 是否拥有指定权限

@@ -186,10 +186,11 @@ internal sealed class JwtGenerator : IJwtGenerator
 		// nbf and exp read the clock separately; with AccessTokenLifetimeSeconds = 900, exp lands
 		// about 900 seconds after nbf. A negative lifetime puts exp before nbf, which this
 		// constructor rejects.
+		// Every token built here is an access token; JwtParser.IsAccessToken reads this claim
 		var token = new JwtSecurityToken(
 			issuer: options.Issuer,
 			audience: options.Audience,
-			claims: claims,
+			claims: claims.Append(new Claim(SyleZo.Core.Constants.ClaimConstants.TokenType, "access")),
 			notBefore: DateTime.UtcNow,
 			expires: DateTime.UtcNow.Add(expiration),
 			signingCredentials: credentials);

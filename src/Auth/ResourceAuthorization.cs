@@ -7,7 +7,7 @@ namespace SyleZo.Core.Auth;
 /// 标注在方法或类上，声明所需的资源权限
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
-public class ResourceAuthorizeAttribute : Attribute
+public class ResourceAuthorizeAttribute : Attribute, IAuthorizationRequirementData
 {
     /// <summary>
     /// 资源名称（如 orders、users、products）
@@ -39,6 +39,11 @@ public class ResourceAuthorizeAttribute : Attribute
     /// 获取权限标识
     /// </summary>
     public string GetPermissionKey() => $"{Resource}:{Operation}".ToLowerInvariant();
+
+    /// <summary>
+    /// 端点上的特性由授权中间件转为 <see cref="ResourceAuthorizationRequirement"/>
+    /// </summary>
+    public IEnumerable<IAuthorizationRequirement> GetRequirements() => [new ResourceAuthorizationRequirement(Resource, Operation)];
 }
 
 /// <summary>

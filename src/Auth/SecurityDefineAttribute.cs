@@ -1,10 +1,13 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Authorization.Infrastructure;
+
 namespace SyleZo.Core.Auth;
 
 /// <summary>
 /// 权限定义特性
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
-public class SecurityDefineAttribute : Attribute
+public class SecurityDefineAttribute : Attribute, IAuthorizationRequirementData
 {
     /// <summary>
     /// 权限定义标识
@@ -51,13 +54,18 @@ public class SecurityDefineAttribute : Attribute
 
         DefineId = defineId;
     }
+
+    /// <summary>
+    /// 端点上的特性由授权中间件转为 <see cref="SecurityDefineRequirement"/>
+    /// </summary>
+    public IEnumerable<IAuthorizationRequirement> GetRequirements() => [new SecurityDefineRequirement(DefineId)];
 }
 
 /// <summary>
 /// 角色特性
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
-public class RoleAttribute : Attribute
+public class RoleAttribute : Attribute, IAuthorizationRequirementData
 {
     /// <summary>
     /// 角色名称
@@ -76,13 +84,18 @@ public class RoleAttribute : Attribute
 
         Role = role;
     }
+
+    /// <summary>
+    /// 端点上的特性由授权中间件转为角色需求
+    /// </summary>
+    public IEnumerable<IAuthorizationRequirement> GetRequirements() => [new RolesAuthorizationRequirement([Role])];
 }
 
 /// <summary>
 /// 权限特性
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, AllowMultiple = true)]
-public class PermissionAttribute : Attribute
+public class PermissionAttribute : Attribute, IAuthorizationRequirementData
 {
     /// <summary>
     /// 权限标识
@@ -101,4 +114,9 @@ public class PermissionAttribute : Attribute
 
         Permission = permission;
     }
+
+    /// <summary>
+    /// 端点上的特性由授权中间件转为 <see cref="PermissionRequirement"/>
+    /// </summary>
+    public IEnumerable<IAuthorizationRequirement> GetRequirements() => [new PermissionRequirement([Permission])];
 }

@@ -22,7 +22,7 @@ public class TokenAutoRefreshOptions : IConfigurableOptions, IConfigurableOption
     /// <summary>
     /// 续期阈值（秒）- 当 Token 剩余时间小于此值时触发续期
     /// </summary>
-    public int RefreshThresholdSeconds { get; set; }
+    public int RefreshThresholdSeconds { get; set; } = 300;
 
     /// <summary>
     /// 是否同时续期 Refresh Token

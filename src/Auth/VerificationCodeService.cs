@@ -57,7 +57,8 @@ internal sealed class VerificationCodeService : IVerificationCodeService
         {
             Code = code,
             Attempts = 0,
-            CreatedAt = DateTime.UtcNow
+            CreatedAt = DateTime.UtcNow,
+            ExpiresAt = DateTime.UtcNow + ttl
         };
 
         try
@@ -128,9 +129,14 @@ internal sealed class VerificationCodeService : IVerificationCodeService
                 codeData.Attempts++;
                 currentAttempts = codeData.Attempts;
                 // Without a counter, the count is kept inside the cached entry. It is rewritten
-                // here with no expiration argument, so the entry's lifetime depends on the cache's
-                // default rather than the original TTL.
-                await _cache.SetAsync(cacheKey, codeData, cancellationToken: cancellationToken);
+                // with the time the code has left, so a wrong try does not extend its lifetime.
+                var remaining = codeData.ExpiresAt - DateTime.UtcNow;
+                if (remaining <= TimeSpan.Zero)
+                {
+                    return false;
+                }
+
+                await _cache.SetAsync(cacheKey, codeData, remaining, cancellationToken);
             }
 
             // The attempt is counted before the code is compared, so correct and wrong guesses
@@ -396,5 +402,6 @@ internal sealed class VerificationCodeService : IVerificationCodeService
         public string Code { get; set; } = string.Empty;
         public int Attempts { get; set; }
         public DateTime CreatedAt { get; set; }
+        public DateTime ExpiresAt { get; set; }
     }
 }

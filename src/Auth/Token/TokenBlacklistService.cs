@@ -99,8 +99,8 @@ internal sealed class TokenBlacklistService : ITokenBlacklistService
 
         try
         {
-            // 存储当前时间戳（毫秒）
-            var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            // 存储当前时间戳（秒，与 Token 的 iat 精度一致）
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             var ttl = TimeSpan.FromSeconds(_jwtOptions.RefreshTokenLifetimeSeconds);
 
             await _cache.SetAsync(
@@ -140,7 +140,7 @@ internal sealed class TokenBlacklistService : ITokenBlacklistService
                 return false; // 没有版本记录，Token 有效
             }
 
-            var versionTime = DateTimeOffset.FromUnixTimeMilliseconds(versionTimestamp).UtcDateTime;
+            var versionTime = DateTimeOffset.FromUnixTimeSeconds(versionTimestamp).UtcDateTime;
 
             var expired = tokenIssuedAt < versionTime;
 

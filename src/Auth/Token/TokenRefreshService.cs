@@ -137,7 +137,9 @@ internal sealed class TokenRefreshService : ITokenRefreshService
         try
         {
             var cacheKey = AuthCacheKeys.RefreshToken(refreshToken);
-            await _cache.SetAsync(cacheKey, userId, expiration, cancellationToken);
+            // The issue time lets ValidateAsync refuse tokens stored before a revoke-all
+            var entry = new RefreshTokenEntry(userId, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+            await _cache.SetAsync(cacheKey, entry, expiration, cancellationToken);
             Log.Debug("RefreshToken 已存储: UserId={UserId}", userId);
         }
         catch (CacheException ex)
@@ -171,14 +173,21 @@ internal sealed class TokenRefreshService : ITokenRefreshService
         try
         {
             var cacheKey = AuthCacheKeys.RefreshToken(refreshToken);
-            var userId = await _cache.GetAsync<string>(cacheKey, cancellationToken);
+            var entry = await _cache.GetAsync<RefreshTokenEntry>(cacheKey, cancellationToken);
 
-            if (string.IsNullOrEmpty(userId))
+            if (string.IsNullOrEmpty(entry?.UserId))
             {
                 return (false, null);
             }
 
-            return (true, userId);
+            // 用户 Token 版本：RevokeAllUserTokensAsync 之前签发的 RefreshToken 失效
+            var issuedAt = DateTimeOffset.FromUnixTimeSeconds(entry.IssuedAt).UtcDateTime;
+            if (await _blacklistService.IsTokenVersionExpiredAsync(entry.UserId, issuedAt, cancellationToken))
+            {
+                return (false, null);
+            }
+
+            return (true, entry.UserId);
         }
         catch (CacheException ex)
         {
@@ -187,3 +196,8 @@ internal sealed class TokenRefreshService : ITokenRefreshService
         }
     }
 }
+
+/// <summary>
+/// RefreshToken 缓存条目：所属用户与签发时间（Unix 秒）
+/// </summary>
+internal sealed record RefreshTokenEntry(string UserId, long IssuedAt);
