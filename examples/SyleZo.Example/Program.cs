@@ -5,6 +5,7 @@ using SyleZo.Core.Auth;
 using SyleZo.Core.Caching;
 using SyleZo.Core.Caching.Extensions;
 using SyleZo.Core.Logging;
+using SyleZo.Core.Security;
 using SyleZo.Core.Security.Encryption;
 using SyleZo.Core.Serialization;
 
@@ -17,6 +18,9 @@ builder.Services.AddSyleZoJson();
 // 缓存（配置节 "Cache"）
 builder.Services.AddSyleZoCache();
 builder.Services.AddHealthChecks().AddCacheHealthCheck();
+
+// 安全（配置节 "Security"、"DataMasking"、"PasswordHasher"）：数据脱敏、字段加密、密码哈希
+builder.Services.AddSyleZoSecurity();
 
 // 认证授权（配置节 "Jwt"、"TokenBlacklist"、"LoginLockout" 等）与应用自己的 JWT Bearer 认证
 builder.Services.AddSyleZoAuthServices(builder.Configuration);

@@ -73,6 +73,11 @@ public class AppFriendlyException : Exception
     /// </summary>
     public ExceptionSeverity Severity { get; set; } = ExceptionSeverity.Error;
 
+    /// <summary>
+    /// 异常消息：ErrorMessage（由 Throw、ErrorCodeExtensions 在构造后设置）优先
+    /// </summary>
+    public override string Message => ErrorMessage ?? base.Message;
+
     public AppFriendlyException() : base() { }
 
     public AppFriendlyException(string message) : base(message)

@@ -8,7 +8,8 @@ public class AuthenticationException : AppFriendlyException
     /// <summary>
     /// 认证错误码
     /// </summary>
-    public AuthErrorCode ErrorCode { get; }
+    /// <remarks>Stored in <see cref="AppFriendlyException.ErrorCode"/>, which Result and UnifyContext read.</remarks>
+    public new AuthErrorCode ErrorCode => (AuthErrorCode)base.ErrorCode!;
 
     /// <summary>
     /// 认证失败原因
@@ -25,7 +26,7 @@ public class AuthenticationException : AppFriendlyException
     {
         // StatusCode comes from the AuthErrorCode attribute, so changing that enum's metadata
         // changes the HTTP status returned.
-        ErrorCode = errorCode;
+        base.ErrorCode = errorCode;
         Reason = MapErrorCodeToReason(errorCode);
         StatusCode = errorCode.GetStatusCode();
         Category = ExceptionCategory.Authentication;
@@ -50,7 +51,7 @@ public class AuthenticationException : AppFriendlyException
     {
         // An explicit reason is used as given, even when it differs from the one the error code
         // would map to.
-        ErrorCode = errorCode;
+        base.ErrorCode = errorCode;
         Reason = reason;
         StatusCode = errorCode.GetStatusCode();
         Category = ExceptionCategory.Authentication;

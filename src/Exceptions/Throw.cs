@@ -332,14 +332,16 @@ public static class Throw
                     // 如果设置了 ErrorCode，使用它；否则使用枚举值作为错误码
                     resolvedCode = metadata.ErrorCode ?? errorCode;
 
-                    // 如果没有提供 args，使用 metadata 中的 args
-                    if (args is null)
+                    // 如果没有提供 args（params 调用不传参时为空数组），使用 metadata 中的 args
+                    if (args is not { Length: > 0 })
                         args = metadata.Args;
 
                     var ex = new T();
                     ex.ErrorCode = resolvedCode;
-                    // 使用 string.Format 来格式化消息
-                    ex.ErrorMessage = string.Format(resolvedMessage ?? string.Empty, args ?? Array.Empty<object>());
+                    // 有参数时才用 string.Format 格式化消息，如 ErrorCodeRegistry.GetMessage
+                    ex.ErrorMessage = args is { Length: > 0 }
+                        ? string.Format(resolvedMessage ?? string.Empty, args)
+                        : resolvedMessage;
                     // This path does not set the Args property, unlike the default path below.
                     ex.StatusCode = metadata.StatusCode;
                     return ex;
@@ -351,7 +353,7 @@ public static class Throw
         // keeps the exception type's own default.
         var defaultException = new T();
         defaultException.ErrorCode = resolvedCode!;
-        defaultException.ErrorMessage = args is not null && message is not null
+        defaultException.ErrorMessage = args is { Length: > 0 } && message is not null
             ? string.Format(message, args)
             : message;
         // An empty array replaces null, so Args is never null on this path.

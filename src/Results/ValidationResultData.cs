@@ -20,23 +20,18 @@ public sealed record ValidationResultData
 	/// <summary>
 	/// 错误总数
 	/// </summary>
-	public int TotalErrors => _totalErrors;
+	/// <remarks>Counted from Errors, so an initializer, a with-expression or JSON deserialization keeps it right.</remarks>
+	public int TotalErrors => Errors.Sum(e => e.Messages.Length);
 
 	/// <summary>
 	/// 是否包含错误
 	/// </summary>
-	public bool HasErrors => _totalErrors > 0;
+	public bool HasErrors => TotalErrors > 0;
 
 	/// <summary>
 	/// 是否有效（无错误）
 	/// </summary>
-	public bool IsValid => _totalErrors == 0;
-
-	/// <summary>
-	/// This is set only in the constructors that take errors. A with-expression that changes Errors
-	/// copies the old count, so the two can go out of step.
-	/// </summary>
-	private readonly int _totalErrors;
+	public bool IsValid => TotalErrors == 0;
 
 	/// <summary>
 	/// 无参构造函数
@@ -51,10 +46,9 @@ public sealed record ValidationResultData
 	{
 		// A null errors argument gives an empty list and a count of 0.
 		var errorList = errors?.ToList() ?? [];
-		Errors = errorList;
 		// TotalErrors counts messages, not fields. For example, one field with two messages and
 		// another with one gives 3.
-		_totalErrors = errorList.Sum(e => e.Messages.Length);
+		Errors = errorList;
 	}
 
 	/// <summary>
@@ -65,7 +59,6 @@ public sealed record ValidationResultData
 	{
 		var errorList = errors?.ToList() ?? [];
 		Errors = errorList;
-		_totalErrors = errorList.Sum(e => e.Messages.Length);
 	}
 
 	/// <summary>

@@ -136,10 +136,13 @@ internal sealed class DataMasker(IOptions<DataMaskingOptions> options) : IDataMa
     /// <inheritdoc />
     public Dictionary<string, object> MaskDictionary(Dictionary<string, object>? dict)
     {
-        // When disabled this returns an empty dictionary, not the input, unlike the other methods
-        // which pass data through.
-        if (!_options.Enabled || dict is null)
+        // A null input gives an empty dictionary; when disabled the data passes through unmasked,
+        // as in the other methods.
+        if (dict is null)
             return [];
+
+        if (!_options.Enabled)
+            return dict;
 
         var result = new Dictionary<string, object>(dict.Count);
 

@@ -1,6 +1,7 @@
 using SyleZo.Core.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
 using SyleZo.Core.Configuration.Extensions;
 
 namespace SyleZo.Core.Security.Encryption;
@@ -29,7 +30,7 @@ public static class AesEncryptionExtensions
         }
 
         // 注册 AesEncryptionProvider
-        services.TryAddSingleton<AesEncryptionProvider>();
+        services.TryAddSingleton(sp => new AesEncryptionProvider(sp.GetRequiredService<IOptions<AesEncryptionOptions>>().Value));
 
         Log.Debug("[Security] AES 加密服务已注册");
         return services;

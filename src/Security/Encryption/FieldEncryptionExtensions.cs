@@ -43,7 +43,7 @@ public static class FieldEncryptionExtensions
 
 		// The handler is built from the same singleton encryptor, so it follows whichever
 		// implementation Enabled selected.
-		services.TryAddSingleton<EncryptedFieldHandler>(sp => new EncryptedFieldHandler(sp.GetRequiredService<IFieldEncryptor>()));
+		services.TryAddSingleton<IEncryptedFieldHandler>(sp => new EncryptedFieldHandler(sp.GetRequiredService<IFieldEncryptor>()));
 
 		return services;
 	}
