@@ -4,7 +4,9 @@ using Microsoft.Extensions.Options;
 using SyleZo.Core.Auth;
 using SyleZo.Core.Caching;
 using SyleZo.Core.Caching.Extensions;
+using SyleZo.Core.DependencyInjection.Extensions;
 using SyleZo.Core.Logging;
+using SyleZo.Core.Mapping;
 using SyleZo.Core.Security;
 using SyleZo.Core.Security.Encryption;
 using SyleZo.Core.Serialization;
@@ -14,6 +16,10 @@ var builder = WebApplication.CreateBuilder(args);
 // JSON（配置节 "JsonSerialization"）：JSON 静态类与最小 API 的序列化选项
 builder.Services.AddJsonSerialization(builder.Configuration);
 builder.Services.AddSyleZoJson();
+
+// 按标记接口（ISingleton/IScoped/ITransient）扫描注册本程序集的服务；对象映射（配置节 "Mapping"）
+builder.Services.AddSyleZoDependencies(typeof(Program).Assembly);
+builder.Services.AddSyleZoObjectMapper();
 
 // 缓存（配置节 "Cache"）
 builder.Services.AddSyleZoCache();

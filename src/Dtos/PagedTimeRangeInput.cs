@@ -78,7 +78,8 @@ public class PagedTimeRangeInput : PagedKeywordInput
 
         return new PagedTimeRangeInput
         {
-            StartTime = endDate.AddDays(-days + 1),
+            // The range starts at midnight of the first day, so it spans whole days
+            StartTime = endDate.Date.AddDays(-days + 1),
             EndTime = endDate
         };
     }

@@ -36,7 +36,8 @@ public class ProgressInfo
     /// <summary>
     /// 是否已完成
     /// </summary>
-    public bool IsCompleted => ProcessedCount >= TotalCount;
+    /// <remarks>Nothing to process (TotalCount 0, as in Empty) counts as not started, not completed.</remarks>
+    public bool IsCompleted => TotalCount > 0 && ProcessedCount >= TotalCount;
 
     /// <summary>
     /// 是否已开始

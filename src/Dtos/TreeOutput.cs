@@ -126,8 +126,9 @@ public class TreeOutput<T> where T : struct
             }
         }
 
-        // 3. 检测循环引用
-        DetectCircularReference(roots, maxDepth);
+        // 3. 检测循环引用：nodes on a cycle have no root above them, so the walk goes on from the
+        // nodes the roots did not reach
+        DetectCircularReference(roots.Concat(nodeMap.Values).ToList(), maxDepth);
 
         return roots;
     }

@@ -409,10 +409,8 @@ public class MappingConfigurator : IMappingConfigurator
         // 应用属性映射
         if (propertyMappings != null && configuration != null)
         {
-            // GetMethod by name alone throws AmbiguousMatchException if more than one public
-            // ForMember overload exists, and returns null if there is none, in which case the
-            // property mappings are dropped without notice.
-            var forMemberMethod = configurationType.GetMethod("ForMember");
+            // The (string, string) overload; ForMember also has an expression overload.
+            var forMemberMethod = configurationType.GetMethod("ForMember", [typeof(string), typeof(string)]);
             if (forMemberMethod != null)
             {
                 foreach (var mapping in propertyMappings)

@@ -415,27 +415,28 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
     {
         ArgumentNullException.ThrowIfNull(configuration);
 
-        // 转换为 Mapster 配置
-        var setter = _config.ForType<TSource, TDestination>();
+        // 转换为 Mapster 配置：NewConfig replaces any earlier rule for the pair and drops its
+        // compiled map, so an updated mapping takes effect on the next Map call.
+        var setter = _config.NewConfig<TSource, TDestination>();
+
+        // 应用反向映射：the two-way setter must carry the member maps so the reverse gets them too
+        var twoWays = configuration.HasReverseMap ? setter.TwoWays() : null;
 
         // 应用属性映射
         foreach (var mapping in configuration.PropertyMappings)
         {
-            // PropertyMappings keys are destination members and values are source members; Mapster
+            // PropertyMappings keys are source members and values are destination members; Mapster
             // takes the destination first.
-            setter.Map(mapping.Value, mapping.Key);
+            if (twoWays != null)
+                twoWays.Map(mapping.Value, mapping.Key);
+            else
+                setter.Map(mapping.Value, mapping.Key);
         }
 
         // 应用忽略属性
         foreach (var ignored in configuration.IgnoredProperties)
         {
             setter.Ignore(ignored);
-        }
-
-        // 应用反向映射
-        if (configuration.HasReverseMap)
-        {
-            setter.TwoWays();
         }
 
         // Clears the cached list so the next GetRegisteredConfigurations call reads the rules
@@ -455,8 +456,18 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
         ArgumentNullException.ThrowIfNull(destinationType);
         ArgumentNullException.ThrowIfNull(configuration);
 
-        // 对于非泛型版本，暂时记录警告（需要根据具体配置类型实现）
-        Log.Warning("[ObjectMapper] AddConfiguration(Type, Type, object) 方法暂不支持动态配置对象");
+        // The object is a MappingConfiguration<TSource, TDestination> of these types; it goes
+        // through the generic overload
+        var expected = typeof(MappingConfiguration<,>).MakeGenericType(sourceType, destinationType);
+        if (configuration.GetType() != expected)
+        {
+            throw new ArgumentException($"配置对象必须是 {expected.Name}", nameof(configuration));
+        }
+
+        GetType().GetMethods()
+            .Single(m => m.Name == nameof(AddConfiguration) && m.IsGenericMethodDefinition)
+            .MakeGenericMethod(sourceType, destinationType)
+            .Invoke(this, [configuration]);
     }
 
     /// <summary>
@@ -469,19 +480,7 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
         where TSource : class
         where TDestination : class
     {
-        var rulesToRemove = _config.Rules
-            .Where(r => r.ToString()?.Contains(typeof(TSource).Name + "->" + typeof(TDestination).Name) == true)
-            .ToList();
-
-        foreach (var rule in rulesToRemove)
-        {
-            _config.Rules.Remove(rule);
-        }
-
-        _cachedConfigurations = null;
-
-        // True when at least one rule matched; several matched rules are all removed at once.
-        return rulesToRemove.Count > 0;
+        return RemoveConfiguration(typeof(TSource), typeof(TDestination));
     }
 
     /// <summary>
@@ -495,18 +494,22 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
         ArgumentNullException.ThrowIfNull(sourceType);
         ArgumentNullException.ThrowIfNull(destinationType);
 
-        var rulesToRemove = _config.Rules
-            .Where(r => r.ToString()?.Contains(sourceType.Name + "->" + destinationType.Name) == true)
-            .ToList();
+        // The config's rule map, keyed by the type pair, holds the rules added for pairs
+        var key = new TypeTuple(sourceType, destinationType);
+        if (!_config.RuleMap.ContainsKey(key))
+        {
+            return false;
+        }
 
-        foreach (var rule in rulesToRemove)
+        // NewConfig drops the pair's compiled map; the fresh rule is then removed with the old one
+        _config.NewConfig(sourceType, destinationType);
+        if (_config.RuleMap.TryRemove(key, out var rule))
         {
             _config.Rules.Remove(rule);
         }
 
         _cachedConfigurations = null;
-
-        return rulesToRemove.Count > 0;
+        return true;
     }
 
     /// <summary>
@@ -519,10 +522,7 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
         where TSource : class
         where TDestination : class
     {
-        // Uses the same name-substring match as removal, so it can report a pair that shares names
-        // with another pair.
-        return _config.Rules.Any(r =>
-            r.ToString()?.Contains(typeof(TSource).Name + "->" + typeof(TDestination).Name) == true);
+        return HasConfiguration(typeof(TSource), typeof(TDestination));
     }
 
     /// <summary>
@@ -536,8 +536,7 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
         ArgumentNullException.ThrowIfNull(sourceType);
         ArgumentNullException.ThrowIfNull(destinationType);
 
-        return _config.Rules.Any(r =>
-            r.ToString()?.Contains(sourceType.Name + "->" + destinationType.Name) == true);
+        return _config.RuleMap.ContainsKey(new TypeTuple(sourceType, destinationType));
     }
 
     /// <summary>
@@ -551,9 +550,7 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
     /// 获取所有已注册的映射配置（带缓存）
     /// 
     /// <para>注意：仅适合调试和监控用途</para>
-    /// <para>数据来源：TypeAdapterConfig.Rules</para>
-    /// <para>解析结构：rule.ToString() 返回 "SourceType->DestinationType"</para>
-    /// <para>升级建议：Mapster 升级时，应验证此结构是否有变化</para>
+    /// <para>数据来源：TypeAdapterConfig.RuleMap</para>
     /// </summary>
     public IReadOnlyList<(Type SourceType, Type DestinationType)> GetRegisteredConfigurations()
     {
@@ -564,36 +561,10 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
             return _cachedConfigurations;
         }
 
-        var configurations = new List<(Type SourceType, Type DestinationType)>();
-
-        // 可访问的公开成员：_config.Rules (Mapster.TypeAdapterRule 集合)
-        foreach (var rule in _config.Rules)
-        {
-            // 尝试从 rule 中提取类型信息
-            var ruleString = rule.ToString();
-            if (ruleString != null && ruleString.Contains("->"))
-            {
-                // 格式：SourceType->DestinationType
-                var parts = ruleString.Split("->");
-                // A rule text with more than one arrow, for example nested generics, is skipped.
-                if (parts.Length == 2)
-                {
-                    var sourceTypeName = parts[0].Trim();
-                    var destTypeName = parts[1].Trim();
-
-                    // 加载实际的类型
-                    var sourceType = GetTypeByName(sourceTypeName);
-                    // Types that cannot be resolved by short name are left out of the result
-                    // without notice.
-                    var destType = GetTypeByName(destTypeName);
-
-                    if (sourceType != null && destType != null)
-                    {
-                        configurations.Add((sourceType, destType));
-                    }
-                }
-            }
-        }
+        // 数据来源：_config.RuleMap（按类型对登记的规则）
+        var configurations = _config.RuleMap.Keys
+            .Select(k => (k.Source, k.Destination))
+            .ToList();
 
         // 缓存结果但不锁定 _config 的并发修改
         _cachedConfigurations = configurations;
@@ -633,8 +604,12 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
     /// </summary>
     public void ClearConfigurations()
     {
-        // Also resets the cached list; the type-name cache is kept.
-        _config.Rules.Clear();
+        // Only the pairs' rules go; Mapster's built-in rules stay, so new pairs still map.
+        foreach (var key in _config.RuleMap.Keys.ToList())
+        {
+            RemoveConfiguration(key.Source, key.Destination);
+        }
+
         _cachedConfigurations = null;
     }
 

@@ -97,6 +97,10 @@ public static class ObjectMapperServiceExtensions
             return objectMapper;
         });
 
+        // 注册运行时映射配置器（包装同一个 IObjectMapper）
+        services.TryAddSingleton<IMappingConfigurator>(provider =>
+            new MappingConfigurator(provider.GetRequiredService<IObjectMapper>()));
+
         return services;
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Reflection;
 using SyleZo.Core.DependencyInjection.Attributes;
+using SyleZo.Core.DependencyInjection.Diagnostics;
 using SyleZo.Core.DependencyInjection.Interfaces;
 using SyleZo.Core.Logging;
 using Microsoft.Extensions.Configuration;
@@ -118,6 +119,16 @@ internal static class DependencyInjectionScanner
                 continue;
             }
 
+            if (!MeetsConditions(type, environment, configuration, out var skipReason))
+            {
+                DependencyInjectionDiagnostics.RecordConditionalSkip(type.FullName ?? type.Name, skipReason);
+                if (enableLogging)
+                {
+                    Log.Debug("[DependencyInjection] 条件不满足，跳过注册: {Type} ({Reason})", type.FullName ?? type.Name, skipReason);
+                }
+                continue;
+            }
+
             // Decorator takes precedence: a generic type definition marked as a decorator goes to
             // the decorator group, not the generic one. With decorators disabled, decorator
             // classes fall through to the other groups.
@@ -136,6 +147,36 @@ internal static class DependencyInjectionScanner
         }
 
         return new ScanResult(normalTypes, genericTypes, decoratorTypes);
+    }
+
+    /// <summary>
+    /// 检查 [ConditionalRegister]：配置开关为 true、当前环境在列表中；两者都指定时按 RequireAllConditions 组合
+    /// </summary>
+    private static bool MeetsConditions(Type type, string? environment, IConfiguration? configuration, out string reason)
+    {
+        reason = string.Empty;
+        var condition = type.GetCustomAttribute<ConditionalRegisterAttribute>();
+        var hasSwitch = !string.IsNullOrEmpty(condition?.ConfigSwitch);
+        var hasEnvironments = condition?.Environments is { Length: > 0 };
+        if (!hasSwitch && !hasEnvironments)
+        {
+            return true;
+        }
+
+        // Without a configuration the switch cannot be on
+        var switchOn = hasSwitch && bool.TryParse(configuration?[condition!.ConfigSwitch!], out var on) && on;
+        var environmentMatches = hasEnvironments && environment is not null
+            && condition!.Environments.Contains(environment, StringComparer.OrdinalIgnoreCase);
+
+        var met = hasSwitch && hasEnvironments
+            ? condition!.RequireAllConditions ? switchOn && environmentMatches : switchOn || environmentMatches
+            : hasSwitch ? switchOn : environmentMatches;
+        if (!met)
+        {
+            reason = $"ConfigSwitch={condition!.ConfigSwitch}:{switchOn}, Environment={environment ?? "Unknown"}:{environmentMatches}";
+        }
+
+        return met;
     }
 
     internal static IEnumerable<Type> SafeGetTypes(Assembly assembly, bool enableLogging)

@@ -55,6 +55,10 @@ internal static class ServiceRegistration
                 implementationType.Name, serviceTypeNames, lifetime, attr.Action);
         }
 
+        // One class resolves to one instance (per scope): the implementation itself, or else its
+        // first service type, is registered directly and the other service types forward to it.
+        var primaryType = serviceTypes.Contains(implementationType) ? implementationType : serviceTypes[0];
+
         foreach (var serviceType in serviceTypes)
         {
             // Incompatible pairs are skipped one by one, so one bad service type does not stop the
@@ -77,7 +81,8 @@ internal static class ServiceRegistration
                 continue;
             }
 
-            RegisterServiceDescriptor(services, serviceType, implementationType, lifetime, attr, enableLogging);
+            RegisterServiceDescriptor(services, serviceType, implementationType, lifetime, attr, enableLogging,
+                serviceType == primaryType ? null : primaryType);
         }
     }
 
@@ -181,9 +186,12 @@ internal static class ServiceRegistration
         Type implementationType,
         ServiceLifetime lifetime,
         InjectionAttribute attr,
-        bool enableLogging)
+        bool enableLogging,
+        Type? forwardTo = null)
     {
-        var descriptor = new ServiceDescriptor(serviceType, implementationType, lifetime);
+        var descriptor = forwardTo is null
+            ? new ServiceDescriptor(serviceType, implementationType, lifetime)
+            : new ServiceDescriptor(serviceType, sp => sp.GetRequiredService(forwardTo), lifetime);
 
         switch (attr.Action)
         {
@@ -281,11 +289,10 @@ internal static class ServiceRegistration
         foreach (var group in decoratorRegistrations)
         {
             var serviceType = group.Key;
-            // The list is sorted again inside each group so the chain order follows Order no
-            // matter how GroupBy kept elements; a lower Order is applied earlier and so sits
-            // closer to the original service.
+            // A lower Order runs first, so it must be the outermost wrapper: the chain is built
+            // from the highest Order, which wraps the original service, down to the lowest.
             var decorators = group
-                .OrderBy(d => d.Attr.Order)
+                .OrderByDescending(d => d.Attr.Order)
                 .Select(x => new DecoratorInfo(x.Type, x.Attr))
                 .ToList();
 
@@ -344,32 +351,43 @@ internal static class ServiceRegistration
         bool enableLogging,
         object? serviceKey = null)
     {
+        // Keyed descriptors (.NET 8+) hold their implementation in the Keyed* members
+        var keyed = originalDescriptor.IsKeyedService;
+        var implementationInstance = keyed ? originalDescriptor.KeyedImplementationInstance : originalDescriptor.ImplementationInstance;
+        var implementationType = keyed ? originalDescriptor.KeyedImplementationType : originalDescriptor.ImplementationType;
+        var keyedFactory = keyed ? originalDescriptor.KeyedImplementationFactory : null;
+        var implementationFactory = keyed ? null : originalDescriptor.ImplementationFactory;
+
         // This factory builds the undecorated service straight from the original descriptor rather
         // than through the container, because that descriptor has been removed.
         Func<IServiceProvider, object?, object> currentFactory = (provider, key) =>
         {
             // A pre-built instance is handed out as is, so every decorated resolve wraps that same
             // object.
-            if (originalDescriptor.ImplementationInstance is not null)
+            if (implementationInstance is not null)
             {
-                return originalDescriptor.ImplementationInstance;
+                return implementationInstance;
             }
-            else if (originalDescriptor.ImplementationType is not null)
+            else if (implementationType is not null)
             {
                 try
                 {
-                    return ActivatorUtilities.CreateInstance(provider, originalDescriptor.ImplementationType);
+                    return ActivatorUtilities.CreateInstance(provider, implementationType);
                 }
                 catch (Exception ex)
                 {
                     throw new InvalidOperationException(
                         $"创建服务 {originalDescriptor.ServiceType.Name} 的实例失败，" +
-                        $"实现类型: {originalDescriptor.ImplementationType.Name}。请检查依赖是否已注册。", ex);
+                        $"实现类型: {implementationType.Name}。请检查依赖是否已注册。", ex);
                 }
             }
-            else if (originalDescriptor.ImplementationFactory is not null)
+            else if (keyedFactory is not null)
             {
-                return originalDescriptor.ImplementationFactory(provider);
+                return keyedFactory(provider, serviceKey);
+            }
+            else if (implementationFactory is not null)
+            {
+                return implementationFactory(provider);
             }
             else
             {

@@ -68,10 +68,12 @@ internal static class ServiceTypeResolver
         ArgumentNullException.ThrowIfNull(implementationType);
         ArgumentNullException.ThrowIfNull(attr);
 
-        // Only generic interfaces, open or closed, are kept; non-generic ones are dropped before
-        // the pattern is applied.
+        // Only generic interfaces over the type's own parameters are kept, as their open definitions:
+        // Repo<T> : IRepo<T> registers IRepo<>. GetInterfaces() on a definition yields IRepo<T>,
+        // which the container cannot take as an open service type.
         var genericInterfaces = (interfaces ?? new List<Type>())
-            .Where(i => i.IsGenericType)
+            .Where(i => i.IsGenericType && i.GetGenericArguments().SequenceEqual(implementationType.GetGenericArguments()))
+            .Select(i => i.GetGenericTypeDefinition())
             .ToList();
 
         return ResolveServiceTypesCore(implementationType, genericInterfaces, attr.Pattern, includeSelf: true);

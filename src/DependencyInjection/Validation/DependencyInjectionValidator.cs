@@ -274,7 +274,11 @@ public static class DependencyInjectionValidator
         // 检查每个服务的生命周期兼容性
         foreach (var descriptor in services)
         {
-            if (descriptor.ImplementationType == null) continue;
+            if (descriptor.IsKeyedService || descriptor.ImplementationType == null) continue;
+
+            // The framework's own registrations (e.g. IOptions<> over the transient
+            // IOptionsFactory<>) follow its lifetime design and are not the app's to fix.
+            if (descriptor.ImplementationType.Namespace is { } ns && (ns.StartsWith("Microsoft.") || ns.StartsWith("System."))) continue;
 
             var serviceLifetime = descriptor.Lifetime;
             // Any public constructor counts, as in cycle detection.
