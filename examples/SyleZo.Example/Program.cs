@@ -2,11 +2,14 @@
 using Microsoft.AspNetCore.Authentication.JwtBearer;
 using Microsoft.Extensions.Options;
 using SyleZo.Core.Auth;
+using SyleZo.Core.BackgroundJobs;
 using SyleZo.Core.Caching;
 using SyleZo.Core.Caching.Extensions;
 using SyleZo.Core.DependencyInjection.Extensions;
+using SyleZo.Core.EventBus;
 using SyleZo.Core.Logging;
 using SyleZo.Core.Mapping;
+using SyleZo.Core.Resilience;
 using SyleZo.Core.Security;
 using SyleZo.Core.Security.Encryption;
 using SyleZo.Core.Serialization;
@@ -24,6 +27,11 @@ builder.Services.AddSyleZoObjectMapper();
 // 缓存（配置节 "Cache"）
 builder.Services.AddSyleZoCache();
 builder.Services.AddHealthChecks().AddCacheHealthCheck();
+
+// 事件总线（配置节 "EventBus"，需要 RabbitMQ）、弹性执行（"Resilience"）、后台任务（"BackgroundJobs"）
+builder.Services.AddSyleZoEventBus();
+builder.Services.AddSyleZoResilience();
+builder.Services.AddSyleZoBackgroundJobs();
 
 // 安全（配置节 "Security"、"DataMasking"、"PasswordHasher"）：数据脱敏、字段加密、密码哈希
 builder.Services.AddSyleZoSecurity();

@@ -68,8 +68,8 @@ public class EventBusOptionsValidator : OptionsValidator<EventBusOptions>
         // 验证消费者最大重试次数
         if (options.MaxConsumerRetries < 1 || options.MaxConsumerRetries > 20)
         {
-            // At least 1 is required because the consumer dead-letters once attempt+1 reaches this
-            // limit.
+            // At least 1 retry is required; the consumer dead-letters a message once its retry count
+            // reaches this limit.
             errors.Add($"MaxConsumerRetries 必须在 1-20 范围内，当前值: {options.MaxConsumerRetries}");
         }
     }

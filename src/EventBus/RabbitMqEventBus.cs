@@ -168,22 +168,24 @@ internal sealed class RabbitMqEventBus : IEventBus, IAsyncDisposable
                     _publishLock.Release();
                 }
             }
-            catch (Exception ex) when (ex is not OperationCanceledException && attempt < _options.RetryCount)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 lastException = ex;
-                // The delay doubles each time: base*2^attempt, for example 500, 1000 and 2000 ms
-                // with a 500 ms base.
-                TimeSpan delay = TimeSpan.FromMilliseconds(_options.RetryIntervalMs * Math.Pow(2, attempt));
-                Log.Warning("[EventBus] 发布失败 {Attempt}/{Max}, 等待 {Delay}ms 后重试: {Error}",
-                    attempt + 1, _options.RetryCount + 1, delay.TotalMilliseconds, ex.Message);
-                await Task.Delay(delay, cancellationToken);
+                if (attempt < _options.RetryCount)
+                {
+                    // The delay doubles each time: base*2^attempt, for example 500, 1000 and
+                    // 2000 ms with a 500 ms base.
+                    TimeSpan delay = TimeSpan.FromMilliseconds(_options.RetryIntervalMs * Math.Pow(2, attempt));
+                    Log.Warning("[EventBus] 发布失败 {Attempt}/{Max}, 等待 {Delay}ms 后重试: {Error}",
+                        attempt + 1, _options.RetryCount + 1, delay.TotalMilliseconds, ex.Message);
+                    await Task.Delay(delay, cancellationToken);
+                }
             }
 
             attempt++;
         }
 
-        // This point is only reached after a success (which already returned) or an uncaught
-        // throw, so lastException is normally left unused.
+        // Reached only when every attempt failed: the last failure is wrapped.
         if (lastException is not null)
         {
             EventBusException.ThrowPublishFailed(routingKey, lastException);

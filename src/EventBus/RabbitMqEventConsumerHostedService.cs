@@ -48,6 +48,17 @@ internal sealed class RabbitMqEventConsumerHostedService(
     {
         _consumeChannel = await _eventBus.CreateConsumeChannelAsync(cancellationToken);
 
+        // 声明事件交换机（与发布端相同的声明），队列绑定前它必须存在
+        await _consumeChannel.ExchangeDeclareAsync(
+            _eventBus.Options.ExchangeName,
+            type: _eventBus.Options.ExchangeType,
+            durable: _eventBus.Options.EnablePersistence,
+            autoDelete: false,
+            arguments: null,
+            passive: false,
+            noWait: false,
+            cancellationToken: cancellationToken);
+
         // 声明死信交换机（如果配置）
         if (!string.IsNullOrEmpty(_eventBus.Options.DeadLetterExchange))
         {
@@ -90,7 +101,9 @@ internal sealed class RabbitMqEventConsumerHostedService(
         long holdTtlMs = (long)(_eventBus.Options.RetryBackoffMs * Math.Pow(2, Math.Max(0, _eventBus.Options.MaxConsumerRetries - 1)));
         Dictionary<string, object?> holdArgs = new()
         {
-            ["x-dead-letter-exchange"] = _eventBus.Options.ExchangeName, // hold 队列到期后回到事件交换机
+            // hold 队列到期后经默认交换机回到本服务的主队列（事件类型见 x-original-routing-key）
+            ["x-dead-letter-exchange"] = "",
+            ["x-dead-letter-routing-key"] = _queueName,
             ["x-message-ttl"] = holdTtlMs                                  // 队列级 TTL
         };
         // Both queues must be declared with the same arguments on every start, because the broker
@@ -168,7 +181,9 @@ internal sealed class RabbitMqEventConsumerHostedService(
     /// </summary>
     private async Task OnMessageReceivedAsync(object sender, BasicDeliverEventArgs ea)
     {
-        string routingKey = ea.RoutingKey;
+        // A retried copy comes back from the hold queue under the main queue's name; its event
+        // type travels in the x-original-routing-key header.
+        string routingKey = GetOriginalRoutingKey(ea.BasicProperties) ?? ea.RoutingKey;
         // The body is copied because the delivery buffer is only valid during this callback, and
         // the retry path republishes it.
         byte[] body = ea.Body.ToArray();
@@ -227,9 +242,9 @@ internal sealed class RabbitMqEventConsumerHostedService(
             Log.Error(ex, "[EventBus] 消费失败: {EventType}, 重试 {Attempt}/{Max}, MessageId={MessageId}",
                 routingKey, attemptCount + 1, _eventBus.Options.MaxConsumerRetries, messageId);
 
-            // With MaxConsumerRetries 3, attempts 0 and 1 go to the hold queue and attempt 2 is
-            // rejected.
-            if (attemptCount + 1 >= _eventBus.Options.MaxConsumerRetries)
+            // MaxConsumerRetries counts retries: with 3, attempts 0 to 2 go to the hold queue and
+            // attempt 3, the fourth delivery, is rejected to the dead-letter exchange.
+            if (attemptCount >= _eventBus.Options.MaxConsumerRetries)
             {
                 Log.Warning("[EventBus] 消息达到重试上限，进入死信队列: {EventType}, MessageId={MessageId}",
                     routingKey, messageId);
@@ -450,6 +465,17 @@ internal sealed class RabbitMqEventConsumerHostedService(
         }
 
         return 0;
+    }
+
+    /// <summary>
+    /// 从消息属性中读取原始路由键（重试副本携带）
+    /// </summary>
+    private static string? GetOriginalRoutingKey(IReadOnlyBasicProperties properties)
+    {
+        // String headers come back from the broker as UTF-8 byte arrays
+        return properties.Headers is not null && properties.Headers.TryGetValue("x-original-routing-key", out object? value)
+            ? value switch { byte[] bytes => Encoding.UTF8.GetString(bytes), string text => text, _ => null }
+            : null;
     }
 
     /// <summary>

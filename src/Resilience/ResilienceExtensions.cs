@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
 using SyleZo.Core.Configuration.Extensions;
 
 namespace SyleZo.Core.Resilience;
@@ -36,7 +37,9 @@ public static class ResilienceExtensions
 		}
 
 		// 注册弹性执行器（Singleton）
-		services.TryAddSingleton<IResilienceExecutor, ResilienceExecutor>();
+		// The executor takes the bound options as its defaults
+		services.TryAddSingleton<IResilienceExecutor>(sp =>
+			new ResilienceExecutor(sp.GetRequiredService<IOptions<ResilienceOptions>>().Value));
 
 		return services;
 	}
