@@ -7,8 +7,11 @@ using SyleZo.Core.Caching;
 using SyleZo.Core.Caching.Extensions;
 using SyleZo.Core.DependencyInjection.Extensions;
 using SyleZo.Core.EventBus;
+using SyleZo.Core.Features;
 using SyleZo.Core.Logging;
 using SyleZo.Core.Mapping;
+using SyleZo.Core.MultiTenancy;
+using SyleZo.Core.RateLimiting;
 using SyleZo.Core.Resilience;
 using SyleZo.Core.Security;
 using SyleZo.Core.Security.Encryption;
@@ -42,11 +45,19 @@ var jwtOptions = builder.Configuration.GetSection(JwtOptions.SectionName).Get<Jw
 builder.Services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme)
     .AddJwtBearer(o => o.TokenValidationParameters = JwtHelper.CreateValidationParameters(jwtOptions));
 
+// 多租户（配置节 "MultiTenancy"，租户数据来自应用自己的 ITenantStore）、限流（"RateLimiting"）、功能开关（"Features"）
+builder.Services.AddSyleZoMultiTenancy();
+builder.Services.AddSingleton<ITenantStore, ExampleTenantStore>();
+builder.Services.AddSyleZoRateLimiting();
+builder.Services.AddSyleZoFeatures(builder.Configuration);
+
 var app = builder.Build();
 Log.LoggerFactory = app.Services.GetRequiredService<ILoggerFactory>();
 
+app.UseRateLimiter();
 app.UseSyleZoAuth();
 app.UseAuthentication();
+app.UseMultiTenancy();
 app.UseAuthorization();
 
 // 演示用户：alice 有 orders:read 权限，bob 没有；密码哈希在启动时生成
@@ -59,7 +70,7 @@ var users = new Dictionary<string, (Guid Id, string[] Permissions)>
 };
 
 // 登录：密码经 IPasswordHasher 校验，失败次数由 ILoginLockoutService 计数，成功后由 IJwtGenerator 签发 Token
-app.MapPost("/auth/sign-in", async (SignIn request, ILoginLockoutService lockout, IJwtGenerator jwt, IOptions<JwtOptions> options) =>
+app.MapPost("/auth/sign-in", [IpRateLimit] async (SignIn request, ILoginLockoutService lockout, IJwtGenerator jwt, IOptions<JwtOptions> options) =>
 {
     var (locked, remaining) = await lockout.IsLockedAsync(request.UserName);
     if (locked)
@@ -105,3 +116,15 @@ app.Run();
 
 /// <summary>登录请求</summary>
 internal record SignIn(string UserName, string Password);
+
+/// <summary>示例租户存储（应用自己的租户数据，这里只有一个内存中的演示租户）</summary>
+internal sealed class ExampleTenantStore : ITenantStore
+{
+    private static readonly TenantInfo Demo = new() { Id = Guid.Parse("3f2b8c1d-6e4a-4f7b-9c0d-1a2b3c4d5e6f"), Name = "Demo" };
+
+    public Task<TenantInfo?> GetByIdAsync(string tenantId) => Task.FromResult(tenantId == Demo.Id.ToString() ? Demo : null);
+
+    public Task<TenantInfo?> GetByCodeAsync(string code) => Task.FromResult<TenantInfo?>(null);
+
+    public Task<bool> IsActiveAsync(string tenantId) => Task.FromResult(tenantId == Demo.Id.ToString());
+}

@@ -4,7 +4,7 @@ namespace SyleZo.Core.Attributes;
 /// 标记允许匿名访问
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
-public class AllowAnonymousAttribute : Attribute
+public class AllowAnonymousAttribute : Attribute, Microsoft.AspNetCore.Authorization.IAllowAnonymous
 {
     public AllowAnonymousAttribute()
     {

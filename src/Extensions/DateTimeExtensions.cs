@@ -34,7 +34,7 @@ public static class DateTimeExtensions
     /// <summary>
     /// 获取月开始日期
     /// </summary>
-    public static DateTime StartOfMonth(this DateTime dt) => new(dt.Year, dt.Month, 1);
+    public static DateTime StartOfMonth(this DateTime dt) => new(dt.Year, dt.Month, 1, 0, 0, 0, dt.Kind);
 
     /// <summary>
     /// 获取月结束日期

@@ -44,9 +44,12 @@ public static class RequestContextParsing
             CorrelationId = GetHeaderValue(headers, "x-correlation-id"),
             SpanId = GetHeaderValue(headers, "x-span-id")
                      ?? System.Diagnostics.Activity.Current?.SpanId.ToString(),
+            // The library's own user JWTs carry etur:tenant_id and ClaimTypes.NameIdentifier
             TenantId = TryParseGuid(user?.FindFirst("tenantId")?.Value)
+                       ?? TryParseGuid(user?.FindFirst(Auth.SyleZoClaimTypes.TenantId)?.Value)
                        ?? TryParseGuid(GetHeaderValue(headers, "x-tenant-id")),
             UserId = TryParseGuid(user?.FindFirst("sub")?.Value)
+                     ?? TryParseGuid(user?.FindFirst(ClaimTypes.NameIdentifier)?.Value)
                      ?? TryParseGuid(user?.FindFirst("userId")?.Value)
                      ?? TryParseGuid(GetHeaderValue(headers, "x-user-id")),
             CallerService = GetHeaderValue(headers, "x-caller-service"),

@@ -32,7 +32,9 @@ sealed class DefaultTenantResolver : ITenantResolver
         // 2. 从已认证用户的声明中解析
         if (context.User.Identity?.IsAuthenticated == true)
         {
-            var claimTenantId = context.User.FindFirst(TenantClaim)?.Value;
+            // The library's user JWTs carry the tenant as "etur:tenant_id"; app tokens as "tenant_id"
+            var claimTenantId = context.User.FindFirst(TenantClaim)?.Value
+                ?? context.User.FindFirst(Auth.SyleZoClaimTypes.TenantId)?.Value;
             if (!string.IsNullOrWhiteSpace(claimTenantId))
             {
                 return Task.FromResult<string?>(claimTenantId);
@@ -42,7 +44,8 @@ sealed class DefaultTenantResolver : ITenantResolver
         // 3. 从域名子域名解析（如 tenant1.example.com）
         var host = context.Request.Host.Host;
         var dotIndex = host.IndexOf('.');
-        if (dotIndex > 0)
+        // An IP address such as 127.0.0.1 has dots but no subdomain
+        if (dotIndex > 0 && !System.Net.IPAddress.TryParse(host, out _))
         {
             var subdomain = host[..dotIndex];
             if (!string.IsNullOrWhiteSpace(subdomain) && !subdomain.Equals("www", StringComparison.OrdinalIgnoreCase))
