@@ -331,8 +331,8 @@ public class MappingConfigurator : IMappingConfigurator
     {
         lock (_lock)
         {
-            // Clearing removes every rule on the mapper, including rules that were not added
-            // through this configurator.
+            // Clearing removes every type-pair rule on the mapper, including rules that were not
+            // added through this configurator; Mapster's built-in rules stay.
             _mapper.ClearConfigurations();
 
             // A reset is one history entry with object as both types, since it does not belong to
