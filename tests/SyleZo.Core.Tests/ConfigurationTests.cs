@@ -179,6 +179,9 @@ public class ConfigurationTests
             .Build();
 
         Assert.Equal(("secret", "env", "dir", "dir-env", "cli"), (configuration["A"], configuration["B"], configuration["C"], configuration["D"], configuration["E"]));
+
+        Environment.SetEnvironmentVariable("SYLEZOTEST_Feature", "on");
+        Assert.Equal("on", new ConfigurationBuilder().AddEnvironmentVariablesFiltered("SYLEZOTEST_").Build()["Feature"]);
     }
 
     [Fact]

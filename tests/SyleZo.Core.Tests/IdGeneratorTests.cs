@@ -31,5 +31,6 @@ public class IdGeneratorTests
     {
         var id = IdHelper.NewShortId(8);
         Assert.Matches("^[0-9a-f]{8}$", id);
+        Assert.True(SyleZo.Core.IdGenerator.IdGen.NextId() >= 0);
     }
 }

@@ -30,6 +30,8 @@ public class JsonTests
 
         var node = JSON.Parse("""{"User":{"Tags":["a","b"]}}""");
         Assert.Equal("b", node.GetPathValue<string>("User.Tags.1"));
+        var element = new { Name = "n", Count = 3 }.ToJsonElement();
+        Assert.Equal(("n", 3), (element.GetStringProperty("name"), element.GetIntProperty("count")));
     }
 
     [Fact]
