@@ -89,11 +89,6 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
     }
 
     /// <summary>
-    /// 类型名到 Type 的缓存（避免重复反射加载）
-    /// </summary>
-    private readonly ConcurrentDictionary<string, Type> _typeCache = new();
-
-    /// <summary>
     /// 使用完整配置创建映射器
     /// </summary>
     /// <param name="options">映射配置选项</param>
@@ -572,31 +567,6 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
         // The cache is written without a lock; a concurrent change can reset it before or after
         // this store, so a stale list may be kept until the next change.
         return configurations;
-    }
-
-    /// <summary>
-    /// 根据类型名称查找 Type（带缓存）
-    /// </summary>
-    private Type? GetTypeByName(string typeName)
-    {
-        // Scans every loaded assembly the first time a name is seen; the first type with that
-        // short name wins, and a null result is cached too, so types loaded later are never found
-        // for that name.
-        return _typeCache.GetOrAdd(typeName, name =>
-        {
-            // 只查询非动态程序集，减少扫描范围
-            // 使用 LINQ 简化代码
-            return AppDomain.CurrentDomain.GetAssemblies()
-                .Where(a => !a.IsDynamic)
-                .SelectMany(a =>
-                {
-                    // Assemblies that fail to load their types are skipped instead of stopping the
-                    // whole scan.
-                    try { return a.GetTypes(); }
-                    catch (ReflectionTypeLoadException) { return Enumerable.Empty<Type>(); }
-                })
-                .FirstOrDefault(t => t.Name == name);
-        });
     }
 
     /// <summary>

@@ -678,29 +678,12 @@ public static class ConfigurableOptionsExtensions
         {
             var elementPath = $"{propPath}[{index}]";
 
-            if (elementType.IsClass && elementType != typeof(string))
+            // Children with no scalar Value are skipped, so the resulting collection can be
+            // shorter than the child count. The index in the path still counts every child.
+            if (TryBindElementWithDecryption(elementType, childSection, encryptor, encryptedPrefix,
+                    configuration, serviceProvider, elementPath, depth, out var element))
             {
-                var element = Activator.CreateInstance(elementType);
-                if (element != null)
-                {
-                    BindObjectWithDecryption(element, childSection, encryptor, encryptedPrefix,
-                        configuration, serviceProvider, elementPath, depth + 1);
-                    list.Add(element);
-                }
-            }
-            else
-            {
-                // Children with no scalar Value are skipped, so the resulting collection can be
-                // shorter than the child count. The index in the path still counts every child.
-                var value = childSection.Value;
-                if (value != null)
-                {
-                    value = ProcessEncryptedValue(value, encryptor, encryptedPrefix, elementPath);
-                    // Conversion failures here are not caught in this method and propagate
-                    // whatever ThrowOnConfigurationConversionError says.
-                    var converted = ConfigurationValueConverter.ConvertValue(value, elementType);
-                    list.Add(converted);
-                }
+                list.Add(element!);
             }
             index++;
         }
@@ -752,21 +735,52 @@ public static class ConfigurableOptionsExtensions
         {
             var entryPath = $"{propPath}[{childSection.Key}]";
             var key = ConfigurationValueConverter.ConvertValue(childSection.Key, arguments[0])!;
-            if (valueType.IsClass && valueType != typeof(string))
+            if (TryBindElementWithDecryption(valueType, childSection, encryptor, encryptedPrefix,
+                    configuration, serviceProvider, entryPath, depth, out var element))
             {
-                var element = Activator.CreateInstance(valueType)!;
-                BindObjectWithDecryption(element, childSection, encryptor, encryptedPrefix,
-                    configuration, serviceProvider, entryPath, depth + 1);
                 dictionary[key] = element;
-            }
-            else if (childSection.Value != null)
-            {
-                var value = ProcessEncryptedValue(childSection.Value, encryptor, encryptedPrefix, entryPath);
-                dictionary[key] = ConfigurationValueConverter.ConvertValue(value, valueType);
             }
         }
 
         prop.SetValue(target, dictionary);
+    }
+
+    /// <summary>
+    /// 绑定集合或字典的单个元素（支持解密）：类类型按对象绑定，其余按标量转换；无标量值时返回 false
+    /// </summary>
+    private static bool TryBindElementWithDecryption(
+        Type elementType,
+        IConfigurationSection section,
+        IConfigurationEncryptor? encryptor,
+        string encryptedPrefix,
+        IConfiguration? configuration,
+        IServiceProvider? serviceProvider,
+        string elementPath,
+        int depth,
+        out object? element)
+    {
+        if (elementType.IsClass && elementType != typeof(string))
+        {
+            element = Activator.CreateInstance(elementType);
+            if (element != null)
+            {
+                BindObjectWithDecryption(element, section, encryptor, encryptedPrefix,
+                    configuration, serviceProvider, elementPath, depth + 1);
+            }
+            return element != null;
+        }
+
+        element = null;
+        if (section.Value == null)
+        {
+            return false;
+        }
+
+        var value = ProcessEncryptedValue(section.Value, encryptor, encryptedPrefix, elementPath);
+        // Conversion failures here are not caught in this method and propagate whatever
+        // ThrowOnConfigurationConversionError says.
+        element = ConfigurationValueConverter.ConvertValue(value, elementType);
+        return true;
     }
 
     private static IEnumerable<Type> SafeGetTypes(Assembly assembly)
