@@ -521,13 +521,10 @@ namespace SyleZo.Core.Caching
                         new HashEntry("absolute", expire?.TotalSeconds.ToString() ?? "0")
                     ]);
 
-                    if (expire.HasValue)
-                    {
-                        // Until the first hit, the Hash lives by its jittered absolute expiry.
-                        // After that, reads reset the TTL to the sliding window. With no expiry at
-                        // all, the Hash keeps no TTL until it is read.
-                        await _database.KeyExpireAsync(hashKey, expire);
-                    }
+                    // The Hash starts with its sliding window as TTL, or the jittered absolute
+                    // expiry where that is shorter; each read then resets it to the window.
+                    TimeSpan sliding = options.SlidingExpiration.Value;
+                    await _database.KeyExpireAsync(hashKey, expire < sliding ? expire : sliding);
 
                     // 删除字符串格式（如果存在）
                     await _database.KeyDeleteAsync(GetKey(key));

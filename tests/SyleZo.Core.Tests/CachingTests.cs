@@ -80,6 +80,7 @@ public class CachingTests
 
         await cache.SetAsync("short", 1, TimeSpan.FromMilliseconds(300));
         await cache.SetAsync("sliding", 2, CacheEntryOptions.Sliding(TimeSpan.FromMilliseconds(1500)));
+        await cache.SetAsync("unread", 2, CacheEntryOptions.Sliding(TimeSpan.FromMilliseconds(1500)));
         await cache.SetAsync("expire", 3, TimeSpan.FromMinutes(5));
         await cache.ExpireAsync("expire", TimeSpan.FromMilliseconds(300));
         for (var i = 0; i < 4; i++)
@@ -92,6 +93,7 @@ public class CachingTests
         Assert.False(await cache.ExistsAsync("expire"));
         await Task.Delay(2000);
         Assert.False(await cache.ExistsAsync("sliding"));
+        Assert.False(await cache.ExistsAsync("unread"));
 
         await cache.SetAsync("keep", 1);
         await cache.ClearAsync();
@@ -284,14 +286,21 @@ public class CachingTests
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task K8_HealthEndpointReportsHealthyCache(bool redis)
+    [InlineData("Memory", "Healthy")]
+    [InlineData("Redis", "Healthy")]
+    [InlineData("RedisDown", "Unhealthy")]
+    public async Task K8_HealthEndpointReportsTheCache(string mode, string expected)
     {
         var builder = WebApplication.CreateBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
-        if (redis) builder.Services.AddSyleZoCache(Redis(NewPrefix()));
-        else builder.Services.AddSyleZoMemoryCache();
+        if (mode == "Memory") builder.Services.AddSyleZoMemoryCache();
+        else builder.Services.AddSyleZoCache(Redis(NewPrefix()) + (o =>
+        {
+            if (mode == "Redis") return;
+            o.ConnectionString = "127.0.0.1:6390,connectTimeout=500";
+            o.ReconnectRetryCount = 0;
+            o.FallbackToMemory = false;
+        }));
         builder.Services.AddHealthChecks().AddCacheHealthCheck();
         await using var app = builder.Build();
         app.MapHealthChecks("/health");
@@ -299,7 +308,7 @@ public class CachingTests
 
         using var http = new HttpClient { BaseAddress = new Uri(app.Urls.First()) };
         var response = await http.GetAsync("/health");
-        Assert.Equal("Healthy", await response.Content.ReadAsStringAsync());
+        Assert.Equal(expected, await response.Content.ReadAsStringAsync());
         await app.StopAsync();
     }
 

@@ -1,5 +1,6 @@
 namespace SyleZo.Core.Caching.Extensions;
 
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Diagnostics.HealthChecks;
 using Microsoft.Extensions.Options;
 using StackExchange.Redis;
@@ -13,23 +14,22 @@ using SyleZo.Core.Exceptions;
 /// </summary>
 public class CacheHealthCheck : IHealthCheck
 {
-    private readonly ICache _cache;
+    private readonly IServiceProvider _services;
     private readonly CacheOptions _options;
-    private readonly IConnectionMultiplexer? _redisConnection;
+    private ICache _cache = null!;
+    private IConnectionMultiplexer? _redisConnection;
     private readonly ICacheMetrics? _metrics;
 
     /// <summary>
     /// 构造函数
     /// </summary>
     public CacheHealthCheck(
-        ICache cache,
+        IServiceProvider services,
         IOptions<CacheOptions> options,
-        IConnectionMultiplexer? redisConnection = null,
         ICacheMetrics? metrics = null)
     {
-        _cache = Ensure.NotNull(cache, nameof(cache));
+        _services = Ensure.NotNull(services, nameof(services));
         _options = Ensure.NotNull(options, nameof(options)).Value;
-        _redisConnection = redisConnection;
         _metrics = metrics;
     }
 
@@ -39,9 +39,12 @@ public class CacheHealthCheck : IHealthCheck
         CancellationToken cancellationToken = default)
     {
         // Any unexpected exception, including one from the memory read/write test, becomes
-        // Unhealthy instead of escaping the health check.
+        // the registration's failure status instead of escaping the health check. ICache and the
+        // multiplexer are resolved here, so a cache that cannot be built is reported the same way.
         try
         {
+            _cache = _services.GetRequiredService<ICache>();
+            _redisConnection = _services.GetService<IConnectionMultiplexer>();
             var data = new Dictionary<string, object>();
 
             // 添加指标数据
@@ -58,9 +61,7 @@ public class CacheHealthCheck : IHealthCheck
         {
             Log.Error("[CacheHealthCheck] 健康检查异常: {Error}", ex.Message);
 
-            return HealthCheckResult.Unhealthy(
-                "缓存健康检查异常",
-                ex);
+            return new HealthCheckResult(context.Registration.FailureStatus, "缓存健康检查异常", ex);
         }
     }
 
