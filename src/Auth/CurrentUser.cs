@@ -112,6 +112,7 @@ internal sealed class CurrentUser : ICurrentUser
             return _principal?.Claims
                 .Where(c => c.Type == ClaimTypes.Role || c.Type == "etur:role")
                 .Select(c => c.Value)
+                .Distinct() // a role is written under both claim types
                 .ToArray() ?? Array.Empty<string>();
         }
     }

@@ -105,7 +105,7 @@ public class TokenBlacklistMiddleware
                     // userId 不为空且 token 有 IssuedAt 时才检查
                     if (!string.IsNullOrEmpty(userId) && tokenIssuedAt != DateTime.MinValue)
                     {
-                        // Tokens issued before the user's current version are rejected, which
+                        // Tokens issued up to the user's current version are rejected, which
                         // revokes all of that user's earlier tokens at once.
                         var isExpiredByVersion =
                             await blacklistService.IsTokenVersionExpiredAsync(userId, tokenIssuedAt);

@@ -141,7 +141,7 @@ public class AuthTests
         Assert.True(me.GetProperty("isAuthenticated").GetBoolean());
         Assert.Equal(userId, me.GetProperty("userId").GetGuid());
         Assert.Equal(tenantId, me.GetProperty("tenantId").GetGuid());
-        Assert.Contains("admin", me.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
+        Assert.Equal(["admin"], me.GetProperty("roles").EnumerateArray().Select(r => r.GetString()));
         Assert.Equal("orders:read", me.GetProperty("permissions")[0].GetString());
         Assert.True(me.GetProperty("isAdmin").GetBoolean());
 
@@ -210,9 +210,9 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
         Assert.Equal(2003, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetInt32());
 
-        var older = Token(app.Services, userId);
-        await Task.Delay(1100);
+        var older = Token(app.Services, userId); // issued in the revoke's own second
         await blacklist.RevokeAllUserTokensAsync(userId);
+        await Task.Delay(1100);
         var newer = Token(app.Services, userId);
 
         response = await Client(app, older).GetAsync("/ping");
@@ -248,7 +248,6 @@ public class AuthTests
         Assert.True(JwtHelper.IsAccessToken(newAccess!.Single()));
         var rotated = response.Headers.GetValues(TokenAutoRefreshMiddleware.NewRefreshTokenHeader).Single();
 
-        await Task.Delay(1100);
         await refresh.RevokeAllUserTokensAsync(userId);
         Assert.False((await refresh.ValidateAsync(rotated)).IsValid);
         Assert.False((await refresh.RefreshAsync(rotated)).Success);

@@ -70,6 +70,14 @@ namespace SyleZo.Core.Tests.Di
     public class ChickenService(EggService egg) { public EggService Egg { get; } = egg; }
 
     public class EggService(ChickenService chicken) { public ChickenService Chicken { get; } = chicken; }
+
+    public interface ICycA;
+
+    public interface ICycB;
+
+    public class CycA(ICycB b) : ICycA, IScoped { public ICycB B { get; } = b; }
+
+    public class CycB(ICycA a) : ICycB, IScoped { public ICycA A { get; } = a; }
 }
 
 namespace SyleZo.Core.Tests
@@ -128,6 +136,9 @@ namespace SyleZo.Core.Tests
 
             var circular = new ServiceCollection().AddScoped<ChickenService>().AddScoped<EggService>();
             Assert.NotEmpty(DependencyInjectionValidator.DetectCircularDependencies(circular));
+            var throughInterfaces = Assert.Throws<InvalidOperationException>(() => Scan(o => o.EnableCircularDependencyDetection = true));
+            Assert.Contains(nameof(CycA), throughInterfaces.Message);
+            Assert.DoesNotContain(nameof(IPricing), throughInterfaces.Message);
 
             Activity? scan = null;
             using var listener = new ActivityListener

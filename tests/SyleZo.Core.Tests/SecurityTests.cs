@@ -97,7 +97,10 @@ public class SecurityTests
 
         using var disabled = new ServiceCollection().AddDataMasking(o => o.Enabled = false).BuildServiceProvider();
         var data = new Dictionary<string, object?> { ["password"] = "hunter2" };
-        Assert.Equal("hunter2", disabled.GetRequiredService<IDataMasker>().MaskDictionary(data)["password"]);
+        var copy = disabled.GetRequiredService<IDataMasker>().MaskDictionary(data);
+        Assert.Equal("hunter2", copy["password"]);
+        copy["password"] = "changed";
+        Assert.Equal("hunter2", data["password"]);
     }
 
     [Fact]

@@ -142,7 +142,9 @@ internal sealed class TokenBlacklistService : ITokenBlacklistService
 
             var versionTime = DateTimeOffset.FromUnixTimeSeconds(versionTimestamp).UtcDateTime;
 
-            var expired = tokenIssuedAt < versionTime;
+            // iat and the revoke time both have whole seconds, so a token issued in the revoke's
+            // own second is refused too.
+            var expired = tokenIssuedAt <= versionTime;
 
             if (expired)
             {

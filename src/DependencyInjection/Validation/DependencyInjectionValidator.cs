@@ -212,7 +212,7 @@ public static class DependencyInjectionValidator
 
     /// <summary>
     /// Returns null when no registration's service type matches the parameter type or its open
-    /// generic definition.
+    /// generic definition, and no registered implementation type implements it.
     /// </summary>
     private static Type? FindImplementationType(
         Type serviceType,
@@ -241,7 +241,9 @@ public static class DependencyInjectionValidator
             }
         }
 
-        return null;
+        // A service type that forwards to its class (one instance per class) is registered by a
+        // factory, so it is followed to a registered class that implements it.
+        return descriptorMap.Keys.FirstOrDefault(serviceType.IsAssignableFrom);
     }
 
     /// <summary>

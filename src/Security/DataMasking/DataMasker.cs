@@ -136,13 +136,13 @@ internal sealed class DataMasker(IOptions<DataMaskingOptions> options) : IDataMa
     /// <inheritdoc />
     public Dictionary<string, object> MaskDictionary(Dictionary<string, object>? dict)
     {
-        // A null input gives an empty dictionary; when disabled the data passes through unmasked,
-        // as in the other methods.
+        // A null input gives an empty dictionary; when disabled an unmasked copy is returned,
+        // as NullDataMasker does.
         if (dict is null)
             return [];
 
         if (!_options.Enabled)
-            return dict;
+            return new Dictionary<string, object>(dict);
 
         var result = new Dictionary<string, object>(dict.Count);
 
