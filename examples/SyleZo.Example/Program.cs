@@ -120,11 +120,11 @@ internal record SignIn(string UserName, string Password);
 /// <summary>示例租户存储（应用自己的租户数据，这里只有一个内存中的演示租户）</summary>
 internal sealed class ExampleTenantStore : ITenantStore
 {
-    private static readonly TenantInfo Demo = new() { Id = Guid.Parse("3f2b8c1d-6e4a-4f7b-9c0d-1a2b3c4d5e6f"), Name = "Demo" };
+    private static readonly TenantInfo Demo = new() { Id = Guid.Parse("3f2b8c1d-6e4a-4f7b-9c0d-1a2b3c4d5e6f"), Name = "Demo", Code = "demo" };
 
     public Task<TenantInfo?> GetByIdAsync(string tenantId) => Task.FromResult(tenantId == Demo.Id.ToString() ? Demo : null);
 
-    public Task<TenantInfo?> GetByCodeAsync(string code) => Task.FromResult<TenantInfo?>(null);
+    public Task<TenantInfo?> GetByCodeAsync(string code) => Task.FromResult(code == Demo.Code ? Demo : null);
 
     public Task<bool> IsActiveAsync(string tenantId) => Task.FromResult(tenantId == Demo.Id.ToString());
 }

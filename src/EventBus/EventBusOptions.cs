@@ -58,7 +58,7 @@ public class EventBusOptions : IConfigurableOptions<EventBusOptions>
     public string? DeadLetterExchange { get; set; } = "sylezo.events.dlx";
 
     /// <summary>
-    /// 消费者最大处理次数（达到后进入死信）
+    /// 消费者首次处理失败后的最大重试次数（共处理 1 + MaxConsumerRetries 次，之后进入死信）
     /// </summary>
     public int MaxConsumerRetries { get; set; } = 3;
 

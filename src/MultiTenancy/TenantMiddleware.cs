@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Options;
 
 namespace SyleZo.Core.MultiTenancy;
 
@@ -17,15 +18,26 @@ sealed class TenantMiddleware(
     public async Task InvokeAsync(Microsoft.AspNetCore.Http.HttpContext context,
         ITenantContext tenantContext,
         ITenantResolver tenantResolver,
-        ITenantStore tenantStore)
+        ITenantStore tenantStore,
+        IOptions<MultiTenancyOptions> options)
     {
+        // With tenancy turned off the request passes on untouched
+        if (!options.Value.Enabled)
+        {
+            await next(context);
+            return;
+        }
+
         // 1. 解析租户ID
         var tenantId = await tenantResolver.ResolveTenantIdAsync(context);
 
         // 2. 查询租户信息
         if (!string.IsNullOrWhiteSpace(tenantId))
         {
-            var tenantInfo = await tenantStore.GetByIdAsync(tenantId);
+            // Tenant ids are Guids; any other value (a subdomain, say) is a tenant code
+            var tenantInfo = Guid.TryParse(tenantId, out _)
+                ? await tenantStore.GetByIdAsync(tenantId)
+                : await tenantStore.GetByCodeAsync(tenantId);
 
             if (tenantInfo != null)
             {

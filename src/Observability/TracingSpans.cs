@@ -22,10 +22,11 @@ public static class TracingSpans
             $"DB {operationName}",
             ActivityKind.Client);
 
-        if (activity != null && !string.IsNullOrEmpty(tableName))
+        if (activity != null)
         {
             activity.SetTag("db.operation", operationName);
-            activity.SetTag("db.table", tableName);
+            if (!string.IsNullOrEmpty(tableName))
+                activity.SetTag("db.table", tableName);
             activity.SetTag("db.system", "postgresql");
         }
 

@@ -68,6 +68,12 @@ public static class RateLimitingExtensions
     }
 
     /// <summary>
+    /// 判断 IP 是否落在 CIDR 白名单条目（如 127.0.0.0/8）的范围内
+    /// </summary>
+    private static bool IsInNetwork(string entry, System.Net.IPAddress? address) =>
+        address != null && entry.Contains('/') && System.Net.IPNetwork.TryParse(entry, out var network) && network.Contains(address);
+
+    /// <summary>
     /// 按端点上的限流特性选择分区：策略名决定分区键（全局、按 IP、按用户）
     /// </summary>
     private static RateLimitPartition<string> Partition(HttpContext context, RateLimitingOptions options)
@@ -91,7 +97,7 @@ public static class RateLimitingExtensions
         if (!options.Enabled
             || policy is null
             || metadata?.GetMetadata<DisableRateLimitingAttribute>() != null
-            || options.IpWhitelist.Contains(ip)
+            || options.IpWhitelist.Any(entry => entry == ip || IsInNetwork(entry, context.Connection.RemoteIpAddress))
             || (user != null && options.UserWhitelist.Contains(user))
             || options.EndpointWhitelist.Any(p => path.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
         {

@@ -180,8 +180,10 @@ public class ConfigurationTests
 
         Assert.Equal(("secret", "env", "dir", "dir-env", "cli"), (configuration["A"], configuration["B"], configuration["C"], configuration["D"], configuration["E"]));
 
-        Environment.SetEnvironmentVariable("SYLEZOTEST_Feature", "on");
-        Assert.Equal("on", new ConfigurationBuilder().AddEnvironmentVariablesFiltered("SYLEZOTEST_").Build()["Feature"]);
+        Environment.SetEnvironmentVariable("SYLEZOTEST_Svc__Feature", "on");
+        Assert.Equal("on", new ConfigurationBuilder().AddEnvironmentVariablesFiltered("SYLEZOTEST_").Build()["Svc:Feature"]);
+        var kept = new ConfigurationBuilder().AddEnvironmentVariablesFiltered("SYLEZOTEST_", stripPrefix: false).Build();
+        Assert.Equal(("on", null), (kept["SYLEZOTEST_Svc:Feature"], kept["Svc:Feature"]));
     }
 
     [Fact]

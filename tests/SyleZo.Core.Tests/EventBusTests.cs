@@ -119,9 +119,11 @@ public class EventBusTests
         Assert.NotNull(await WaitForMessage(channel, queue));
         Assert.NotNull(await WaitForMessage(channel, queue));
 
-        var unreachable = new ServiceCollection().AddSyleZoEventBus(o => o.ConnectionString = "amqp://guest:guest@127.0.0.1:1/");
+        var unreachable = new ServiceCollection().AddSyleZoEventBus(o => o.ConnectionString = "amqp://probeuser:S3cretPw9@127.0.0.1:1/");
         await using var unreachableProvider = unreachable.BuildServiceProvider();
-        Assert.Throws<EventBusException>(() => unreachableProvider.GetRequiredService<IEventBus>());
+        var failed = Assert.Throws<EventBusException>(() => unreachableProvider.GetRequiredService<IEventBus>());
+        Assert.Contains("probeuser", failed.Message);
+        Assert.DoesNotContain("S3cretPw9", failed.Message);
     }
 
     [Fact]

@@ -33,13 +33,13 @@ public class TenantStore : ITenantStore
 
     private readonly Dictionary<string, TenantInfo> _tenants = new()
     {
-        [Active.ToString()] = new TenantInfo { Id = Active, Name = "Green" },
+        [Active.ToString()] = new TenantInfo { Id = Active, Name = "Green", Code = "green" },
         [Inactive.ToString()] = new TenantInfo { Id = Inactive, Name = "Grey", IsActive = false }
     };
 
     public Task<TenantInfo?> GetByIdAsync(string tenantId) => Task.FromResult(_tenants.GetValueOrDefault(tenantId));
 
-    public Task<TenantInfo?> GetByCodeAsync(string code) => Task.FromResult<TenantInfo?>(null);
+    public Task<TenantInfo?> GetByCodeAsync(string code) => Task.FromResult(_tenants.Values.FirstOrDefault(t => t.Code == code));
 
     public Task<bool> IsActiveAsync(string tenantId) => Task.FromResult(_tenants.GetValueOrDefault(tenantId)?.IsActive == true);
 }
@@ -110,20 +110,31 @@ public class WebAndHelperTests
     [Fact]
     public async Task W1_MultiTenancyResolvesAndChecksTenants()
     {
-        await using var app = await AuthTests.StartApp(a =>
+        Task<WebApplication> Start(params (string, string)[] settings) => AuthTests.StartApp(a =>
         {
             a.UseAuthentication();
             a.UseMultiTenancy();
             a.MapGet("/tenant", (ITenantContext tenant) => tenant.IsHost ? "host" : tenant.TenantName!);
-        }, services: s => s.AddSyleZoMultiTenancy().AddSingleton<ITenantStore, TenantStore>());
+        }, AuthTests.Settings(settings), s => s.AddSyleZoMultiTenancy().AddSingleton<ITenantStore, TenantStore>());
+        await using var app = await Start();
 
         var header = AuthTests.Client(app);
         header.DefaultRequestHeaders.Add("X-Tenant-Id", TenantStore.Active.ToString());
         Assert.Equal("Green", await header.GetStringAsync("/tenant"));
 
+        var subdomain = AuthTests.Client(app);
+        subdomain.DefaultRequestHeaders.Host = "green.example.test";
+        Assert.Equal("Green", await subdomain.GetStringAsync("/tenant"));
+
         var inactive = AuthTests.Client(app);
         inactive.DefaultRequestHeaders.Add("X-Tenant-Id", TenantStore.Inactive.ToString());
         Assert.Equal(HttpStatusCode.Forbidden, (await inactive.GetAsync("/tenant")).StatusCode);
+        await using (var off = await Start(("MultiTenancy:Enabled", "false")))
+        {
+            inactive = AuthTests.Client(off);
+            inactive.DefaultRequestHeaders.Add("X-Tenant-Id", TenantStore.Inactive.ToString());
+            Assert.Equal("host", await inactive.GetStringAsync("/tenant"));
+        }
 
         var token = app.Services.GetRequiredService<IJwtGenerator>().GenerateAccessToken(Guid.NewGuid().ToString(), "u",
             app.Services.GetRequiredService<IOptions<JwtOptions>>().Value, TenantStore.Active.ToString());
@@ -166,8 +177,9 @@ public class WebAndHelperTests
             for (var i = 0; i < 4; i++) Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/free")).StatusCode);
         }
 
-        await using (var app = await Start(("RateLimiting:IpWhitelist:0", "127.0.0.1")))
+        foreach (var entry in new[] { "127.0.0.1", "127.0.0.0/8" })
         {
+            await using var app = await Start(("RateLimiting:IpWhitelist:0", entry));
             var client = AuthTests.Client(app);
             for (var i = 0; i < 4; i++) Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/strict")).StatusCode);
         }
@@ -271,6 +283,11 @@ public class WebAndHelperTests
         TracingSpans.RecordException(span, new InvalidOperationException("boom"));
         Assert.Equal(ActivityStatusCode.Error, span.Status);
         Assert.Contains(span.Events, e => e.Name == "exception");
+
+        using var count = TracingSpans.StartDatabaseSpan("CountOrders");
+        Assert.Equal(("CountOrders", "postgresql", null), (count!.GetTagItem("db.operation"), count.GetTagItem("db.system"), count.GetTagItem("db.table")));
+        using var get = TracingSpans.StartDatabaseSpan("GetOrder", "orders");
+        Assert.Equal("orders", get!.GetTagItem("db.table"));
     }
 
     [Fact]

@@ -69,6 +69,15 @@ public static class ConfigurationBuilderExtensions
     {
         Throw.IfNull(builder, nameof(builder));
 
+        if (!stripPrefix)
+        {
+            // The prefix stays in each key, so only the matching variables are added, with "__"
+            // read as ":" as the environment variable source does.
+            return builder.AddInMemoryCollection(Environment.GetEnvironmentVariables().Cast<System.Collections.DictionaryEntry>()
+                .Where(e => ((string)e.Key).StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Select(e => KeyValuePair.Create(((string)e.Key).Replace("__", ":"), (string?)e.Value)));
+        }
+
         builder.AddEnvironmentVariables(options =>
         {
             options.Prefix = prefix;
