@@ -231,6 +231,9 @@ public static class SensitiveValueMasker
             return string.Empty;
         }
 
+        // A URI form (amqp://user:password@host) carries its password in the user info
+        connectionString = Regex.Replace(connectionString, "(?<=://[^:/@]*:)[^@/]+(?=@)", m => MaskValue(m.Value, visibleChars));
+
         // 常见的连接字符串敏感参数名
         string[] sensitiveKeys = ["Password", "Pwd", "Pass"];
         // 使用配对引号感知的分号分割，避免将引号包裹的值内部分号当作分隔符

@@ -20,11 +20,7 @@ public class EventBusException : AppFriendlyException
     /// </summary>
     [DoesNotReturn]
     public static void ThrowConnectionFailed(string connectionString, Exception innerException) =>
-        throw new EventBusException($"RabbitMQ 连接失败: {MaskUriPassword(SensitiveValueMasker.MaskConnectionString(connectionString))}", innerException);
-
-    // An amqp:// URI carries its password as user:password@host
-    private static string MaskUriPassword(string connectionString) =>
-        System.Text.RegularExpressions.Regex.Replace(connectionString, "(?<=://[^:/@]*:)[^@/]+(?=@)", "****");
+        throw new EventBusException($"RabbitMQ 连接失败: {SensitiveValueMasker.MaskConnectionString(connectionString)}", innerException);
 
     /// <summary>
     /// 抛出发布失败异常

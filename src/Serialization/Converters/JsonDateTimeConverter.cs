@@ -40,11 +40,8 @@ public class JsonDateTimeConverter : JsonConverter<DateTime>
 
         if (reader.TokenType == JsonTokenType.Number)
         {
-            var timestamp = reader.GetInt64();
-            // Same split as JsonDateTimeOffsetConverter: below 10^11 is seconds, otherwise milliseconds
-            return timestamp < 100000000000L
-                ? DateTimeOffset.FromUnixTimeSeconds(timestamp).UtcDateTime
-                : DateTimeOffset.FromUnixTimeMilliseconds(timestamp).UtcDateTime;
+            // Seconds or milliseconds, told apart as JsonDateTimeOffsetConverter does
+            return JsonDateTimeOffsetConverter.ConvertTimestampToDateTimeOffset(reader.GetInt64()).UtcDateTime;
         }
 
         throw new JsonException($"无法将 {reader.TokenType} 转换为 DateTime，期望字符串或数字类型。" +

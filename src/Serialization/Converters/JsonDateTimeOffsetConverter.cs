@@ -91,7 +91,7 @@ public class JsonDateTimeOffsetConverter : JsonConverter<DateTimeOffset>
     /// </summary>
     /// <param name="timestamp">时间戳</param>
     /// <returns>转换后的 DateTimeOffset</returns>
-    private static DateTimeOffset ConvertTimestampToDateTimeOffset(long timestamp)
+    internal static DateTimeOffset ConvertTimestampToDateTimeOffset(long timestamp)
     {
         // 判断是秒级还是毫秒级时间戳
         if (timestamp < 100000000000L)
