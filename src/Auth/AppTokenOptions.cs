@@ -212,7 +212,7 @@ public class AppTokenOptions : global::SyleZo.Core.Configuration.IConfigurableOp
 
             return KeyValidationResult.Success(KeyStrength.Strong);
         }
-        catch (CryptographicException ex)
+        catch (Exception ex) when (ex is CryptographicException or ArgumentException)
         {
             return KeyValidationResult.Failure($"RSA 密钥格式无效: {ex.Message}", KeyStrength.Weak);
         }
@@ -241,7 +241,7 @@ public class AppTokenOptions : global::SyleZo.Core.Configuration.IConfigurableOp
 
             return KeyValidationResult.Success(KeyStrength.Strong);
         }
-        catch (CryptographicException ex)
+        catch (Exception ex) when (ex is CryptographicException or ArgumentException)
         {
             return KeyValidationResult.Failure($"ECDSA 密钥格式无效: {ex.Message}", KeyStrength.Weak);
         }

@@ -285,7 +285,7 @@ public static class JwtKeyValidator
 
 			return KeyValidationResult.Success(KeyStrength.Strong);
 		}
-		catch (CryptographicException ex)
+		catch (Exception ex) when (ex is CryptographicException or ArgumentException)
 		{
 			return KeyValidationResult.Failure(
 				$"RSA 密钥格式无效: {ex.Message}",
@@ -333,7 +333,7 @@ public static class JwtKeyValidator
 
 			return KeyValidationResult.Success(KeyStrength.Strong);
 		}
-		catch (CryptographicException ex)
+		catch (Exception ex) when (ex is CryptographicException or ArgumentException)
 		{
 			return KeyValidationResult.Failure(
 				$"ECDSA 密钥格式无效: {ex.Message}",
@@ -595,9 +595,9 @@ public static class JwtKeyValidator
 		// 检查是否包含任意序列（大于等于 4 个字符）
 		foreach (var seq in allSequences)
 		{
-			// The entire lowered key must lie inside one of these runs; a key that merely contains
+			// The lowered key must contain one of these runs in full; a key that merely contains
 			// "abcd" among other text is not flagged here.
-			if (seq.Contains(lower) && lower.Length >= 4)
+			if (lower.Contains(seq) && lower.Length >= 4)
 			{
 				return true;
 			}

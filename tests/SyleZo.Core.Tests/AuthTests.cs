@@ -98,6 +98,13 @@ public class AuthTests
             RsaPublicKey = rsa.ExportSubjectPublicKeyInfoPem()
         };
         Assert.True(rsaOptions.ValidateKey().IsValid);
+        var bareRsa = new JwtOptions
+        {
+            SigningAlgorithm = JwtSigningAlgorithm.RS256,
+            RsaPrivateKey = Convert.ToBase64String(rsa.ExportRSAPrivateKey()),
+            RsaPublicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo())
+        };
+        Assert.False(bareRsa.ValidateKey().IsValid);
         Assert.True(JwtHelper.ValidateTokenWithResult(JwtHelper.GenerateAccessToken(userId, rsaOptions), rsaOptions).IsValid);
 
         Assert.Equal(KeyStrength.Weak, JwtKeyValidator.AnalyzeStrength("my-secret-key").Strength);
