@@ -218,7 +218,7 @@ public class AppTokenMiddleware(
         // message text.
         await context.Response.WriteAsJsonAsync(new
         {
-            error = false,
+            error = true,
             code = (int)errorCode,
             message,
             timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds()

@@ -185,7 +185,7 @@ public class TokenBlacklistMiddleware
 
         await context.Response.WriteAsJsonAsync(new
         {
-            error = false,
+            error = true,
             code = (int)errorCode,
             message,
             timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds()

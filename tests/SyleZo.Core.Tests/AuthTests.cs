@@ -215,7 +215,8 @@ public class AuthTests
         await blacklist.RevokeAsync(revoked);
         var response = await Client(app, revoked).GetAsync("/ping");
         Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
-        Assert.Equal(2003, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetInt32());
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((2003, true), (body.GetProperty("code").GetInt32(), body.GetProperty("error").GetBoolean()));
 
         var older = Token(app.Services, userId); // issued in the revoke's own second
         await blacklist.RevokeAllUserTokensAsync(userId);
@@ -280,7 +281,8 @@ public class AuthTests
 
         var none = await Client(app).GetAsync("/app");
         Assert.Equal(HttpStatusCode.Unauthorized, none.StatusCode);
-        Assert.Equal(2001, (await none.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("code").GetInt32());
+        var noneBody = await none.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.Equal((2001, true), (noneBody.GetProperty("code").GetInt32(), noneBody.GetProperty("error").GetBoolean()));
 
         var bad = Client(app);
         bad.DefaultRequestHeaders.Add("x-app-token", token[..^3] + "abc");
