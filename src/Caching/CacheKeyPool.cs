@@ -210,8 +210,7 @@ public class CacheKeyPool
     /// <summary>清除池化的字符串 - 用于内存回收</summary>
     public void Clear(bool clearAll = false)
     {
-        // Clearing the dictionary does not undo string.Intern, so interned strings stay alive for
-        // the life of the process.
+        // Clearing the dictionary drops the pooled strings, so they can be collected.
         _stringPool.Clear();
         if (clearAll)
         {
@@ -241,8 +240,8 @@ public class CacheKeyPool
         if (string.IsNullOrEmpty(key))
             return string.Empty;
 
-        // 使用 ConcurrentDictionary + String.Intern 实现双层缓存
-        return _stringPool.GetOrAdd(key, k => string.Intern(k));
+        // 使用 ConcurrentDictionary 实现池化
+        return _stringPool.GetOrAdd(key, k => k);
     }
 
     /// <summary>内部构建逻辑 - 单次拼接</summary>
