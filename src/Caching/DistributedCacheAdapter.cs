@@ -441,7 +441,10 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
     {
         CacheKeyValidator.Validate(key);
 
-        await _cache.RefreshAsync(key, cancellationToken);
+        if (expiration.HasValue)
+            await ExpireAsync(key, expiration.Value, cancellationToken);
+        else
+            await _cache.RefreshAsync(key, cancellationToken);
         Log.Debug("[DistributedCacheAdapter] 刷新: {Key}", key);
     }
 
