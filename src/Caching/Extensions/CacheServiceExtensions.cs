@@ -129,7 +129,7 @@ public static class CacheServiceExtensions
         var connection = ConnectionMultiplexer.Connect(config);
 
         Log.Information("[Cache] Redis 连接已建立: {ConnectionString}, 数据库: {Database}",
-            options.ConnectionString ?? "(default)", options.RedisDatabase);
+            config.ToString(includePassword: false), options.RedisDatabase);
 
         return connection;
     }
