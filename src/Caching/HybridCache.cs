@@ -17,7 +17,7 @@ namespace SyleZo.Core.Caching;
 /// - L2: 分布式缓存 (ICache) - 热点数据共享，TTL 较长
 /// 
 /// 读取策略：L1 → L2 → 回填 L1
-/// 写入策略：双写 (同时写入 L1 和 L2)
+/// 写入策略：双写 (同时写入 L1 和 L2 + 发布失效事件)
 /// 删除策略：双删 (同时删除 L1 和 L2 + 发布失效事件)
 /// 模式删除：同步 L1 + L2
 /// 过期时间：所有时间参数使用 TimeSpan，框架统一使用秒精度
@@ -230,10 +230,16 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
 
         var localKey = GetLocalKey(key);
         // One semaphore per local key serialises concurrent backfills of that key. Entries are
-        // removed after each use, so the map does not grow with distinct keys.
-        var localLock = _localLocks.GetOrAdd(localKey, _ => new SemaphoreSlim(1, 1));
+        // removed once no caller holds or waits on them, so the map does not grow with distinct keys.
+        SemaphoreSlim localLock;
+        Task waitTask;
+        lock (_localLocks)
+        {
+            localLock = _localLocks.GetOrAdd(localKey, _ => new SemaphoreSlim(1, 1));
+            waitTask = localLock.WaitAsync();
+        }
 
-        await localLock.WaitAsync();
+        await waitTask;
         try
         {
             // 计算本地过期时间
@@ -252,12 +258,15 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
         }
         finally
         {
-            localLock.Release();
-
-            // 安全释放并移除锁 - 使用 TryRemove 保证原子性，避免竞态条件中的 ObjectDisposedException
-            if (_localLocks.TryRemove(localKey, out var lockToDispose))
+            lock (_localLocks)
             {
-                try { lockToDispose.Dispose(); } catch { /* ignored - 可能被其他线程 TryRemove 先移除 */ }
+                localLock.Release();
+
+                // 安全释放并移除锁 - 仅在无持有者和等待者时移除，避免竞态条件中的 ObjectDisposedException
+                if (localLock.CurrentCount == 1 && _localLocks.TryRemove(localKey, out var lockToDispose))
+                {
+                    try { lockToDispose.Dispose(); } catch { /* ignored - 可能被其他线程 TryRemove 先移除 */ }
+                }
             }
         }
     }
@@ -382,6 +391,12 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
 
             Log.Debug("[HybridCache] 双写: {Key}, 本地过期: {LocalTtl}s", key, localExpiration.TotalSeconds);
         }
+
+        // Step 3: 广播失效事件给其他实例
+        if (_eventPublisher != null)
+        {
+            await _eventPublisher.PublishInvalidationAsync(key);
+        }
     }
 
     /// <summary>
@@ -432,6 +447,12 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
             _localCache.Set(localKey, value, localOptions);
 
             Log.Debug("[HybridCache] 双写(CacheEntryOptions): {Key}, 本地过期: {LocalTtl}s", key, localExpiration.TotalSeconds);
+        }
+
+        // Step 3: 广播失效事件给其他实例
+        if (_eventPublisher != null)
+        {
+            await _eventPublisher.PublishInvalidationAsync(key);
         }
     }
 
@@ -636,13 +657,12 @@ internal sealed class HybridCache : ICache, ICacheReader, ICacheWriter, IDisposa
         // L2 删除
         await _distributedCache.RemoveByPatternAsync(pattern, cancellationToken);
 
-        // L1 清理（按比例压缩本地缓存）
+        // L1 清理（清空本地缓存）
         if (_options.EnableLocalCache)
         {
-            // L1 cannot match the pattern, so Compact removes expired entries first and then the
-            // lowest-priority and least-recently-used entries. Matching keys can survive locally
-            // until their own TTL ends.
-            _localCache.Compact(percentage: 0.66);
+            // L1 cannot match the pattern, so Compact(1.0) removes every local entry and no
+            // matching key survives locally.
+            _localCache.Compact(percentage: 1.0);
             Log.Debug("[HybridCache] 模式删除已同步 L1+L2: {Pattern}", pattern);
         }
     }

@@ -260,6 +260,13 @@ public class CachingTests
             var cacheB = b.Services.GetRequiredService<ICache>();
             await cacheA.SetAsync("shared", "old");
             await cacheB.SetAsync("shared", "old");
+            if (hybrid)
+            {
+                await cacheA.SetAsync("shared", "new");
+                await Task.Delay(500);
+                Assert.Equal("new", await cacheB.GetAsync<string>("shared"));
+            }
+            await Task.Delay(300);
             published = 0;
 
             if (hybrid) await cacheA.RemoveAsync("shared");
