@@ -244,8 +244,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
 
         // The count is raised before waiting so that a concurrent release cannot drop this
         // semaphore from the map while this caller still uses it.
-        var refSem = _locks.GetOrAdd(key, _ => new RefCountedSemaphore());
-        refSem.Increment();
+        var refSem = CacheLockHelper.AcquireReference(_locks, key);
 
         var lockTimeout = TimeSpan.FromSeconds(_lockTimeoutSeconds);
         var acquired = await refSem.Semaphore.WaitAsync(lockTimeout, cancellationToken);
@@ -253,12 +252,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
         {
             Log.Warning("[DistributedCacheAdapter] SetIfNotExists 获取锁超时: {Key}", key);
             refSem.Decrement();
-            if (refSem.TryCleanup())
-            {
-                // This removes the entry only if the key still maps to this same instance, so a
-                // semaphore created later for the key by another caller stays in place.
-                _locks.TryRemove(new System.Collections.Generic.KeyValuePair<string, RefCountedSemaphore>(key, refSem));
-            }
+            CacheLockHelper.ReleaseReference(_locks, key, refSem);
             // A lock timeout returns false, the same result as "key already exists".
             return false;
         }
@@ -294,10 +288,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
             // semaphore is free.
             refSem.Semaphore.Release();
             refSem.Decrement();
-            if (refSem.TryCleanup())
-            {
-                _locks.TryRemove(new System.Collections.Generic.KeyValuePair<string, RefCountedSemaphore>(key, refSem));
-            }
+            CacheLockHelper.ReleaseReference(_locks, key, refSem);
         }
     }
 
@@ -316,8 +307,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
         if (found)
             return value;
 
-        var refSem = _locks.GetOrAdd(key, _ => new RefCountedSemaphore());
-        refSem.Increment();
+        var refSem = CacheLockHelper.AcquireReference(_locks, key);
 
         var lockTimeout = TimeSpan.FromSeconds(_lockTimeoutSeconds);
         var acquired = await refSem.Semaphore.WaitAsync(lockTimeout, cancellationToken);
@@ -327,10 +317,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
             // call, and both results are written.
             Log.Warning("[DistributedCacheAdapter] 获取锁超时，降级为无锁模式: {Key}", key);
             refSem.Decrement();
-            if (refSem.TryCleanup())
-            {
-                _locks.TryRemove(new System.Collections.Generic.KeyValuePair<string, RefCountedSemaphore>(key, refSem));
-            }
+            CacheLockHelper.ReleaseReference(_locks, key, refSem);
 
             try
             {
@@ -366,10 +353,7 @@ internal sealed class DistributedCacheAdapter : ICache, ISingleton, IPrivateDepe
         {
             refSem.Semaphore.Release();
             refSem.Decrement();
-            if (refSem.TryCleanup())
-            {
-                _locks.TryRemove(new System.Collections.Generic.KeyValuePair<string, RefCountedSemaphore>(key, refSem));
-            }
+            CacheLockHelper.ReleaseReference(_locks, key, refSem);
         }
     }
 

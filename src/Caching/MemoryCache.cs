@@ -413,8 +413,7 @@ internal sealed class MemoryCache : ICache
         var fullKey = GetKey(key);
 
         // 使用带引用计数的锁，确保操作完成前锁不会被释放
-        var refSem = _locks.GetOrAdd(fullKey, _ => new RefCountedSemaphore());
-        refSem.Increment(); // 增加引用计数防止被清理
+        var refSem = CacheLockHelper.AcquireReference(_locks, fullKey); // 增加引用计数防止被清理
         
         var lockTimeout = TimeSpan.FromSeconds(_options.LockWaitTimeoutSeconds);
         // A cancellation token that fires during the wait throws before the reference count is
@@ -425,14 +424,7 @@ internal sealed class MemoryCache : ICache
             Log.Warning("[MemoryCache] SetIfNotExists 获取锁超时: {Key}", key);
             refSem.Decrement(); // 减少引用计数
             // 尝试清理（如果没有其他引用）
-            if (refSem.TryCleanup())
-            {
-                // The pair overload removes the entry only if the dictionary still maps fullKey to
-                // this same instance. That way it cannot drop a newer semaphore another caller has
-                // added for the same key.
-                _locks.TryRemove(new KeyValuePair<string, RefCountedSemaphore>(fullKey, refSem));
-                refSem.Semaphore.Dispose();
-            }
+            CacheLockHelper.ReleaseReference(_locks, fullKey, refSem);
             return false;
         }
 
@@ -474,11 +466,7 @@ internal sealed class MemoryCache : ICache
             refSem.Semaphore.Release();
             refSem.Decrement();
             // 如果允许清理（没有其他引用），尝试从字典中移除
-            if (refSem.TryCleanup())
-            {
-                _locks.TryRemove(new KeyValuePair<string, RefCountedSemaphore>(fullKey, refSem));
-                refSem.Semaphore.Dispose();
-            }
+            CacheLockHelper.ReleaseReference(_locks, fullKey, refSem);
         }
     }
 
@@ -595,8 +583,7 @@ internal sealed class MemoryCache : ICache
         var fullKey = GetKey(key);
 
         // 使用带引用计数的锁，确保操作完成前锁不会被释放
-        var refSem = _locks.GetOrAdd(fullKey, (_) => new RefCountedSemaphore());
-        refSem.Increment(); // 增加引用计数防止被清理
+        var refSem = CacheLockHelper.AcquireReference(_locks, fullKey); // 增加引用计数防止被清理
         
         var lockTimeout = TimeSpan.FromSeconds(_options.LockWaitTimeoutSeconds);
         // A timeout does not fail the call. The factory runs without the lock, so several callers
@@ -607,11 +594,7 @@ internal sealed class MemoryCache : ICache
             Log.Warning("[MemoryCache] 获取锁超时，降级为无锁模式: {Key}", key);
             refSem.Decrement(); // 减少引用计数
             // 尝试清理（如果没有其他引用）
-            if (refSem.TryCleanup())
-            {
-                _locks.TryRemove(new KeyValuePair<string, RefCountedSemaphore>(fullKey, refSem));
-                refSem.Semaphore.Dispose();
-            }
+            CacheLockHelper.ReleaseReference(_locks, fullKey, refSem);
             
             try
             {
@@ -655,11 +638,7 @@ internal sealed class MemoryCache : ICache
             refSem.Semaphore.Release();
             refSem.Decrement();
             // 如果允许清理（没有其他引用），尝试从字典中移除
-            if (refSem.TryCleanup())
-            {
-                _locks.TryRemove(new KeyValuePair<string, RefCountedSemaphore>(fullKey, refSem));
-                refSem.Semaphore.Dispose();
-            }
+            CacheLockHelper.ReleaseReference(_locks, fullKey, refSem);
         }
     }
 

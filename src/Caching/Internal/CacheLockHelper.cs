@@ -34,10 +34,7 @@ internal static class CacheLockHelper
         if (found) return value;
 
         // 缓存未命中 → 获取/创建引用计数信号量并递增引用
-        var refSem = locks.GetOrAdd(key, static _ => new RefCountedSemaphore());
-        // The reference is taken before waiting, so cleanup cannot dispose the semaphore while
-        // another caller is waiting on it.
-        refSem.Increment();
+        var refSem = AcquireReference(locks, key);
 
         // 获取锁 (使用可配置的超时)
         var waitTimeout = TimeSpan.FromSeconds(lockTimeoutSeconds);
@@ -62,13 +59,7 @@ internal static class CacheLockHelper
 
             // 释放引用计数
             refSem.Decrement();
-            if (refSem.TryCleanup())
-            {
-                // Removes only the pair with this exact instance, so a newer semaphore added for
-                // the same key is not removed.
-                locks.TryRemove(new KeyValuePair<string, RefCountedSemaphore>(key, refSem));
-                refSem.Dispose();
-            }
+            ReleaseReference(locks, key, refSem);
 
             // 降级:直接调用 factory,不等待锁
             try
@@ -117,8 +108,42 @@ internal static class CacheLockHelper
             refSem.Decrement();
 
             // 引用计数归零且信号量空闲 → 清理
+            ReleaseReference(locks, key, refSem);
+        }
+    }
+
+    /// <summary>
+    /// 获取键对应的信号量并递增引用计数
+    /// </summary>
+    internal static RefCountedSemaphore AcquireReference(ConcurrentDictionary<string, RefCountedSemaphore> locks, string key)
+    {
+        while (true)
+        {
+            var refSem = locks.GetOrAdd(key, static _ => new RefCountedSemaphore());
+            // The reference is taken before waiting, under the lock that cleanup takes, and only
+            // while the map still holds this instance, so no caller waits on a disposed semaphore.
+            lock (refSem)
+            {
+                if (locks.TryGetValue(key, out var current) && ReferenceEquals(current, refSem))
+                {
+                    refSem.Increment();
+                    return refSem;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// 引用计数归零且信号量空闲时，从字典移除并释放信号量
+    /// </summary>
+    internal static void ReleaseReference(ConcurrentDictionary<string, RefCountedSemaphore> locks, string key, RefCountedSemaphore refSem)
+    {
+        lock (refSem)
+        {
             if (refSem.TryCleanup())
             {
+                // Removes only the pair with this exact instance, so a newer semaphore added for
+                // the same key is not removed.
                 locks.TryRemove(new KeyValuePair<string, RefCountedSemaphore>(key, refSem));
                 refSem.Dispose();
             }
