@@ -191,15 +191,19 @@ public static class SensitiveValueMasker
         var result = new Dictionary<string, object?>();
         foreach (var kvp in values)
         {
-            // Nested dictionaries are masked recursively whatever their own key is. The parent key
-            // is not used for them.
+            // Nested dictionaries are masked recursively. When the parent key is sensitive, every
+            // string value beneath it is masked.
             if (kvp.Value is IDictionary<string, object?> nestedObj)
             {
-                result[kvp.Key] = MaskNestedSensitiveValues(nestedObj, visibleChars);
+                result[kvp.Key] = IsSensitiveField(kvp.Key)
+                    ? MaskAllNestedValues(nestedObj, visibleChars)
+                    : MaskNestedSensitiveValues(nestedObj, visibleChars);
             }
             else if (kvp.Value is IDictionary<string, string?> nestedStr)
             {
-                result[kvp.Key] = MaskSensitiveValues(nestedStr, visibleChars);
+                result[kvp.Key] = IsSensitiveField(kvp.Key)
+                    ? nestedStr.ToDictionary(p => p.Key, p => string.IsNullOrEmpty(p.Value) ? p.Value : MaskValue(p.Value, visibleChars))
+                    : MaskSensitiveValues(nestedStr, visibleChars);
             }
             else
             {
@@ -214,6 +218,25 @@ public static class SensitiveValueMasker
                     result[kvp.Key] = kvp.Value;
                 }
             }
+        }
+        return result;
+    }
+
+    /// <summary>
+    /// 遮蔽嵌套字典中的全部字符串值（用于敏感父键下的子项）。
+    /// </summary>
+    private static Dictionary<string, object?> MaskAllNestedValues(IDictionary<string, object?> values, int visibleChars)
+    {
+        var result = new Dictionary<string, object?>();
+        foreach (var kvp in values)
+        {
+            result[kvp.Key] = kvp.Value switch
+            {
+                IDictionary<string, object?> nested => MaskAllNestedValues(nested, visibleChars),
+                IDictionary<string, string?> nestedStr => nestedStr.ToDictionary(p => p.Key, p => string.IsNullOrEmpty(p.Value) ? p.Value : MaskValue(p.Value, visibleChars)),
+                string s => MaskValue(s, visibleChars),
+                _ => kvp.Value
+            };
         }
         return result;
     }

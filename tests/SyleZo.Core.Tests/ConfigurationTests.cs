@@ -213,6 +213,11 @@ public class ConfigurationTests
         Assert.DoesNotContain("hunter22", ConfigurationDiagnostics.GenerateDiffReport(configuration, Memory()));
 
         Assert.DoesNotContain("hunter22", SensitiveValueMasker.MaskConnectionString("Server=db;Password=hunter22"));
+        var nested = SensitiveValueMasker.MaskNestedSensitiveValues(new Dictionary<string, object?>
+        {
+            ["ConnectionStrings"] = new Dictionary<string, object?> { ["Default"] = "Server=db;Password=hunter22" }
+        });
+        Assert.DoesNotContain("hunter22", (string)((Dictionary<string, object?>)nested["ConnectionStrings"]!)["Default"]!);
 
         Assert.Equal(["a", "b"], ConfigurationValueConverter.ConvertValue<List<string>>("a,b"));
         Assert.Equal(TimeSpan.FromMinutes(90), ConfigurationValueConverter.ConvertValue<TimeSpan>("01:30:00"));
