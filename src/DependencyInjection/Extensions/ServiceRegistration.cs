@@ -226,7 +226,7 @@ internal static class ServiceRegistration
             case ReplaceMode.ReplaceLast:
                 // Only the most recently added registration is removed, so earlier ones stay
                 // resolvable through IEnumerable<T>.
-                var lastDescriptor = services.LastOrDefault(d => d.ServiceType == serviceType);
+                var lastDescriptor = services.LastOrDefault(d => d.ServiceType == serviceType && !d.IsKeyedService);
                 if (lastDescriptor is not null)
                 {
                     if (enableLogging)
@@ -250,7 +250,7 @@ internal static class ServiceRegistration
             default:
                 // This count is used for the log line only; the removal happens in
                 // RemoveServiceDescriptors.
-                var existingCount = services.Count(d => d.ServiceType == serviceType);
+                var existingCount = services.Count(d => d.ServiceType == serviceType && !d.IsKeyedService);
                 if (existingCount > 0 && enableLogging)
                 {
                     Log.Debug("[DependencyInjection] 服务 {Service} 已有 {Count} 个注册将被全部替换为 {Implementation}",
@@ -335,7 +335,7 @@ internal static class ServiceRegistration
                 object? serviceKey = originalDescriptor.ServiceKey;
                 // Each original descriptor gets its own chain with its own lifetime and key, so 3
                 // registrations of one service become 3 decorated registrations.
-                RegisterDecoratorChain(services, serviceType, originalDescriptor, decorators, enableLogging, serviceKey);
+                RegisterDecoratorChain(services, originalDescriptor.ServiceType, originalDescriptor, decorators, enableLogging, serviceKey);
             }
         }
     }
@@ -398,7 +398,10 @@ internal static class ServiceRegistration
 
         foreach (var decoratorInfo in decorators)
         {
-            var decoratorType = decoratorInfo.Type;
+            var decoratorType = decoratorInfo.Type.IsGenericTypeDefinition && serviceType.IsConstructedGenericType
+                && decoratorInfo.Type.GetGenericArguments().Length == serviceType.GenericTypeArguments.Length
+                ? decoratorInfo.Type.MakeGenericType(serviceType.GenericTypeArguments)
+                : decoratorInfo.Type;
             // Each level captures the factory as it stood before this step; capturing
             // currentFactory itself would make the lambda call itself.
             var currentLevelFactory = currentFactory;
@@ -553,7 +556,7 @@ internal static class ServiceRegistration
     /// </summary>
     private static void RemoveServiceDescriptors(IServiceCollection services, Type serviceType)
     {
-        foreach (var descriptor in services.Where(d => d.ServiceType == serviceType).ToList())
+        foreach (var descriptor in services.Where(d => d.ServiceType == serviceType && !d.IsKeyedService).ToList())
         {
             services.Remove(descriptor);
         }
