@@ -17,9 +17,10 @@ public class EventBusOptionsValidator : OptionsValidator<EventBusOptions>
         {
             errors.Add("ConnectionString 不能为空");
         }
-        else if (!options.ConnectionString.StartsWith("amqp://", StringComparison.OrdinalIgnoreCase))
+        else if (!options.ConnectionString.StartsWith("amqp://", StringComparison.OrdinalIgnoreCase)
+                 && !options.ConnectionString.StartsWith("amqps://", StringComparison.OrdinalIgnoreCase))
         {
-            errors.Add($"ConnectionString 必须以 amqp:// 开头，当前值: {options.ConnectionString}");
+            errors.Add($"ConnectionString 必须以 amqp:// 或 amqps:// 开头，当前值: {options.ConnectionString}");
         }
 
         // 验证交换机名称

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Options;
 using RabbitMQ.Client;
 using SyleZo.Core.Caching.Extensions;
 using SyleZo.Core.EventBus;
@@ -124,6 +125,9 @@ public class EventBusTests
         var failed = Assert.Throws<EventBusException>(() => unreachableProvider.GetRequiredService<IEventBus>());
         Assert.Contains("probeuser", failed.Message);
         Assert.DoesNotContain("S3cretPw9", failed.Message);
+
+        await using var secure = new ServiceCollection().AddSyleZoEventBus(o => o.ConnectionString = "amqps://probeuser:S3cretPw9@127.0.0.1:1/").BuildServiceProvider();
+        Assert.StartsWith("amqps://", secure.GetRequiredService<IOptions<EventBusOptions>>().Value.ConnectionString);
     }
 
     [Fact]
