@@ -83,11 +83,10 @@ internal sealed class RedisDistributedLock : IDistributedLock
         var timeout = waitTimeout ?? TimeSpan.FromMilliseconds(_options.DefaultTimeoutMs);
         var interval = retryInterval ?? TimeSpan.FromMilliseconds(50);
         // The deadline is wall-clock UTC, so clock changes on this host can shorten or lengthen
-        // the wait. With a zero timeout the loop never runs and a TimeoutException follows without
-        // one attempt.
+        // the wait. With a zero timeout a single attempt is made before a TimeoutException follows.
         var deadline = DateTime.UtcNow + timeout;
 
-        while (DateTime.UtcNow < deadline)
+        do
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -97,8 +96,10 @@ internal sealed class RedisDistributedLock : IDistributedLock
 
             // The delay comes after a failed try, so the first attempt is immediate; with the 50
             // ms default a 1 s timeout allows about 20 attempts.
+            if (DateTime.UtcNow >= deadline)
+                break;
             await Task.Delay(interval, cancellationToken);
-        }
+        } while (DateTime.UtcNow < deadline);
 
         throw new TimeoutException($"获取分布式锁超时: {key} (等待 {timeout.TotalSeconds:F1}s)");
     }

@@ -365,6 +365,9 @@ public class CachingTests
         Assert.False(await redis.KeyExistsAsync("sylezo:lock:" + key));
 
         Assert.Equal(5, await locks.ExecuteWithLockAsync(key, () => Task.FromResult(5)));
+        await using (await locks.AcquireAsync(key, TimeSpan.FromSeconds(30), TimeSpan.Zero))
+        {
+        }
         Assert.Equal("idempotent:12.5", LockKeys.Idempotent(12.5m));
         Assert.Equal("job:Cleanup", LockKeys.ScheduledJob("Cleanup"));
         Assert.Equal("7", LockKeys.FormatId(7L));
