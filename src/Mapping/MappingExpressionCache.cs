@@ -136,7 +136,7 @@ internal static class MappingExpressionCache
                 {
                     // Covers the widenings and nullable wrapping or unwrapping accepted by
                     // IsAssignable, for example int to long, or int to int?.
-                    valueExpr = Expression.Convert(sourcePropExpr, destProp.PropertyType);
+                    valueExpr = ConvertValue(sourcePropExpr, destProp.PropertyType);
                 }
 
                 bindings.Add(Expression.Bind(destProp, valueExpr));
@@ -178,7 +178,7 @@ internal static class MappingExpressionCache
 
                 if (sourceProp.PropertyType != destProp.PropertyType)
                 {
-                    valueExpr = Expression.Convert(sourcePropExpr, destProp.PropertyType);
+                    valueExpr = ConvertValue(sourcePropExpr, destProp.PropertyType);
                 }
 
                 bindings.Add(Expression.Bind(destProp, valueExpr));
@@ -220,6 +220,17 @@ internal static class MappingExpressionCache
         }
 
         return mappings;
+    }
+
+    /// <summary>
+    /// Converts a value to the destination type. A null nullable source mapped onto a
+    /// non-nullable value type yields that type's default value.
+    /// </summary>
+    private static Expression ConvertValue(Expression value, Type destType)
+    {
+        if (Nullable.GetUnderlyingType(value.Type) != null && destType.IsValueType && Nullable.GetUnderlyingType(destType) == null)
+            value = Expression.Call(value, "GetValueOrDefault", null);
+        return Expression.Convert(value, destType);
     }
 
     /// <summary>
