@@ -93,6 +93,7 @@ public class SecurityTests
         Assert.DoesNotContain("hunter2", masker.MaskJson("""{"user":"a","password":"hunter2"}"""));
         Assert.Equal("138****5678", masker.MaskObject(new Customer { Phone = "13812345678" }).Phone);
         Assert.Equal("138****5678", "13812345678".MaskPhone());
+        Assert.Equal("*******", "5551234".MaskPhone());
         Assert.DoesNotContain("hunter2", SensitiveDataMasker.Mask("""{"password":"hunter2","x":1}"""));
 
         using var disabled = new ServiceCollection().AddDataMasking(o => o.Enabled = false).BuildServiceProvider();

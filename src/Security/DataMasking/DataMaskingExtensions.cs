@@ -69,10 +69,10 @@ public static class DataMaskingExtensions
         if (string.IsNullOrEmpty(phone))
             return phone;
 
-        if (phone.Length < 7)
+        if (phone.Length <= 7)
             return new string(maskChar, phone.Length);
 
-        // Seven or more characters keep the first 3 and last 4 with exactly four mask characters,
+        // More than seven characters keep the first 3 and last 4 with exactly four mask characters,
         // e.g. "13812345678" becomes "138****5678"; longer inputs lose middle length.
         return phone[..3] + new string(maskChar, 4) + phone[^4..];
     }
