@@ -17,11 +17,26 @@ public static class ConverterRegistryExtensions
 
     foreach (var converter in converters)
     {
-      // 从转换器基类的泛型参数获取目标类型
-      var targetType = converter.GetType().BaseType?.GetGenericArguments().FirstOrDefault()
-                       ?? typeof(object);
+      // 从转换器继承链中的 JsonConverter<T> 获取目标类型
+      var targetType = GetTargetType(converter);
       registry.Register(targetType, converter);
     }
+  }
+
+  /// <summary>
+  /// 获取转换器的目标类型（转换器工厂使用自身类型）
+  /// </summary>
+  private static Type GetTargetType(JsonConverter converter)
+  {
+    for (var type = converter.GetType(); type is not null; type = type.BaseType)
+    {
+      if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(JsonConverter<>))
+      {
+        return type.GetGenericArguments()[0];
+      }
+    }
+
+    return converter.GetType();
   }
 
   /// <summary>
