@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -59,13 +60,13 @@ public class JsonTimestampConverter : JsonConverter<DateTime>
                 return DateTime.MinValue;
             }
 
-            if (long.TryParse(str, out var timestamp))
+            if (long.TryParse(str, NumberStyles.Integer, CultureInfo.InvariantCulture, out var timestamp))
             {
                 return ConvertTimestampToDateTime(timestamp);
             }
 
             // A numeric string with a fraction is always read as seconds, never as milliseconds.
-            if (double.TryParse(str, out var doubleTimestamp))
+            if (double.TryParse(str, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var doubleTimestamp))
             {
                 return ConvertTimestampToDateTime(doubleTimestamp);
             }
