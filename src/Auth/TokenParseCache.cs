@@ -78,7 +78,7 @@ internal static class TokenParseCache
 				});
 			}
 
-			Logger.Information("缓存已配置: 时长={Seconds}s, 最大条目={MaxSize}", cacheSeconds, maxSize > 0 ? (object)maxSize : "无限制");
+			Logger.Information("缓存已配置: 时长={Seconds}s, 最大条目={MaxSize}", cacheSeconds, maxSize > 0 ? maxSize : "无限制");
 		}
 	}
 

@@ -1,6 +1,5 @@
 using SyleZo.Core.Configuration.Extensions;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 
@@ -20,7 +19,7 @@ public static class MultiTenancyExtensions
     public static IServiceCollection AddSyleZoMultiTenancy(this IServiceCollection services,
         Action<MultiTenancyOptions>? configure = null)
     {
-        services.AddConfigurableOptions<MultiTenancyOptions>((IConfiguration?)null);
+        services.AddConfigurableOptions<MultiTenancyOptions>(null);
 
         if (configure != null)
         {
