@@ -149,9 +149,9 @@ public sealed class AesEncryptionCore
     {
         ArgumentNullException.ThrowIfNull(cipherBytes);
         // 48 bytes is the smallest possible header; a real ciphertext with padding is at least 64.
-        if (cipherBytes.Length < 48) // HMAC + IV = 32 + 16 = 48
+        if (cipherBytes.Length < HmacSize + IvSize) // HMAC + IV = 32 + 16 = 48
         {
-            throw new ArgumentException($"密文长度不足，至少需要 {48} 字节", nameof(cipherBytes));
+            throw new ArgumentException($"密文长度不足，至少需要 {HmacSize + IvSize} 字节", nameof(cipherBytes));
         }
 
         // [HMAC(32B)][IV(16B)][Cipher(n*16B)]
@@ -196,9 +196,9 @@ public sealed class AesEncryptionCore
         }
 
         ArgumentNullException.ThrowIfNull(cipherBytes);
-        if (cipherBytes.Length < 48) // HMAC + IV = 32 + 16 = 48
+        if (cipherBytes.Length < HmacSize + IvSize) // HMAC + IV = 32 + 16 = 48
         {
-            throw new ArgumentException($"密文长度不足，至少需要 {48} 字节", nameof(cipherBytes));
+            throw new ArgumentException($"密文长度不足，至少需要 {HmacSize + IvSize} 字节", nameof(cipherBytes));
         }
 
         // [HMAC(32B)][IV(16B)][Cipher]
@@ -233,7 +233,7 @@ public sealed class AesEncryptionCore
         }
 
         // Legacy data has no IV, so a 33-byte minimum applies instead of 48.
-        if (cipherBytes.Length < 32 + 1) // HMAC + 至少1字节密文
+        if (cipherBytes.Length < HmacSize + 1) // HMAC + 至少1字节密文
         {
             throw new ArgumentException($"旧格式密文长度不足", nameof(cipherBytes));
         }
