@@ -202,7 +202,7 @@ public static class SensitiveValueMasker
             else if (kvp.Value is IDictionary<string, string?> nestedStr)
             {
                 result[kvp.Key] = IsSensitiveField(kvp.Key)
-                    ? nestedStr.ToDictionary(p => p.Key, p => string.IsNullOrEmpty(p.Value) ? p.Value : MaskValue(p.Value, visibleChars))
+                    ? MaskAllNestedValues(nestedStr, visibleChars)
                     : MaskSensitiveValues(nestedStr, visibleChars);
             }
             else
@@ -225,21 +225,13 @@ public static class SensitiveValueMasker
     /// <summary>
     /// 遮蔽嵌套字典中的全部字符串值（用于敏感父键下的子项）。
     /// </summary>
-    private static Dictionary<string, object?> MaskAllNestedValues(IDictionary<string, object?> values, int visibleChars)
+    private static object? MaskAllNestedValues(object? value, int visibleChars) => value switch
     {
-        var result = new Dictionary<string, object?>();
-        foreach (var kvp in values)
-        {
-            result[kvp.Key] = kvp.Value switch
-            {
-                IDictionary<string, object?> nested => MaskAllNestedValues(nested, visibleChars),
-                IDictionary<string, string?> nestedStr => nestedStr.ToDictionary(p => p.Key, p => string.IsNullOrEmpty(p.Value) ? p.Value : MaskValue(p.Value, visibleChars)),
-                string s => MaskValue(s, visibleChars),
-                _ => kvp.Value
-            };
-        }
-        return result;
-    }
+        IDictionary<string, object?> nested => nested.ToDictionary(p => p.Key, p => MaskAllNestedValues(p.Value, visibleChars)),
+        IDictionary<string, string?> nestedStr => nestedStr.ToDictionary(p => p.Key, p => string.IsNullOrEmpty(p.Value) ? p.Value : MaskValue(p.Value, visibleChars)),
+        string s => MaskValue(s, visibleChars),
+        _ => value
+    };
 
     /// <summary>
     /// 遮蔽连接字符串中的敏感值（密码部分）。
