@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Authorization;
+using Microsoft.Extensions.Options;
 
 namespace SyleZo.Core.Auth;
 
@@ -82,15 +83,17 @@ public class ResourceAuthorizationRequirement : IAuthorizationRequirement
 internal sealed class ResourceAuthorizationHandler : AuthorizationHandler<ResourceAuthorizationRequirement>
 {
     private readonly ICurrentUser _currentUser;
+    private readonly AuthorizationOptions _options;
 
-    public ResourceAuthorizationHandler(ICurrentUser currentUser)
+    public ResourceAuthorizationHandler(ICurrentUser currentUser, IOptions<AuthorizationOptions> options)
     {
         _currentUser = currentUser;
+        _options = options.Value;
     }
 
     /// <summary>
-    /// Unlike the other handlers, this one lets a super administrator through even when
-    /// EnableSuperAdminBypass is off.
+    /// Like the other handlers, this one lets a super administrator through only while
+    /// EnableSuperAdminBypass is on.
     /// </summary>
     protected override Task HandleRequirementAsync(
         AuthorizationHandlerContext context,
@@ -103,7 +106,7 @@ internal sealed class ResourceAuthorizationHandler : AuthorizationHandler<Resour
         }
 
         // 超级管理员拥有所有权限
-        if (_currentUser.IsSuperAdmin)
+        if (_options.EnableSuperAdminBypass && _currentUser.IsSuperAdmin)
         {
             context.Succeed(requirement);
             return Task.CompletedTask;

@@ -198,6 +198,17 @@ public class AuthTests
         Assert.Equal(HttpStatusCode.Unauthorized, (await Client(app).GetAsync("/orders")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.GetAsync("/admin")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await reader.GetAsync("/admin")).StatusCode);
+
+        // With the bypass switched off, a super administrator needs the resource permission too
+        await using var strict = await StartApp(a =>
+        {
+            a.UseAuthentication();
+            a.UseAuthorization();
+            a.MapGet("/resource", [ResourceAuthorize("orders", ResourceOperation.Read)] () => "resource");
+        }, Settings(("Authorization:EnableSuperAdminBypass", "false")));
+        var superAdmin = Client(strict, strict.Services.GetRequiredService<IJwtGenerator>().GenerateAccessToken(Guid.NewGuid().ToString(),
+            strict.Services.GetRequiredService<IOptions<JwtOptions>>().Value, [new System.Security.Claims.Claim(SyleZoClaimTypes.IsSuperAdmin, "true")]));
+        Assert.Equal(HttpStatusCode.Forbidden, (await superAdmin.GetAsync("/resource")).StatusCode);
     }
 
     [Fact]
