@@ -91,6 +91,9 @@ public class SecurityTests
         Assert.DoesNotContain("alice", masker.Mask("alice@example.com", MaskType.Email));
         Assert.EndsWith("5678", masker.Mask("6222021234565678", MaskType.BankCard));
         Assert.DoesNotContain("hunter2", masker.MaskJson("""{"user":"a","password":"hunter2"}"""));
+        var masked = masker.MaskJson("""{"password":["hunter2","hunter3"],"amount":12345678901234567.89}""");
+        Assert.DoesNotContain("hunter", masked);
+        Assert.Contains("12345678901234567.89", masked);
         Assert.Equal("138****5678", masker.MaskObject(new Customer { Phone = "13812345678" }).Phone);
         Assert.Equal("138****5678", "13812345678".MaskPhone());
         Assert.Equal("*******", "5551234".MaskPhone());

@@ -301,14 +301,14 @@ internal sealed class DataMasker(IOptions<DataMaskingOptions> options) : IDataMa
                 writer.WriteStartArray();
                 foreach (var item in element.EnumerateArray())
                 {
-                    MaskJsonElement(item, writer, sensitiveFields, null);
+                    MaskJsonElement(item, writer, sensitiveFields, propertyName);
                 }
                 writer.WriteEndArray();
                 break;
 
             case JsonValueKind.String:
-                // Strings inside arrays get no property name, so an array under a sensitive key
-                // keeps its values.
+                // Strings inside arrays carry the array's property name, so an array under a
+                // sensitive key is masked item by item.
                 if (propertyName != null && IsSensitiveField(propertyName, sensitiveFields))
                 {
                     var maskType = GetMaskTypeForField(propertyName);
@@ -323,12 +323,12 @@ internal sealed class DataMasker(IOptions<DataMaskingOptions> options) : IDataMa
                 break;
 
             case JsonValueKind.Number:
-                // Integers are rewritten as Int64, others as double, so a decimal beyond double
-                // precision may lose digits.
+                // Integers are rewritten as Int64; other numbers keep their original text, so no
+                // digits are lost to double precision.
                 if (element.TryGetInt64(out var longValue))
                     writer.WriteNumberValue(longValue);
-                else if (element.TryGetDouble(out var doubleValue))
-                    writer.WriteNumberValue(doubleValue);
+                else
+                    writer.WriteRawValue(element.GetRawText());
                 break;
 
             case JsonValueKind.True:
