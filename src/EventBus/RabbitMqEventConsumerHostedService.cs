@@ -220,8 +220,9 @@ internal sealed class RabbitMqEventConsumerHostedService(
             object @event = deserialized;
 
             // 幂等性检查：仅首次消费（attemptCount == 0）执行，避免重试投递触发二次去重导致消息丢失；
-            // 若 Redis 不可用则降级放行，保证业务不中断
-            if (_eventBus.Options.EnableIdempotency && attemptCount == 0 && !string.IsNullOrEmpty(messageId))
+            // 若 Redis 不可用则降级放行，保证业务不中断。A broker redelivery (the channel closed
+            // before the ack) is not checked either, as the cut-off delivery may have set its key.
+            if (_eventBus.Options.EnableIdempotency && attemptCount == 0 && !ea.Redelivered && !string.IsNullOrEmpty(messageId))
             {
                 if (!await TryMarkIdempotentAsync(messageId))
                 {

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using RabbitMQ.Client;
+using SyleZo.Core.Caching;
 using SyleZo.Core.Caching.Extensions;
 using SyleZo.Core.EventBus;
 using Xunit;
@@ -25,6 +26,13 @@ public record FlakyEvent(string Name) : IIntegrationEvent
 }
 
 public record PoisonEvent(string Name) : IIntegrationEvent
+{
+    public string EventId { get; init; } = Guid.NewGuid().ToString("N");
+    public DateTime OccurredAt { get; init; } = DateTime.UtcNow;
+    public string Source { get; init; } = "tests";
+}
+
+public record InterruptedEvent(string Name) : IIntegrationEvent
 {
     public string EventId { get; init; } = Guid.NewGuid().ToString("N");
     public DateTime OccurredAt { get; init; } = DateTime.UtcNow;
@@ -62,6 +70,17 @@ public class PoisonHandler(EventRecorder recorder) : IIntegrationEventHandler<Po
     {
         recorder.Calls.Enqueue((@event.Name, this));
         throw new InvalidOperationException("poison");
+    }
+}
+
+public class InterruptedHandler(EventRecorder recorder) : IIntegrationEventHandler<InterruptedEvent>
+{
+    public async Task HandleAsync(InterruptedEvent @event, CancellationToken cancellationToken = default)
+    {
+        recorder.Calls.Enqueue((@event.Name, this));
+        // The first delivery stops as at shutdown, so its message is left unacked
+        await Task.Yield();
+        if (recorder.Count(@event.Name) == 1) throw new OperationCanceledException();
     }
 }
 
@@ -142,24 +161,33 @@ public class EventBusTests
         await channel.QueueBindAsync(deadQueue, deadLetters, "#");
 
         var recorder = new EventRecorder();
-        var builder = Host.CreateApplicationBuilder();
-        builder.Services.AddSingleton(recorder)
-            .AddScoped<IIntegrationEventHandler<OrderCreated>, OrderCreatedHandler>()
-            .AddScoped<IIntegrationEventHandler<FlakyEvent>, FlakyHandler>()
-            .AddScoped<IIntegrationEventHandler<PoisonEvent>, PoisonHandler>()
-            .AddSyleZoMemoryCache()
-            .AddSyleZoEventBus(o =>
-            {
-                o.ConnectionString = TestSettings.RabbitMq;
-                o.ExchangeName = exchange;
-                o.QueuePrefix = Unique("q");
-                o.DeadLetterExchange = deadLetters;
-                o.EnablePersistence = false;
-                o.MaxConsumerRetries = 3;
-                o.RetryBackoffMs = 100;
-                o.EnableIdempotency = true;
-            });
-        using var host = builder.Build();
+        // One idempotency store for both instances of the service
+        var cache = new ServiceCollection().AddSyleZoMemoryCache().BuildServiceProvider().GetRequiredService<ICache>();
+        var queuePrefix = Unique("q");
+        IHost Build()
+        {
+            var builder = Host.CreateApplicationBuilder();
+            builder.Services.AddSingleton(recorder)
+                .AddScoped<IIntegrationEventHandler<OrderCreated>, OrderCreatedHandler>()
+                .AddScoped<IIntegrationEventHandler<FlakyEvent>, FlakyHandler>()
+                .AddScoped<IIntegrationEventHandler<PoisonEvent>, PoisonHandler>()
+                .AddScoped<IIntegrationEventHandler<InterruptedEvent>, InterruptedHandler>()
+                .AddSingleton(cache)
+                .AddSyleZoEventBus(o =>
+                {
+                    o.ConnectionString = TestSettings.RabbitMq;
+                    o.ExchangeName = exchange;
+                    o.QueuePrefix = queuePrefix;
+                    o.DeadLetterExchange = deadLetters;
+                    o.EnablePersistence = false;
+                    o.MaxConsumerRetries = 3;
+                    o.RetryBackoffMs = 100;
+                    o.EnableIdempotency = true;
+                });
+            return builder.Build();
+        }
+
+        var host = Build();
         await host.StartAsync();
         var bus = host.Services.GetRequiredService<IEventBus>();
 
@@ -170,8 +198,9 @@ public class EventBusTests
         await bus.PublishAsync(duplicate);
         await bus.PublishAsync(new FlakyEvent("flaky"));
         await bus.PublishAsync(new PoisonEvent("poison"));
+        await bus.PublishAsync(new InterruptedEvent("interrupted"));
 
-        await WaitUntil(() => recorder.Count("flaky") >= 3 && recorder.Count("poison") >= 4);
+        await WaitUntil(() => recorder.Count("flaky") >= 3 && recorder.Count("poison") >= 4 && recorder.Count("interrupted") >= 1);
         var dead = await WaitForMessage(channel, deadQueue);
         await Task.Delay(500);
 
@@ -182,5 +211,14 @@ public class EventBusTests
         Assert.Equal(4, recorder.Count("poison"));
         Assert.Contains("poison", Encoding.UTF8.GetString(dead!.Body.Span));
         await host.StopAsync();
+        host.Dispose();
+
+        // The unacked message comes back redelivered to the next instance and is handled, not
+        // taken for a duplicate
+        using var next = Build();
+        await next.StartAsync();
+        await WaitUntil(() => recorder.Count("interrupted") >= 2);
+        Assert.Equal(2, recorder.Count("interrupted"));
+        await next.StopAsync();
     }
 }
