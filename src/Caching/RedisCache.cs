@@ -198,6 +198,25 @@ namespace SyleZo.Core.Caching
         }
 
         /// <summary>
+        /// 滑动过期的新 TTL：滑动窗口，但不超过写入时记录的绝对过期时刻。
+        /// </summary>
+        /// <param name="hashKey">Hash 格式的 Redis 键。</param>
+        /// <param name="slidingSeconds">滑动窗口（秒）。</param>
+        /// <returns>新的 TTL；绝对过期时刻已过时不大于零，Redis 随即删除该键。</returns>
+        private async Task<TimeSpan> GetSlidingTtlAsync(RedisKey hashKey, double slidingSeconds)
+        {
+            TimeSpan ttl = TimeSpan.FromSeconds(slidingSeconds);
+            // "absolute" holds the absolute expiry in Unix milliseconds; 0 means there is none.
+            RedisValue absolute = await _database.HashGetAsync(hashKey, "absolute");
+            if (long.TryParse(absolute.ToString(), out long deadline) && deadline > 0)
+            {
+                TimeSpan left = DateTimeOffset.FromUnixTimeMilliseconds(deadline) - DateTimeOffset.UtcNow;
+                ttl = left < ttl ? left : ttl;
+            }
+            return ttl;
+        }
+
+        /// <summary>
         /// 从 Redis 获取缓存值。
         /// </summary>
         /// <typeparam name="T">值类型。</typeparam>
@@ -243,10 +262,9 @@ namespace SyleZo.Core.Caching
                         // the TTL is left untouched but the hit still counts.
                         if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
                         {
-                            // Every hit on a sliding entry replaces the whole TTL with the sliding
-                            // window. After the first hit, the absolute expiry written by SetAsync
-                            // no longer bounds the entry's lifetime.
-                            await _database.KeyExpireAsync(hashKey, TimeSpan.FromSeconds(slidingSeconds));
+                            // Every hit on a sliding entry renews the TTL to the sliding window,
+                            // cut short at the absolute expiry written by SetAsync.
+                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         timer?.MarkHit();
@@ -278,7 +296,7 @@ namespace SyleZo.Core.Caching
                         RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
                         if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
                         {
-                            await _database.KeyExpireAsync(hashKey, TimeSpan.FromSeconds(slidingSeconds));
+                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         timer?.MarkHit();
@@ -361,7 +379,7 @@ namespace SyleZo.Core.Caching
                         RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
                         if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
                         {
-                            await _database.KeyExpireAsync(hashKey, TimeSpan.FromSeconds(slidingSeconds));
+                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] TryGet 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         else
@@ -394,7 +412,7 @@ namespace SyleZo.Core.Caching
                         RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
                         if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
                         {
-                            await _database.KeyExpireAsync(hashKey, TimeSpan.FromSeconds(slidingSeconds));
+                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] TryGet 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         else
@@ -518,7 +536,7 @@ namespace SyleZo.Core.Caching
                     [
                         new HashEntry("value", json),
                         new HashEntry("sliding", options.SlidingExpiration.Value.TotalSeconds.ToString()),
-                        new HashEntry("absolute", expire?.TotalSeconds.ToString() ?? "0")
+                        new HashEntry("absolute", expire is { } e ? DateTimeOffset.UtcNow.Add(e).ToUnixTimeMilliseconds() : 0)
                     ]);
 
                     // The Hash starts with its sliding window as TTL, or the jittered absolute
@@ -642,12 +660,14 @@ namespace SyleZo.Core.Caching
                 TimeSpan? expire = _options.ApplyJitter(expiration ?? _options.GetDefaultExpiration());
 
                 RedisKey redisKey = GetKey(key);
-                // NX checks only the String key. An existing Hash form does not block the write,
-                // and the format record is not updated here.
-                bool success = await _database.StringSetAsync(redisKey, json, expire, When.NotExists);
+                // NX checks the String key; a live Hash form (sliding entry) counts as existing
+                // too. On success the String format is recorded, so reads take the new value.
+                bool success = !await _database.KeyExistsAsync(GetHashKey(key))
+                    && await _database.StringSetAsync(redisKey, json, expire, When.NotExists);
 
                 if (success)
                 {
+                    SetKeyFormatCache(key, KeyFormat.String);
                     Log.Debug("[RedisCache] SetIfNotExists 成功: {Key}, 过期: {Expiry}s", key, expire?.TotalSeconds ?? 0);
                 }
                 else
@@ -853,8 +873,6 @@ namespace SyleZo.Core.Caching
 
             try
             {
-                // A null expiration makes this method do nothing: it touches no key and writes no
-                // log.
                 if (expiration is { } v)
                 {
                     // 尝试刷新 String 格式:
@@ -887,6 +905,18 @@ namespace SyleZo.Core.Caching
                     }
 
                     Log.Debug("[RedisCache] 刷新: {Key}, 过期: {Expiry}s", key, v.TotalSeconds);
+                }
+                else
+                {
+                    // A null expiration renews a sliding entry as a read does; other entries are
+                    // left as they are.
+                    RedisKey hashKey = GetHashKey(key);
+                    RedisValue sliding = await _database.HashGetAsync(hashKey, "sliding");
+                    if (sliding.HasValue && double.TryParse(sliding.ToString(), out double slidingSeconds))
+                    {
+                        await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
+                        Log.Debug("[RedisCache] 刷新（滑动）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
+                    }
                 }
             }
             catch (RedisConnectionException ex)
@@ -1224,14 +1254,19 @@ namespace SyleZo.Core.Caching
                     // caught and reaches the caller after some commands were already queued but
                     // not executed.
                     string json = JsonSerializer.Serialize(kvp.Value, JsonDefaults.Cache);
-                    // Jitter is drawn per key. Only the String form is written, and no format is
-                    // recorded, so existing Hash forms remain.
+                    // Jitter is drawn per key. Only the String form is written; an existing Hash
+                    // form remains, but the String format is recorded below, so reads take the
+                    // new value, as after SetAsync.
                     TimeSpan? expire = _options.ApplyJitter(baseExpire);
                     tasks.Add(batch.StringSetAsync(GetKey(kvp.Key), json, expire));
                 }
 
                 batch.Execute();
                 await Task.WhenAll(tasks);
+                foreach (string key in items.Keys)
+                {
+                    SetKeyFormatCache(key, KeyFormat.String);
+                }
 
                 Log.Debug("[RedisCache] 批量设置: {Count} 个键, 过期: {Expiry}s", items.Count, baseExpire?.TotalSeconds ?? 0);
             }

@@ -81,16 +81,22 @@ public class CachingTests
         await cache.SetAsync("short", 1, TimeSpan.FromMilliseconds(300));
         await cache.SetAsync("sliding", 2, CacheEntryOptions.Sliding(TimeSpan.FromMilliseconds(1500)));
         await cache.SetAsync("unread", 2, CacheEntryOptions.Sliding(TimeSpan.FromMilliseconds(1500)));
+        await cache.SetAsync("refreshed", 2, CacheEntryOptions.Sliding(TimeSpan.FromMilliseconds(1500)));
+        await cache.SetAsync("bounded", 2, CacheEntryOptions.Mixed(TimeSpan.FromMilliseconds(1500), TimeSpan.FromSeconds(1)));
         await cache.SetAsync("expire", 3, TimeSpan.FromMinutes(5));
         await cache.ExpireAsync("expire", TimeSpan.FromMilliseconds(300));
         for (var i = 0; i < 4; i++)
         {
             await Task.Delay(400);
             Assert.Equal(2, await cache.GetAsync<int>("sliding"));
+            await cache.RefreshAsync("refreshed");
+            await cache.GetAsync<int>("bounded"); // reads slide it no further than its absolute expiry
         }
 
         Assert.False(await cache.ExistsAsync("short"));
         Assert.False(await cache.ExistsAsync("expire"));
+        Assert.True(await cache.ExistsAsync("refreshed"));
+        Assert.False(await cache.ExistsAsync("bounded"));
         await Task.Delay(2000);
         Assert.False(await cache.ExistsAsync("sliding"));
         Assert.False(await cache.ExistsAsync("unread"));
@@ -163,6 +169,14 @@ public class CachingTests
 
         Assert.Equal("slide", (await batch.GetManyAsync<string>(["s", "a"]))["s"]);
         Assert.True((await batch.ExistsManyAsync(["s"]))["s"]);
+        Assert.False(await cache.SetIfNotExistsAsync("s", "other"));
+        await batch.SetManyAsync(new Dictionary<string, string?> { ["s"] = "batch" });
+        Assert.Equal("batch", await cache.GetAsync<string>("s"));
+
+        await cache.SetAsync("n", "old", CacheEntryOptions.Sliding(TimeSpan.FromMilliseconds(300)));
+        await Task.Delay(500);
+        Assert.True(await cache.SetIfNotExistsAsync("n", "new"));
+        Assert.Equal("new", await cache.GetAsync<string>("n"));
         await batch.RemoveManyAsync(["s", "a"]);
         Assert.False(await cache.ExistsAsync("s"));
         Assert.False(await cache.ExistsAsync("a"));
