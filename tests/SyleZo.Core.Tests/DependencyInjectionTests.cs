@@ -25,9 +25,13 @@ namespace SyleZo.Core.Tests.Di
     }
 
     [Injection(Named = "special")]
-    public class SpecialPricing : IPricing, ITransient
+    public class SpecialPricing : IPricing, ITransient, IDisposable
     {
+        public static int Disposed;
+
         public string Price() => "special";
+
+        public void Dispose() => Disposed++;
     }
 
     [Decorator(typeof(IPricing), Order = 10)]
@@ -103,6 +107,9 @@ namespace SyleZo.Core.Tests
             Assert.Same(provider.GetRequiredService<Greeter>(), provider.GetRequiredService<IGreeter>());
             Assert.Equal("log(cache(base))", provider.GetRequiredService<IPricing>().Price());
             Assert.Equal("log(cache(special))", provider.GetRequiredKeyedService<IPricing>("special").Price());
+            var disposed = SpecialPricing.Disposed;
+            using (var pricingScope = provider.CreateScope()) pricingScope.ServiceProvider.GetRequiredKeyedService<IPricing>("special");
+            Assert.Equal(disposed + 1, SpecialPricing.Disposed);
 
             using var scope = provider.CreateScope();
             Assert.Equal(typeof(int), scope.ServiceProvider.GetRequiredService<IRepo<int>>().Of);
@@ -122,7 +129,7 @@ namespace SyleZo.Core.Tests
             Assert.Throws<InvalidOperationException>(() => Scan(o =>
             {
                 o.EnableStartupValidation = true;
-                o.RequiredServices = [typeof(IDisposable)];
+                o.RequiredServices = [typeof(IAsyncDisposable)];
             }));
 
             using (Scan(o => o.EnableLifetimeCompatibilityValidation = true))

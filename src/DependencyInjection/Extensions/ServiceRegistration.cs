@@ -359,7 +359,11 @@ internal static class ServiceRegistration
         var implementationFactory = keyed ? null : originalDescriptor.ImplementationFactory;
 
         // This factory builds the undecorated service straight from the original descriptor rather
-        // than through the container, because that descriptor has been removed.
+        // than through the container, because that descriptor has been removed. The container
+        // does not track an instance built from the implementation type, so a disposable one goes
+        // to a holder that the container does track, and is disposed with the scope (the root for
+        // a singleton). What a factory returns stays the factory's, as the container may own it.
+        services.TryAddTransient<InnerInstanceDisposer>();
         Func<IServiceProvider, object?, object> currentFactory = (provider, key) =>
         {
             // A pre-built instance is handed out as is, so every decorated resolve wraps that same
@@ -372,7 +376,12 @@ internal static class ServiceRegistration
             {
                 try
                 {
-                    return ActivatorUtilities.CreateInstance(provider, implementationType);
+                    var instance = ActivatorUtilities.CreateInstance(provider, implementationType);
+                    if (instance is IDisposable disposable)
+                    {
+                        provider.GetRequiredService<InnerInstanceDisposer>().Instance = disposable;
+                    }
+                    return instance;
                 }
                 catch (Exception ex)
                 {
@@ -604,5 +613,15 @@ internal static class ServiceRegistration
                     i + 1, implementationType.Name);
             }
         }
+    }
+
+    /// <summary>
+    /// 被装饰的内部实例的释放者：由容器按瞬时服务创建并跟踪，随作用域释放时一并释放内部实例
+    /// </summary>
+    private sealed class InnerInstanceDisposer : IDisposable
+    {
+        public IDisposable? Instance { get; set; }
+
+        public void Dispose() => Instance?.Dispose();
     }
 }
