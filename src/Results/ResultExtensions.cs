@@ -1,5 +1,6 @@
 using SyleZo.Core.Exceptions;
 using System.Diagnostics.CodeAnalysis;
+using System.Runtime.CompilerServices;
 namespace SyleZo.Core.Results
 {
     /// <summary>
@@ -522,6 +523,8 @@ namespace SyleZo.Core.Results
         /// <param name="successMessage">成功时的消息</param>
         /// <param name="traceId">跟踪标识</param>
         /// <returns>Minimal API结果</returns>
+        /// <remarks>A single string argument binds here, as the message; a trace id alone is passed by name (traceId:).</remarks>
+        [OverloadResolutionPriority(1)]
         public static ApiResult ToApiResult(this Result result, string successMessage, string? traceId = null)
         {
             Exceptions.Ensure.NotNull(result, nameof(result));
@@ -574,6 +577,8 @@ namespace SyleZo.Core.Results
         /// <param name="successMessage">成功时的消息</param>
         /// <param name="traceId">跟踪标识</param>
         /// <returns>Minimal API结果</returns>
+        /// <remarks>A single string argument binds here, as the message; a trace id alone is passed by name (traceId:).</remarks>
+        [OverloadResolutionPriority(1)]
         public static ApiResult<T> ToApiResult<T>(this Result<T> result, string successMessage, string? traceId = null)
         {
             Exceptions.Ensure.NotNull(result, nameof(result));

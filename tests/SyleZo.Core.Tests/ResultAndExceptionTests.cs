@@ -53,6 +53,10 @@ public class ResultAndExceptionTests
 
         var fromResult = Result.Fail<int>("没有", 404).ToApiResult();
         Assert.Equal(("没有", (object?)404), (fromResult.Message, fromResult.ErrorCode));
+        var withMessage = Result.Ok().ToApiResult("已保存");
+        var typedWithMessage = Result.Ok(7).ToApiResult("已保存");
+        Assert.Equal(("已保存", (string?)null, "已保存", 7), (withMessage.Message, withMessage.TraceId, typedWithMessage.Message, typedWithMessage.Data));
+        Assert.Equal("t-1", Result.Ok(7).ToApiResult(traceId: "t-1").TraceId);
 
         var data = new ValidationResultData { Errors = [new ValidationError("Name", "required", "too short")] };
         Assert.Equal((2, true, false), (data.TotalErrors, data.HasErrors, data.IsValid));
