@@ -5,6 +5,7 @@ using SyleZo.Core.Logging;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 
 namespace SyleZo.Core.Mapping;
@@ -101,6 +102,24 @@ public static class ObjectMapperServiceExtensions
         services.TryAddSingleton<IMappingConfigurator>(provider =>
             new MappingConfigurator(provider.GetRequiredService<IObjectMapper>()));
 
+        // The mapper is resolved at host start, so the static extensions use it from then on
+        // instead of creating an unconfigured default one.
+        services.AddHostedService<ObjectMapperStartup>();
+
         return services;
     }
+}
+
+/// <summary>
+/// 启动时设置扩展方法的静态映射器
+/// </summary>
+internal sealed class ObjectMapperStartup(IObjectMapper mapper) : IHostedService
+{
+    public Task StartAsync(CancellationToken cancellationToken)
+    {
+        ObjectMapperExtensions.SetMapper(mapper);
+        return Task.CompletedTask;
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Options;
 using SyleZo.Core.Dtos;
 using SyleZo.Core.Exceptions;
@@ -70,7 +71,7 @@ public class MappingAndDtoTests
             .BuildServiceProvider();
 
     [Fact]
-    public void M1_ObjectMapperWithMemberRules()
+    public async Task M1_ObjectMapperWithMemberRules()
     {
         var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Mapping:MaxRecursionDepth"] = "4" }).Build();
         using var provider = Mapper(configuration);
@@ -87,6 +88,15 @@ public class MappingAndDtoTests
         Assert.Equal(["alice"], new[] { user }.AsQueryable().ProjectTo<User, UserDto>().Select(d => d.Name).ToArray());
 
         Assert.Throws<MappingException>(() => mapper.Map<Throwing, OrderDto>(new Throwing()));
+
+        // In a host, the extensions use the configured mapper once it starts, though nothing resolved it
+        ObjectMapperExtensions.ResetMapper();
+        var builder = Host.CreateApplicationBuilder();
+        builder.Services.AddSyleZoObjectMapper(configureMappings: m => m.AddMapping<User, UserDto>(c => c.ForMember(u => u.UserName, d => d.Name)));
+        using var host = builder.Build();
+        await host.StartAsync();
+        Assert.Equal("alice", user.MapTo<UserDto>().Name);
+        await host.StopAsync();
     }
 
     [Fact]
