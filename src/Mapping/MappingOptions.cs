@@ -42,8 +42,7 @@ namespace SyleZo.Core.Mapping;
 ///       "SourceType": "SyleZo.Books.Domain.User.AppUser",
 ///       "DestinationType": "SyleZo.Core.Identity.CurrentUserInfo"
 ///     }
-///   ],
-///   "MappingsToValidate": []
+///   ]
 /// }
 /// </code>
 /// </summary>
@@ -143,16 +142,10 @@ public class MappingOptions : IConfigurableOptions<MappingOptions>
     /// <summary>
     /// 需要验证的映射类型对列表
     /// 
-    /// <para>配置示例：</para>
+    /// <para>类型对只能在代码中设置：配置文件无法把类型名绑定到 Type，写在配置节中的条目会被忽略。</para>
+    /// <para>设置示例：</para>
     /// <code>
-    /// "Mapping": {
-    ///   "MappingsToValidate": [
-    ///     {
-    ///       "SourceTypeName": "AppUser",
-    ///       "DestinationTypeName": "CurrentUserInfo"
-    ///     }
-    ///   ]
-    /// }
+    /// services.AddSyleZoObjectMapper(o => o.MappingsToValidate.Add((typeof(AppUser), typeof(CurrentUserInfo))));
     /// </code>
     /// </summary>
     public List<(Type SourceType, Type DestinationType)> MappingsToValidate { get; set; } = new();

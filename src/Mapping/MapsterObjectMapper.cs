@@ -669,9 +669,10 @@ internal sealed class MapsterObjectMapper : IObjectMapper, IDisposable
             }
             catch (Exception ex)
             {
+                // An entry written in a configuration section binds as a pair of null types.
                 Log.Error(
                     "[ObjectMapper] 映射配置验证失败: {SourceType} -> {DestinationType} | Error: {Error}",
-                    sourceType.Name, destinationType.Name, ex.Message);
+                    sourceType?.Name, destinationType?.Name, ex.Message);
             }
         }
     }

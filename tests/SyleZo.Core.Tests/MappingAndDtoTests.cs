@@ -73,7 +73,13 @@ public class MappingAndDtoTests
     [Fact]
     public async Task M1_ObjectMapperWithMemberRules()
     {
-        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?> { ["Mapping:MaxRecursionDepth"] = "4" }).Build();
+        var configuration = new ConfigurationBuilder().AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Mapping:MaxRecursionDepth"] = "4",
+            // An entry the section cannot bind to types is reported, not a crash of the mapper
+            ["Mapping:ValidateMappings"] = "true",
+            ["Mapping:MappingsToValidate:0:SourceTypeName"] = "User"
+        }).Build();
         using var provider = Mapper(configuration);
         var mapper = provider.GetRequiredService<IObjectMapper>();
         Assert.Equal(4, provider.GetRequiredService<IOptions<MappingOptions>>().Value.MaxRecursionDepth);
