@@ -3,8 +3,8 @@ using System;
 namespace SyleZo.Core.Extensions;
 
 /// <summary>
-/// Cron 表达式解析器 (Linux Crontab 标准)
-/// 格式: 分 时 日 月 周
+/// Cron 表达式解析器 (Linux Crontab 格式的子集)
+/// 格式: 分 时 日 月 周；每个字段为 * 或单个数值，步长、范围和列表（*/5、1-5、1,15）不受支持，解析时抛出 ArgumentException
 /// </summary>
 public class Crontab
 {
