@@ -198,22 +198,30 @@ namespace SyleZo.Core.Caching
         }
 
         /// <summary>
-        /// 滑动过期的新 TTL：滑动窗口，但不超过写入时记录的绝对过期时刻。
+        /// 按滑动窗口续期 Hash 条目，但不超过写入时记录的绝对过期时刻。
         /// </summary>
         /// <param name="hashKey">Hash 格式的 Redis 键。</param>
-        /// <param name="slidingSeconds">滑动窗口（秒）。</param>
-        /// <returns>新的 TTL；绝对过期时刻已过时不大于零，Redis 随即删除该键。</returns>
-        private async Task<TimeSpan> GetSlidingTtlAsync(RedisKey hashKey, double slidingSeconds)
+        /// <returns>滑动窗口（秒）；条目没有可读的滑动窗口时为 null，TTL 保持不变。</returns>
+        private async Task<double?> RenewSlidingAsync(RedisKey hashKey)
         {
-            TimeSpan ttl = TimeSpan.FromSeconds(slidingSeconds);
-            // "absolute" holds the absolute expiry in Unix milliseconds; 0 means there is none.
-            RedisValue absolute = await _database.HashGetAsync(hashKey, "absolute");
-            if (long.TryParse(absolute.ToString(), out long deadline) && deadline > 0)
+            // Both fields come in one call. "sliding" is seconds text in the current culture, the
+            // one SetAsync formats it with; "absolute" is the absolute expiry in Unix
+            // milliseconds, 0 when there is none.
+            RedisValue[] entries = await _database.HashGetAsync(hashKey, ["sliding", "absolute"]);
+            if (!double.TryParse(entries[0].ToString(), out double slidingSeconds))
             {
+                return null;
+            }
+
+            TimeSpan ttl = TimeSpan.FromSeconds(slidingSeconds);
+            if (long.TryParse(entries[1].ToString(), out long deadline) && deadline > 0)
+            {
+                // Past the absolute expiry the TTL is zero or less, and Redis deletes the key.
                 TimeSpan left = DateTimeOffset.FromUnixTimeMilliseconds(deadline) - DateTimeOffset.UtcNow;
                 ttl = left < ttl ? left : ttl;
             }
-            return ttl;
+            await _database.KeyExpireAsync(hashKey, ttl);
+            return slidingSeconds;
         }
 
         /// <summary>
@@ -256,15 +264,11 @@ namespace SyleZo.Core.Caching
                     if (valueEntry.HasValue)
                     {
                         // 滑动过期刷新
-                        RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
-                        // The sliding window is stored as seconds text and parsed with the current
-                        // culture, the same culture SetAsync formats it with. If parsing fails,
-                        // the TTL is left untouched but the hit still counts.
-                        if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
+                        // Every hit on a sliding entry renews the TTL to the sliding window, cut
+                        // short at the absolute expiry written by SetAsync. If the window cannot
+                        // be parsed, the TTL is left untouched but the hit still counts.
+                        if (await RenewSlidingAsync(hashKey) is double slidingSeconds)
                         {
-                            // Every hit on a sliding entry renews the TTL to the sliding window,
-                            // cut short at the absolute expiry written by SetAsync.
-                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         timer?.MarkHit();
@@ -293,10 +297,8 @@ namespace SyleZo.Core.Caching
                     if (hashEntry.HasValue)
                     {
                         SetKeyFormatCache(key, KeyFormat.Hash);
-                        RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
-                        if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
+                        if (await RenewSlidingAsync(hashKey) is double slidingSeconds)
                         {
-                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         timer?.MarkHit();
@@ -376,10 +378,8 @@ namespace SyleZo.Core.Caching
                     if (valueEntry.HasValue)
                     {
                         // 滑动过期刷新
-                        RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
-                        if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
+                        if (await RenewSlidingAsync(hashKey) is double slidingSeconds)
                         {
-                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] TryGet 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         else
@@ -409,10 +409,8 @@ namespace SyleZo.Core.Caching
                     if (hashEntry.HasValue)
                     {
                         SetKeyFormatCache(key, KeyFormat.Hash);
-                        RedisValue slidingEntry = await _database.HashGetAsync(hashKey, "sliding");
-                        if (slidingEntry.HasValue && double.TryParse(slidingEntry.ToString(), out double slidingSeconds))
+                        if (await RenewSlidingAsync(hashKey) is double slidingSeconds)
                         {
-                            await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                             Log.Debug("[RedisCache] TryGet 命中（滑动刷新）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                         }
                         else
@@ -910,11 +908,8 @@ namespace SyleZo.Core.Caching
                 {
                     // A null expiration renews a sliding entry as a read does; other entries are
                     // left as they are.
-                    RedisKey hashKey = GetHashKey(key);
-                    RedisValue sliding = await _database.HashGetAsync(hashKey, "sliding");
-                    if (sliding.HasValue && double.TryParse(sliding.ToString(), out double slidingSeconds))
+                    if (await RenewSlidingAsync(GetHashKey(key)) is double slidingSeconds)
                     {
-                        await _database.KeyExpireAsync(hashKey, await GetSlidingTtlAsync(hashKey, slidingSeconds));
                         Log.Debug("[RedisCache] 刷新（滑动）: {Key}, TTL: {Ttl}s", key, slidingSeconds);
                     }
                 }
